@@ -25,7 +25,7 @@ namespace Norneto
             return sub;
         }
 
-        public static Card AddCard(Control parent, string title, Rectangle bounds, string hint)
+        public static Card AddCard(Control parent, string title, Rectangle bounds, string hint = null)
         {
             var card = new Card { Bounds = bounds };
             card.Controls.Add(new Label {
