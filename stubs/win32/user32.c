@@ -3,6 +3,94 @@
 #include "stub.h"
 
 /* ---- first commit: Program, MainForm, InputBox, Ddc ---- */
+BOOL SetProcessDPIAware(void) { stub_log("SetProcessDPIAware"); return 1; }
+BOOL RegisterHotKey(HANDLE hwnd, int32_t id, uint32_t mods, uint32_t vk) { stub_log("RegisterHotKey %d mods=0x%x vk=0x%x", id, mods, vk); return 1; }
+BOOL UnregisterHotKey(HANDLE hwnd, int32_t id) { stub_log("UnregisterHotKey %d", id); return 1; }
+BOOL ReleaseCapture(void) { stub_log("ReleaseCapture"); return 1; }
+/* MainForm passes lParam as a number, InputBox as a UTF-16 string (EM_SETCUEBANNER 0x1501). */
+intptr_t SendMessage(HANDLE hwnd, int32_t msg, intptr_t wp, intptr_t lp)
+{
+    if (msg == 0x1501 && lp) {
+        char s[512]; int n = 0; const uint16_t *w = (const uint16_t *)lp;
+        for (; *w && n < 508; w++) {
+            if (*w < 0x80) s[n++] = (char)*w;
+            else if (*w < 0x800) { s[n++] = (char)(0xC0 | (*w >> 6)); s[n++] = (char)(0x80 | (*w & 0x3F)); }
+            else { s[n++] = (char)(0xE0 | (*w >> 12)); s[n++] = (char)(0x80 | ((*w >> 6) & 0x3F)); s[n++] = (char)(0x80 | (*w & 0x3F)); }
+        }
+        s[n] = 0;
+        stub_log("SendMessage 0x%x %ld \"%s\"", msg, (long)wp, s);
+    } else stub_log("SendMessage 0x%x %ld %ld", msg, (long)wp, (long)lp);
+    return 1;
+}
+
+/* One monitor, the primary one. */
+typedef struct { int32_t x, y; } POINT;
+#define STUB_HMONITOR ((HANDLE)(intptr_t)0x10001)
+HANDLE MonitorFromPoint(POINT pt, uint32_t flags) { return STUB_HMONITOR; }
+
+/* Display configuration: one active path (source 0 -> target 0x1100 on one adapter), one source
+   and one target mode, and an HDR-capable target whose advanced-colour state is kept. */
+typedef struct { uint32_t LowPart; int32_t HighPart; } LUID;
+typedef struct { LUID adapterId; uint32_t id, modeInfoIdx, statusFlags; } DISPLAYCONFIG_PATH_SOURCE_INFO;
+typedef struct { LUID adapterId; uint32_t id, modeInfoIdx, outputTechnology, rotation, scaling;
+                 uint32_t refreshNum, refreshDen, scanLineOrdering; BOOL targetAvailable; uint32_t statusFlags; } DISPLAYCONFIG_PATH_TARGET_INFO;
+typedef struct { DISPLAYCONFIG_PATH_SOURCE_INFO sourceInfo; DISPLAYCONFIG_PATH_TARGET_INFO targetInfo; uint32_t flags; } DISPLAYCONFIG_PATH_INFO;
+typedef struct { uint32_t width, height, pixelFormat; POINT position; } DISPLAYCONFIG_SOURCE_MODE;
+typedef struct { uint32_t infoType, id; LUID adapterId; union { DISPLAYCONFIG_SOURCE_MODE sourceMode; uint32_t raw[12]; } u; } DISPLAYCONFIG_MODE_INFO;
+typedef struct { uint32_t type, size; LUID adapterId; uint32_t id; } DISPLAYCONFIG_DEVICE_INFO_HEADER;
+typedef struct { DISPLAYCONFIG_DEVICE_INFO_HEADER header; uint32_t value, colorEncoding, bitsPerColorChannel; } DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO;
+typedef struct { DISPLAYCONFIG_DEVICE_INFO_HEADER header; uint32_t value; } DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE;
+_Static_assert(sizeof(DISPLAYCONFIG_PATH_INFO) == 72, "path info");
+_Static_assert(sizeof(DISPLAYCONFIG_MODE_INFO) == 64, "mode info");
+_Static_assert(sizeof(DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO) == 32, "advanced color info");
+_Static_assert(sizeof(DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE) == 24, "advanced color state");
+#define STUB_ADAPTER_LOW 0x4a2c1u
+#define STUB_TARGET_ID 0x1100u
+static int stub_hdr_on;
+
+int32_t GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) { *paths = 1; *modes = 2; return 0; }
+
+int32_t QueryDisplayConfig(uint32_t flags, uint32_t *npaths, DISPLAYCONFIG_PATH_INFO *paths, uint32_t *nmodes, DISPLAYCONFIG_MODE_INFO *modes, void *topology)
+{
+    if (*npaths < 1 || *nmodes < 2) return 122; /* ERROR_INSUFFICIENT_BUFFER */
+    LUID a = { STUB_ADAPTER_LOW, 0 };
+    memset(paths, 0, sizeof *paths); memset(modes, 0, 2 * sizeof *modes);
+    paths->sourceInfo.adapterId = a; paths->sourceInfo.id = 0; paths->sourceInfo.modeInfoIdx = 0; paths->sourceInfo.statusFlags = 1;
+    DISPLAYCONFIG_PATH_TARGET_INFO *t = &paths->targetInfo;
+    t->adapterId = a; t->id = STUB_TARGET_ID; t->modeInfoIdx = 1; t->outputTechnology = 10 /* DisplayPort */;
+    t->rotation = 1; t->scaling = 1; t->refreshNum = 60; t->refreshDen = 1; t->scanLineOrdering = 1; t->targetAvailable = 1; t->statusFlags = 1;
+    paths->flags = 1; /* DISPLAYCONFIG_PATH_ACTIVE */
+    modes[0].infoType = 1; modes[0].id = 0; modes[0].adapterId = a;
+    modes[0].u.sourceMode.width = 1920; modes[0].u.sourceMode.height = 1080; modes[0].u.sourceMode.pixelFormat = 4;
+    modes[1].infoType = 2; modes[1].id = STUB_TARGET_ID; modes[1].adapterId = a;
+    *npaths = 1; *nmodes = 2;
+    return 0;
+}
+
+static int stub_is_target(const DISPLAYCONFIG_DEVICE_INFO_HEADER *h)
+{
+    return h->adapterId.LowPart == STUB_ADAPTER_LOW && h->adapterId.HighPart == 0 && h->id == STUB_TARGET_ID;
+}
+
+int32_t DisplayConfigGetDeviceInfo(DISPLAYCONFIG_DEVICE_INFO_HEADER *h)
+{
+    if (h->type == 9 && h->size >= sizeof(DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO) && stub_is_target(h)) {
+        DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO *i = (DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO *)h;
+        i->value = 1 | (stub_hdr_on ? 2 : 0); i->colorEncoding = 0; i->bitsPerColorChannel = stub_hdr_on ? 10 : 8;
+        return 0;
+    }
+    return 87; /* ERROR_INVALID_PARAMETER */
+}
+
+int32_t DisplayConfigSetDeviceInfo(DISPLAYCONFIG_DEVICE_INFO_HEADER *h)
+{
+    if (h->type == 10 && h->size >= sizeof(DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE) && stub_is_target(h)) {
+        stub_hdr_on = ((DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE *)h)->value & 1;
+        stub_log("DisplayConfigSetDeviceInfo SET_ADVANCED_COLOR_STATE target=0x%x enable=%d", h->id, stub_hdr_on);
+        return 0;
+    }
+    return 87;
+}
 
 /* ---- UI kit: Osd, SplashForm, overlays ---- */
 
