@@ -38,8 +38,8 @@ namespace Norneto
             tbToggle.Toggled += delegate { S.TbOn = tbToggle.On; Taskbar(); };
             tb.Controls.Add(tbToggle);
             tb.Controls.Add(Lbl("Look", new Rectangle(14, 80, 120, 30), Theme.Text, true));
-            // Index = TbMode: 0 Blur, 1 Acryl, 2 durchsichtig, 3 Farbe.
-            tbMode = new Segmented("Blur", "Acryl", "Transparent", "Farbe") { Bounds = new Rectangle(134, 80, 424, 30) };
+            // Index = TbMode: 0 klar, 1 Blur, 2 Acryl, 3 Farbe.
+            tbMode = new Segmented("Transparent", "Blur", "Acryl", "Farbe") { Bounds = new Rectangle(134, 80, 424, 30) };
             tbMode.SelectedChanged += delegate { S.TbMode = tbMode.SelectedIndex; Taskbar(); };
             tb.Controls.Add(tbMode);
             tbOpacity = UiKit.Row(tb, new Rectangle(6, 120, 560, 46), "Deckkraft (Acryl / Farbe)", 0, 100, 40, UiKit.Pct,

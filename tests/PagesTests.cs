@@ -93,11 +93,18 @@ namespace Norneto.Tests
             finally { Quit(f); }
         }
 
+        static int[] Mode()
+        {
+            int w, h, hz;
+            Assert.True(RefreshRate.Current(out w, out h, out hz));
+            return new[] { w, h, hz };
+        }
+
         [Fact]
         public void ResolutionChangesKeepTheFirstModeAndGoBack()
         {
             MainForm f = Open();
-            RefreshRate.Mode start = RefreshRate.Current();
+            int[] start = Mode();
             try
             {
                 Settings s = f.Settings;
@@ -106,7 +113,7 @@ namespace Norneto.Tests
                 Click(Field<NavButton[]>(f, "navs")[3]);
                 var page = Field<ResolutionPage>(f, "resolutionPage");
                 ListBox sizes = Field<ListBox>(page, "sizes"), rates = Field<ListBox>(page, "rates");
-                Assert.Equal(start.Width + " × " + start.Height, sizes.SelectedItem);
+                Assert.Equal(start[0] + " × " + start[1], sizes.SelectedItem);
 
                 // Two changes in a row: the mode from before the first one is kept.
                 for (int round = 0; round < 2; round++)
@@ -115,17 +122,16 @@ namespace Norneto.Tests
                     rates.SelectedIndex = rates.Items.Count - 1;
                     string size = (string)sizes.SelectedItem, hz = (string)rates.SelectedItem;
                     Click(Find<Button>(page, "Übernehmen"));
-                    RefreshRate.Mode now = RefreshRate.Current();
-                    Assert.Equal(size + " @ " + hz, now.Width + " × " + now.Height + " @ " + now.Hz + " Hz");
+                    int[] now = Mode();
+                    Assert.Equal(size + " @ " + hz, now[0] + " × " + now[1] + " @ " + now[2] + " Hz");
                     Settings saved = Settings.Load();
-                    Assert.Equal(new[] { start.Width, start.Height, start.Hz }, new[] { saved.ResPrevW, saved.ResPrevH, saved.ResPrevHz });
+                    Assert.Equal(start, new[] { saved.ResPrevW, saved.ResPrevH, saved.ResPrevHz });
                 }
 
                 Button back = Find<Button>(page, "Zurück auf");
                 Assert.True(back.Enabled);
                 Click(back);
-                RefreshRate.Mode after = RefreshRate.Current();
-                Assert.Equal(new[] { start.Width, start.Height, start.Hz }, new[] { after.Width, after.Height, after.Hz });
+                Assert.Equal(start, Mode());
                 Assert.Equal(0, Settings.Load().ResPrevW);
                 Assert.False(Find<Button>(page, "Zurück").Enabled);
 
@@ -133,16 +139,67 @@ namespace Norneto.Tests
                 Find<CheckBox>(page, "Beim Beenden").Checked = true;
                 sizes.SelectedIndex = (sizes.SelectedIndex + 1) % sizes.Items.Count;
                 Click(Find<Button>(page, "Übernehmen"));
-                Assert.NotEqual(start.Width * 10000 + start.Height, RefreshRate.Current().Width * 10000 + RefreshRate.Current().Height);
+                Assert.NotEqual(start, Mode());
                 Assert.True(Settings.Load().ResRestoreOnExit);
             }
             finally { Quit(f); }
-            RefreshRate.Mode end = RefreshRate.Current();
-            Assert.Equal(new[] { start.Width, start.Height, start.Hz }, new[] { end.Width, end.Height, end.Hz });
+            Assert.Equal(start, Mode());
             Settings last = Settings.Load();
             Assert.Equal(0, last.ResPrevW);
             last.ResRestoreOnExit = false;
             last.Save();
+        }
+
+        static void Switch(Toggle t) { Call(t, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)); }
+
+        static string StubLogFrom(long mark)
+        {
+            string path = Environment.GetEnvironmentVariable("WIN32_STUB_LOG");
+            string all = File.Exists(path) ? File.ReadAllText(path) : "";
+            return all.Substring((int)Math.Min(mark, all.Length));
+        }
+
+        static long StubLogMark()
+        {
+            string path = Environment.GetEnvironmentVariable("WIN32_STUB_LOG");
+            return File.Exists(path) ? File.ReadAllText(path).Length : 0;
+        }
+
+        [Fact]
+        public void TaskbarLookAndWindowsTransparency()
+        {
+            MainForm f = Open();
+            long mark = StubLogMark();
+            try
+            {
+                Click(Field<NavButton[]>(f, "navs")[4]);
+                var page = Field<DesktopPage>(f, "desktopPage");
+                Switch(Field<Toggle>(page, "tbToggle"));
+                Pick(Field<Segmented>(page, "tbMode"), 2, 4);
+                Field<SliderRow>(page, "tbOpacity").Value = 70;
+                Find<CheckBox>(page, "Akzentfarbe statt Schwarz").Checked = true;
+                Settings saved = Settings.Load();
+                Assert.True(saved.TbOn && saved.TbAccent);
+                Assert.Equal(new[] { 2, 70 }, new[] { saved.TbMode, saved.TbOpacity });
+                Assert.Contains("SetWindowCompositionAttribute", StubLogFrom(mark));
+
+                Toggle win = Field<Toggle>(page, "winTransparency");
+                Assert.True(win.On);
+                Switch(win);
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize"))
+                    Assert.Equal(0, (int)k.GetValue("EnableTransparency"));
+                page.RefreshState();
+                Assert.False(win.On);
+                Switch(win);
+                Assert.True(win.On);
+            }
+            finally
+            {
+                Quit(f);
+                Settings back = Settings.Load();
+                back.TbOn = back.TbAccent = false; back.TbMode = 0; back.TbOpacity = 40;
+                back.Save();
+            }
         }
 
         [Fact]
