@@ -1,14 +1,7 @@
 // SCAFFOLD (temporary, deleted when the UI kit is written)
 using System; using System.Drawing; using System.Windows.Forms; using System.Collections.Generic;
 namespace Norneto {
-    internal class GlowPage : Panel { }
-    internal class Card : Panel { public bool Neon = true; }
-    internal class SleekForm : Form { protected void MakeDraggable(Control c) { } }
-    internal class Toggle : Control { public bool On; public event EventHandler Toggled; }
-    internal class SliderRow : Control { public SliderRow(string title, double min, double max, double def, double step, Func<double, string> fmt) { } public double Value; public event EventHandler ValueChanged; public void Disable(string reason) { } }
-    internal class Slider : Control { public void Configure(double min, double max, double def, double step) { } public void SetValue(double v, bool notify) { } public double Value; public event EventHandler ValueChanged; }
     internal class ColorChip : Control { public Color Color; }
-    internal class ChromeButton : Control { public ChromeButton(string glyph, bool close) { } }
     internal class LogoMark : Control { }
     internal static class AppIcon { public static Icon Create() { throw new NotImplementedException(); } }
     internal static class Osd { public static void Popup(string icon, string text, Color color) { } }
