@@ -87,6 +87,7 @@ namespace Norneto
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left || !Enabled) return;
             dragging = true;
+            Capture = true;
             SetValue(ValueAt(e.X), true);
             Invalidate();
         }
@@ -97,7 +98,7 @@ namespace Norneto
             if (dragging) SetValue(ValueAt(e.X), true);
         }
 
-        protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); dragging = false; Invalidate(); }
+        protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); dragging = false; Capture = false; Invalidate(); }
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
