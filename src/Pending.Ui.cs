@@ -17,7 +17,4 @@ namespace Norneto {
     internal class SplashForm : Form { }
     internal static class CrosshairRenderer { public static readonly string[] Names = new string[17]; public static string ImagePath { get { return null; } } public static Image CustomImage { get { return null; } } public static void LoadImage() { } public static bool SetImage(string f) { return false; } public static float Extent(CrosshairSpec s) { return 0; } public static void Draw(Graphics g, int cx, int cy, CrosshairSpec s, float scale) { } }
     internal class CrosshairPreview : Control { public CrosshairSpec Spec; }
-    internal class StatsPreview : Control { public Settings Settings; public SystemStats Stats; }
-    internal class TopList : Control { }
-    internal class WeekChart : Control { }
 }

@@ -59,6 +59,11 @@ BOOL GetMonitorInfoW(void *mon, STUB_MONITORINFO *mi)
 }
 
 
+/* Screen device context for the gamma ramp; bring a window to the front. */
+void *GetDC(void *hwnd) { (void)hwnd; return (void *)0x6463; }
+int ReleaseDC(void *hwnd, void *hdc) { (void)hwnd; (void)hdc; return 1; }
+BOOL SetForegroundWindow(void *hwnd) { stub_log("SetForegroundWindow %p", hwnd); return 1; }
+
 /* ---- boost: tweaks, game mode, refresh rate, taskbar, crosshair overlay ---- */
 
 /* ---- Light: audio, focus mode, wallpaper, comfort ---- */
