@@ -27,7 +27,7 @@ namespace Norneto {
             Item(L.T("Crosshair"), s.CrosshairOn, delegate { s.CrosshairOn = !s.CrosshairOn; app.ApplyCrosshair(); });
             Item(L.T("Info-Anzeige"), s.MonitorOn, delegate { s.MonitorOn = !s.MonitorOn; app.ApplyMonitor(); });
             Item(L.T("Game-Modus"), s.GameModeOn, delegate {
-                // Wie auf der Boost-Seite: sofort speichern, beim Ausschalten ein laufendes Game-Modus beenden.
+                // Wie auf der Boost-Seite: sofort speichern, beim Ausschalten einen laufenden Game-Modus beenden.
                 s.GameModeOn = !s.GameModeOn; s.Save();
                 if (!s.GameModeOn) GameMode.Deactivate();
             });
