@@ -22,6 +22,18 @@ BOOL CloseHandle(HANDLE h) { stub_log("CloseHandle %p", h); return 1; }
 
 /* ---- display: colours, stats, foreground window, play time ---- */
 
+/* CPU times (100-ns units) that advance at 40 % load on every call; */
+BOOL GetSystemTimes(int64_t *idle, int64_t *kernel, int64_t *user)
+{
+    static int64_t calls;
+    calls++;
+    if (idle) *idle = calls * 600000;
+    if (kernel) *kernel = calls * 800000;   /* includes idle */
+    if (user) *user = calls * 200000;
+    return 1;
+}
+/* GlobalMemoryStatusEx: see the first-commit section. */
+
 /* ---- boost: tweaks, game mode, refresh rate, taskbar, crosshair overlay ---- */
 
 /* ---- Light: audio, focus mode, wallpaper, comfort ---- */
