@@ -54,12 +54,12 @@ namespace Norneto
         {
             this.spec = spec;
             this.anim = anim;
-            // An odd size puts the centre on a whole pixel, so the arms stay symmetric.
+            // The renderer centres on the corner at (r, r), so a 2r square keeps the arms symmetric.
             int r = (int)Math.Ceiling(CrosshairRenderer.Extent(spec)) + 2;
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             int cx = screen.X + screen.Width / 2 + (int)Math.Round(spec.OffsetX);
             int cy = screen.Y + screen.Height / 2 + (int)Math.Round(spec.OffsetY);
-            Bounds = new Rectangle(cx - r, cy - r, 2 * r + 1, 2 * r + 1);
+            Bounds = new Rectangle(cx - r, cy - r, 2 * r, 2 * r);
             if (anim == 0) { animTimer.Stop(); Opacity = 1; }
             else animTimer.Start();
             if (!Visible) Show();
