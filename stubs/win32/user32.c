@@ -61,8 +61,8 @@ BOOL GetMonitorInfoW(void *mon, STUB_MONITORINFO *mi)
 
 /* ---- boost: tweaks, game mode, refresh rate, taskbar, crosshair overlay ---- */
 /* Display modes: a short list of the one monitor's modes (32 bpp), the current one kept (starts at
-   1920x1080@60). SystemParametersInfo keeps the mouse and the window animation values. One taskbar
-   (Shell_TrayWnd), no further ones; its accent is only logged. */
+   1920x1080@60). SystemParametersInfoA keeps the mouse and the window animation values. One taskbar
+   (Shell_TrayWnd, found through FindWindowA), no further ones; its accent is only logged. */
 typedef struct {
     uint16_t dmDeviceName[32];
     int16_t dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
@@ -90,12 +90,6 @@ static int boost_mouse[3] = { 6, 10, 1 };
 static int boost_minanimate = 1;
 #define STUB_TRAY_HWND ((void *)0x7a7a)
 
-static int boost_wstr_is(const uint16_t *w, const char *s)
-{
-    if (!w) return 0;
-    for (; *s; w++, s++) if (*w != (unsigned char)*s) return 0;
-    return *w == 0;
-}
 static void boost_fill(STUB_DEVMODEW *dm, const uint32_t *m)
 {
     dm->dmFields = STUB_DM_BITSPERPEL | STUB_DM_PELSWIDTH | STUB_DM_PELSHEIGHT | STUB_DM_DISPLAYFREQUENCY;
@@ -128,26 +122,26 @@ int32_t ChangeDisplaySettingsExW(const uint16_t *dev, STUB_DEVMODEW *dm, void *h
     }
     return -2;   /* DISP_CHANGE_BADMODE */
 }
-BOOL SystemParametersInfoW(DWORD action, DWORD ui, void *pv, DWORD winini)
+BOOL SystemParametersInfoA(DWORD action, DWORD ui, void *pv, DWORD winini)
 {
     int *v = pv;
     (void)ui;
     switch (action) {
     case 0x0003: memcpy(v, boost_mouse, sizeof boost_mouse); return 1;                  /* SPI_GETMOUSE */
     case 0x0004: memcpy(boost_mouse, v, sizeof boost_mouse);                            /* SPI_SETMOUSE */
-        stub_log("SystemParametersInfoW SPI_SETMOUSE %d %d %d winini=%u", v[0], v[1], v[2], winini); return 1;
+        stub_log("SystemParametersInfoA SPI_SETMOUSE %d %d %d winini=%u", v[0], v[1], v[2], winini); return 1;
     case 0x0048: v[1] = boost_minanimate; return 1;                                     /* SPI_GETANIMATION */
     case 0x0049: boost_minanimate = v[1];                                               /* SPI_SETANIMATION */
-        stub_log("SystemParametersInfoW SPI_SETANIMATION %d winini=%u", v[1], winini); return 1;
+        stub_log("SystemParametersInfoA SPI_SETANIMATION %d winini=%u", v[1], winini); return 1;
     }
     return 0;
 }
-void *FindWindowW(const uint16_t *cls, const uint16_t *title)
+void *FindWindowA(const char *cls, const char *title)
 {
     (void)title;
-    return boost_wstr_is(cls, "Shell_TrayWnd") ? STUB_TRAY_HWND : NULL;
+    return cls && !strcmp(cls, "Shell_TrayWnd") ? STUB_TRAY_HWND : NULL;
 }
-void *FindWindowExW(void *parent, void *after, const uint16_t *cls, const uint16_t *title)
+void *FindWindowExA(void *parent, void *after, const char *cls, const char *title)
 {
     (void)parent; (void)after; (void)cls; (void)title;
     return NULL;
