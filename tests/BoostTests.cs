@@ -15,17 +15,6 @@ namespace Norneto.Tests
     {
         const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
 
-        public BoostTests()
-        {
-            // xunit may run a shadow copy of Norneto.exe: Mono looks for the stand-in libraries beside it.
-            string shadow = Path.GetDirectoryName(typeof(Boost).Assembly.Location);
-            foreach (string so in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "lib*.so"))
-            {
-                string to = Path.Combine(shadow, Path.GetFileName(so));
-                if (!File.Exists(to)) File.Copy(so, to);
-            }
-        }
-
         static long LogLength()
         {
             string path = Environment.GetEnvironmentVariable("WIN32_STUB_LOG");
