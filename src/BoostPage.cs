@@ -564,7 +564,10 @@ namespace Norneto
             catch { }
 
             string power;
-            switch (SystemInformation.PowerStatus.PowerLineStatus)
+            // Mono has no power status on X11 and throws; that reads as unknown.
+            PowerLineStatus line = PowerLineStatus.Unknown;
+            try { line = SystemInformation.PowerStatus.PowerLineStatus; } catch { }
+            switch (line)
             {
                 case PowerLineStatus.Online: power = "Strom: Netzteil angeschlossen ✓"; break;
                 case PowerLineStatus.Offline: power = "Strom: AKKU – für volle FPS das Netzteil anschließen!"; break;
