@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -38,6 +40,74 @@ namespace Norneto.Tests
             int w, h, hz;
             Assert.True(RefreshRate.Current(out w, out h, out hz));
             return new[] { w, h, hz };
+        }
+
+        /// <summary>
+        /// Program.Main as a plain start: splash, then (no stored licence) the wizard. A code the
+        /// stand-in server refuses shows its refusal; cancelling ends the start without a main window.
+        /// </summary>
+        [Fact]
+        public void StartWithoutLicenceShowsTheWizardAndARefusedCodeOpensNoWindow()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(Path.GetTempPath(), "norneto-srv-" + Guid.NewGuid().ToString("N"));
+            while (!File.Exists(Path.Combine(dir, "stubs/server/norneto_server.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs/server/norneto_server.py") + "\" " + port + " \"" + data + "\"") { UseShellExecute = false });
+            Environment.SetEnvironmentVariable("NORNETO_SERVER", "http://127.0.0.1:" + port);
+            for (int i = 0; i < 200; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) { System.Threading.Thread.Sleep(50); }
+            }
+            LicenseStore.Remove();
+            LicenseStore.Current = null;
+            // Main adds a crash handler that would outlive it in this test process.
+            FieldInfo crash = typeof(Application).GetFields(BindingFlags.Static | BindingFlags.NonPublic).First(x => x.FieldType == typeof(System.Threading.ThreadExceptionEventHandler));
+            object crashBefore = crash.GetValue(null);
+            string refusal = null;
+            bool wizard = false, mainWindow = false;
+            var driver = new Timer { Interval = 50 };
+            driver.Tick += delegate
+            {
+                if (Application.OpenForms.OfType<MainForm>().Any()) mainWindow = true;
+                OnboardingForm w = Application.OpenForms.OfType<OnboardingForm>().FirstOrDefault(x => x.Visible);
+                if (w == null) return;
+                Label error = Field<Label>(w, "error");
+                if (!wizard)
+                {
+                    wizard = true;
+                    Field<InputBox>(w, "nameBox").Value = "Tester";
+                    Field<InputBox>(w, "codeBox").Value = "NRN-TEST-0000";
+                    Click(Field<FancyButton>(w, "next"));
+                }
+                else if (refusal == null && error.Text.Length > 0)
+                {
+                    refusal = error.Text;
+                    Click(Find<ChromeButton>(w));
+                }
+            };
+            driver.Start();
+            try
+            {
+                typeof(MainForm).Assembly.GetType("Norneto.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { new string[0] });
+            }
+            finally
+            {
+                driver.Stop();
+                crash.SetValue(null, crashBefore);
+                try { server.Kill(); server.WaitForExit(); } catch { }
+                Environment.SetEnvironmentVariable("NORNETO_SERVER", null);
+                try { Directory.Delete(data, true); } catch { }
+            }
+            Assert.True(wizard);
+            Assert.Equal("Dieser Code ist ungültig.", refusal);
+            Assert.False(mainWindow);
+            Assert.Null(LicenseStore.Current);
+            Assert.Null(LicenseStore.LoadValid());
         }
 
         [Fact]
