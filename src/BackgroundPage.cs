@@ -119,6 +119,8 @@ namespace Norneto
         {
             public readonly int Mode;
             private bool selected, hover;
+            private Bitmap shot;
+            private long shotKey;
 
             public bool Selected
             {
@@ -143,16 +145,54 @@ namespace Norneto
                 Rectangle thumb = new Rectangle(1, 1, Width - 3, Height - 22);
                 using (GraphicsPath path = Theme.Round(thumb, 6))
                 {
-                    Region old = g.Clip;
+                    Region clip = g.Clip;
                     g.SetClip(path);
-                    BackgroundFX.PaintMode(g, thumb, Mode);
-                    g.Clip = old;
+                    g.DrawImage(Shot(thumb.Size), thumb.Location);
+                    g.Clip = clip;
                     using (Pen pen = new Pen(selected ? Theme.Accent : (hover ? Theme.Muted : Theme.Border), selected ? 2f : 1f))
                         g.DrawPath(pen, path);
                 }
                 TextRenderer.DrawText(g, L.T(BackgroundFX.Names[Mode]), Font,
                     new Rectangle(0, Height - 20, Width, 20), selected ? Theme.Accent : Theme.Text,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            }
+
+            /// <summary>
+            /// Die Vorschau wird in der Größe des echten Fenster-Hintergrunds gezeichnet und
+            /// verkleinert (Sterne und Matrix merken sich die Größe, eine kleinere würde sie neu
+            /// würfeln) – und nur neu, wenn sich Farben, Bild oder Größe ändern.
+            /// </summary>
+            private Bitmap Shot(Size size)
+            {
+                Control page = Parent;
+                while (page != null && !(page is GlowPage)) page = page.Parent;
+                Size full = page == null ? new Size(800, 760) : new Size(page.Left + page.Width, page.Height);
+                long key = Theme.Back.ToArgb() * 31L + Theme.Accent.ToArgb();
+                key = (key * 31 + BackgroundFX.Dim) * 31 + (BackgroundFX.ImagePath ?? "").GetHashCode();
+                key = (key * 31 + full.Width) * 31 + full.Height;
+                if (shot != null && shot.Size == size && key == shotKey) return shot;
+                if (shot != null) shot.Dispose();
+                shot = new Bitmap(size.Width, size.Height);
+                shotKey = key;
+                using (Bitmap big = new Bitmap(full.Width, full.Height))
+                {
+                    using (Graphics bg = Graphics.FromImage(big)) BackgroundFX.PaintMode(bg, new Rectangle(Point.Empty, full), Mode);
+                    // Ausschnitt aus der Mitte, so groß, dass er die Kachel ganz füllt.
+                    float k = Math.Max(size.Width / (float)full.Width, size.Height / (float)full.Height);
+                    RectangleF src = new RectangleF((full.Width - size.Width / k) / 2, (full.Height - size.Height / k) / 2, size.Width / k, size.Height / k);
+                    using (Graphics sg = Graphics.FromImage(shot))
+                    {
+                        sg.InterpolationMode = InterpolationMode.HighQualityBilinear;
+                        sg.DrawImage(big, new RectangleF(0, 0, size.Width, size.Height), src, GraphicsUnit.Pixel);
+                    }
+                }
+                return shot;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing && shot != null) shot.Dispose();
+                base.Dispose(disposing);
             }
 
             protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hover = true; Invalidate(); }
