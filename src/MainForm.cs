@@ -797,6 +797,8 @@ namespace Norneto {
                 RegisterHotKey(Handle, HotkeyAudio, MOD_CTRL | MOD_ALT | MOD_NOREPEAT, (uint)Keys.A);
             if (settings.HdrHotkeyOn)
                 RegisterHotKey(Handle, HotkeyHdr, MOD_CTRL | MOD_ALT | MOD_NOREPEAT, (uint)Keys.H);
+            if (settings.FocusHotkeyOn)
+                RegisterHotKey(Handle, HotkeyFocus, MOD_CTRL | MOD_ALT | MOD_NOREPEAT, (uint)Keys.F);
             if (settings.VolHotkeyOn) {
                 // Registered without MOD_NOREPEAT, so holding the key repeats the volume step.
                 RegisterHotKey(Handle, HotkeyVolUp, MOD_CTRL | MOD_ALT, (uint)Keys.Up);

@@ -12,5 +12,4 @@ namespace Norneto {
     internal static class PlayTime   { public static int SessionSeconds; public static string CurrentTitle=""; public static void Tick(int s) { } public static void Save() { } public static string Format(int s) { return ""; } public static int DaySeconds(DateTime d) { return 0; } public static int RangeSeconds(int days) { return 0; } public static List<KeyValuePair<string,int>> Top(int days, int count) { return null; } }
     internal static class QuickMenu { public static event Action HotkeyChanged; public static void NotifyHotkeyChanged() { } public static void Toggle(IApp app, Action<string> applyPreset) { } }
     internal class StatsOverlay : Form { public void ShowStats(Settings s, SystemStats st) { } }
-    internal static class Mic        { public static bool? Toggle() { return null; } public static bool? IsMuted() { return null; } }
 }
