@@ -19,21 +19,22 @@ namespace Norneto {
         }
 
         /// <summary>
-        /// Misst alle Einträge gleichzeitig auf Pool-Threads. progress kommt nach jedem Ergebnis,
-        /// done einmal nach dem letzten.
+        /// Misst alle Einträge gleichzeitig, jeden auf einem eigenen Hintergrund-Thread (die Messung
+        /// wartet blockierend und soll den Thread-Pool nicht aushungern). progress kommt nach jedem
+        /// Ergebnis, done einmal nach dem letzten.
         /// </summary>
         public static void Run<T>(List<T> items, Func<T, int> measure, Action<T, int> store, Action progress, Action done) {
             int left = items.Count;
             if (left == 0) { ThreadPool.QueueUserWorkItem(delegate { done(); }); return; }
             foreach (T item in items) {
                 T it = item;
-                ThreadPool.QueueUserWorkItem(delegate {
+                new Thread(delegate() {
                     int ms;
                     try { ms = measure(it); } catch { ms = -2; }
                     store(it, ms);
                     progress();
                     if (Interlocked.Decrement(ref left) == 0) done();
-                });
+                }) { IsBackground = true }.Start();
             }
         }
 
