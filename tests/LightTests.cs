@@ -292,6 +292,25 @@ namespace Norneto.Tests
         }
 
         [Fact]
+        public void LiveWallpaperSitsBehindTheIconsAndStopPutsTheWallpaperBack()
+        {
+            string err = "-";
+            Sta(() =>
+            {
+                err = LiveWallpaper.Start(10);
+                for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                LiveWallpaper.SetMode(7);
+                LiveWallpaper.Stop();
+                LiveWallpaper.Stop();
+            });
+            Assert.Null(err);
+            string log = Log();
+            Assert.Contains("SendMessageTimeoutW 0x10001 0x52c", log);
+            Assert.Matches("SetParent 0x[0-9a-f]+ 0x10004", log);
+            Assert.Contains("SPI_SETDESKWALLPAPER C:\\Wall.jpg", log);
+        }
+
+        [Fact]
         public void ClipHistoryKeepsNewTextsSkipsTheIgnoredOneAndCopiesBack()
         {
             int changed = 0;
