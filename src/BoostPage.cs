@@ -564,7 +564,10 @@ namespace Norneto
             catch { }
 
             string power;
-            switch (SystemInformation.PowerStatus.PowerLineStatus)
+            PowerLineStatus line = PowerLineStatus.Unknown;
+            // Mono's X11 driver has no power status and throws; that counts as unknown.
+            try { line = SystemInformation.PowerStatus.PowerLineStatus; } catch (NotImplementedException) { }
+            switch (line)
             {
                 case PowerLineStatus.Online: power = "Strom: Netzteil angeschlossen ✓"; break;
                 case PowerLineStatus.Offline: power = "Strom: AKKU – für volle FPS das Netzteil anschließen!"; break;
