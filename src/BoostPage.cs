@@ -564,9 +564,9 @@ namespace Norneto
             catch { }
 
             string power;
-            // Mono has no power status on X11 and throws; that reads as unknown.
             PowerLineStatus line = PowerLineStatus.Unknown;
-            try { line = SystemInformation.PowerStatus.PowerLineStatus; } catch { }
+            // Mono's X11 driver has no power status and throws; that counts as unknown.
+            try { line = SystemInformation.PowerStatus.PowerLineStatus; } catch (NotImplementedException) { }
             switch (line)
             {
                 case PowerLineStatus.Online: power = "Strom: Netzteil angeschlossen ✓"; break;
