@@ -69,10 +69,11 @@ namespace Norneto.Tests
             object crashBefore = crash.GetValue(null);
             string refusal = null;
             bool wizard = false, mainWindow = false;
+            var earlier = Application.OpenForms.OfType<MainForm>().ToList();
             var driver = new Timer { Interval = 50 };
             driver.Tick += delegate
             {
-                if (Application.OpenForms.OfType<MainForm>().Any()) mainWindow = true;
+                if (Application.OpenForms.OfType<MainForm>().Except(earlier).Any()) mainWindow = true;
                 OnboardingForm w = Application.OpenForms.OfType<OnboardingForm>().FirstOrDefault(x => x.Visible);
                 if (w == null) return;
                 Label error = Field<Label>(w, "error");
