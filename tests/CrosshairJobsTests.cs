@@ -1,0 +1,207 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+using Kit = Norneto.Tests.DisplayJobsTests.Kit;
+
+namespace Norneto.Tests
+{
+    public class CrosshairJobsTests : IDisposable
+    {
+        const uint Ctrl = 2, Alt = 1, Shift = 4, NoRepeat = 0x4000;
+
+        public CrosshairJobsTests() { Kit.Clean(); }
+        public void Dispose() { Kit.Clean(); }
+
+        static CrosshairPage Page(MainForm f) { AppHarness.Nav(f, "Crosshair"); return Kit.Get<CrosshairPage>(f, "crosshairPage"); }
+        static CrosshairOverlay Overlay(MainForm f) { return Kit.Get<CrosshairOverlay>(f, "overlay"); }
+        static string Feedback(CrosshairPage p) { return Kit.Get<Label>(p, "feedback").Text; }
+        static Point Centre(Form o) { return new Point(o.Left + o.Width / 2, o.Top + o.Height / 2); }
+
+        [Fact]
+        public void CrosshairSwitchesAndShowsOnlyInTheGamePickedFromTheWindowInFront()
+        {
+            long mark = AppHarness.LogMark();
+            using (var f = AppHarness.Open())
+            {
+                var p = Page(f);
+                var s = f.Settings;
+                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));
+                Assert.True(s.CrosshairOn && Overlay(f).Visible);
+                Assert.NotNull(AppHarness.Text<Label>(f, "●  Crosshair: AN"));
+
+                // Ohne gewähltes Spiel startet der Haken die Wahl; vorne ist nur der Desktop: kein Spiel.
+                var only = AppHarness.Text<CheckBox>(p, "Nur im Spiel zeigen");
+                var label = Kit.Get<Label>(p, "gameLabel");
+                AppHarness.Click(only);
+                Assert.False(only.Checked);
+                Assert.Equal("Klick ins Spiel … 5", label.Text);
+                for (int i = 0; i < 5; i++) Kit.Tick(p, "pickTimer");
+                Assert.Equal("Kein Spiel erkannt", Feedback(p));
+                Assert.False(s.CrosshairGameOnly);
+                Assert.Equal("kein Spiel gewählt", label.Text);
+
+                Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel");
+                AppHarness.Click(AppHarness.Text<Button>(p, "Spiel wählen …"));
+                for (int i = 0; i < 5; i++) Kit.Tick(p, "pickTimer");
+                Assert.Equal("Testspiel", s.CrosshairGameTitle);
+                Assert.True(s.CrosshairGameOnly && only.Checked);
+                Assert.Equal("Testspiel", label.Text);
+                Assert.Equal("Spiel gemerkt!", Feedback(p));
+                Assert.NotNull(AppHarness.Text<Label>(f, "●  Crosshair: im Spiel"));
+
+                Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Browser");
+                Kit.Tick(f, "gameWatch");
+                Assert.False(Overlay(f).Visible);
+                Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel – Level 2");
+                Kit.Tick(f, "gameWatch");
+                Assert.True(Overlay(f).Visible);
+
+                Kit.Hotkey(f, mark, Ctrl | Alt | Shift | NoRepeat, Keys.F11);
+                Assert.False(s.CrosshairOn || Overlay(f).Visible);
+                Assert.False(AppHarness.Find<Toggle>(p, t => t.Visible).On);
+                Kit.Quit(f);
+                Assert.Contains("CrosshairGameTitle=Testspiel\r\n", Kit.Config());
+                Assert.Contains("CrosshairGameOnly=1", Kit.Config());
+            }
+        }
+
+        [Fact]
+        public void StyleColourAndShapeChangeTheCrosshairOnScreen()
+        {
+            using (var f = AppHarness.Open())
+            {
+                var p = Page(f);
+                var s = f.Settings;
+                Tile[] designs = Kit.Get<Tile[]>(p, "designs");
+                AppHarness.Click(designs[5]);
+                Assert.True(s.CrosshairOn && Overlay(f).Visible && designs[5].Selected && !designs[0].Selected);
+                Assert.Equal(5, s.Crosshair.Style);
+                var red = AppHarness.Find<Swatch>(p, w => w.Value.ToArgb() == Color.FromArgb(255, 40, 40).ToArgb());
+                AppHarness.Click(red);
+                Assert.Equal(red.Value.ToArgb(), s.Crosshair.Argb);
+                Assert.True(red.Selected);
+
+                int small = Overlay(f).Width;
+                Point centre = Centre(Overlay(f));
+                foreach (string row in new[] { "Länge", "Dicke", "Abstand", "Umriss-Dicke", "Versatz X" }) Kit.Slide(Kit.Row(p, row));
+                Kit.Slide(Kit.Row(p, "Deckkraft"), false);
+                Kit.Slide(Kit.Row(p, "Versatz Y"), false);
+                AppHarness.Click(AppHarness.Text<CheckBox>(p, "Umriss"));
+                AppHarness.Click(AppHarness.Text<CheckBox>(p, "Mittelpunkt"));
+                AppHarness.Pick(AppHarness.Find<Segmented>(p, g => g.Visible && g.Parent is Card), 1, 3);
+                var c = s.Crosshair;
+                Assert.Equal(new double[] { 60, 10, 20, 10, 4, 200, -200 }, new[] { c.Size, c.Thickness, c.Gap, c.Opacity, c.OutlineThickness, c.OffsetX, c.OffsetY });
+                Assert.True(c.Outline && c.Dot);
+                Assert.Equal(1, s.CrosshairAnim);
+                Assert.Equal(c.ToCode(), AppHarness.Find<CrosshairPreview>(p).Spec.ToCode());
+                Assert.True(Overlay(f).Width > small);
+                Assert.Equal(new Point(centre.X + 200, centre.Y - 200), Centre(Overlay(f)));
+                Kit.Quit(f);
+                Assert.Contains("Crosshair=" + c.ToCode() + "\r\n", Kit.Config());
+                Assert.Contains("CrosshairAnim=1", Kit.Config());
+            }
+        }
+
+        [Fact]
+        public void AnImageFileBecomesTheCrosshair()
+        {
+            string png = Path.Combine(Path.GetTempPath(), "norneto-cross.png");
+            using (var bmp = new Bitmap(15, 15))
+            {
+                bmp.SetPixel(7, 7, Color.Red);
+                bmp.Save(png);
+            }
+            using (var f = AppHarness.Open())
+            {
+                var p = Page(f);
+                // Mono's file dialog can't be answered reliably from the test: what its OK leads to
+                // (PickImage: SetImage with the chosen file) comes first, then the tile, which with an
+                // image at hand takes it without asking again.
+                Assert.True(CrosshairRenderer.SetImage(png));
+                AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[16]);
+                Assert.Equal(16, f.Settings.Crosshair.Style);
+                Assert.True(File.Exists(CrosshairRenderer.ImagePath) && Overlay(f).Visible);
+                using (var img = new Bitmap(CrosshairRenderer.CustomImage))
+                    Assert.Equal(Color.Red.ToArgb(), img.GetPixel(60, 60).ToArgb());
+                Kit.Quit(f);
+            }
+            File.Delete(png);
+        }
+
+        [Fact]
+        public void EightSlotsSaveLoadDeleteAndFillRoundRobin()
+        {
+            using (var f = AppHarness.Open())
+            {
+                var p = Page(f);
+                var s = f.Settings;
+                Tile[] designs = Kit.Get<Tile[]>(p, "designs"), slots = Kit.Get<Tile[]>(p, "slots");
+                var save = AppHarness.Text<Button>(p, "Speichern");
+                AppHarness.Click(designs[3]);
+                string first = s.Crosshair.ToCode();
+                AppHarness.Click(save);
+                Assert.Equal(first, s.Slots[0]);
+                Assert.Equal("Gespeichert!", Feedback(p));
+                Assert.Equal(first, slots[0].Spec.ToCode());
+
+                AppHarness.Click(designs[7]);
+                AppHarness.Click(save);
+                Assert.Equal(s.Crosshair.ToCode(), s.Slots[1]);
+                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));    // aus
+                AppHarness.Click(slots[0]);
+                Assert.Equal(first, s.Crosshair.ToCode());
+                Assert.True(s.CrosshairOn && Overlay(f).Visible && designs[3].Selected);
+
+                Kit.Mouse(slots[1], "OnMouseUp", MouseButtons.Right);
+                Assert.Null(s.Slots[1]);
+                Assert.Null(slots[1].Spec);
+                Assert.Equal("Gelöscht", Feedback(p));
+                AppHarness.Click(slots[1]);                                       // leer: nichts
+                Assert.Equal(first, s.Crosshair.ToCode());
+
+                for (int i = 1; i < 8; i++) { AppHarness.Click(designs[i]); AppHarness.Click(save); }
+                Assert.DoesNotContain(null, s.Slots);
+                AppHarness.Click(designs[15]);
+                AppHarness.Click(save);
+                AppHarness.Click(designs[14]);
+                AppHarness.Click(save);
+                Assert.Equal(15, CrosshairSpec.FromCode(s.Slots[0]).Style);
+                Assert.Equal(14, CrosshairSpec.FromCode(s.Slots[1]).Style);
+                Kit.Quit(f);
+                Assert.Contains("Slot1=" + s.Slots[1] + "\r\n", Kit.Config());
+                Assert.Contains("Slot7=" + s.Slots[7] + "\r\n", Kit.Config());
+            }
+        }
+
+        [Fact]
+        public void ShareCodeCopiesAndPastesAndRefusesABadCode()
+        {
+            using (var f = AppHarness.Open())
+            {
+                var p = Page(f);
+                var s = f.Settings;
+                AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[9]);
+                AppHarness.Click(AppHarness.Text<Button>(p, "Code kopieren"));
+                string code = s.Crosshair.ToCode();
+                Assert.Equal(code, Clipboard.GetText());
+                Assert.Equal("Kopiert!", Feedback(p));
+
+                AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[2]);
+                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));    // aus
+                AppHarness.Click(AppHarness.Text<Button>(p, "Code einfügen"));
+                Assert.Equal(code, s.Crosshair.ToCode());
+                Assert.True(s.CrosshairOn && Overlay(f).Visible);
+                Assert.Equal("Geladen!", Feedback(p));
+
+                Clipboard.SetText("N1;9;kaputt");
+                AppHarness.Click(AppHarness.Text<Button>(p, "Code einfügen"));
+                Assert.Equal("Kein Code", Feedback(p));
+                Assert.Equal(code, s.Crosshair.ToCode());
+                Kit.Quit(f);
+            }
+        }
+    }
+}
