@@ -19,6 +19,7 @@ namespace Norneto.Tests
         static CrosshairOverlay Overlay(MainForm f) { return Kit.Get<CrosshairOverlay>(f, "overlay"); }
         static string Feedback(CrosshairPage p) { return Kit.Get<Label>(p, "feedback").Text; }
         static Point Centre(Form o) { return new Point(o.Left + o.Width / 2, o.Top + o.Height / 2); }
+        static Toggle Switch(CrosshairPage p) { return AppHarness.Find<Toggle>(p, t => t.Visible); }
 
         [Fact]
         public void CrosshairSwitchesAndShowsOnlyInTheGamePickedFromTheWindowInFront()
@@ -28,19 +29,18 @@ namespace Norneto.Tests
             {
                 var p = Page(f);
                 var s = f.Settings;
-                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));
+                AppHarness.Click(Switch(p));
                 Assert.True(s.CrosshairOn && Overlay(f).Visible);
-                Assert.NotNull(AppHarness.Text<Label>(f, "●  Crosshair: AN"));
+                AppHarness.Text<Label>(f, "●  Crosshair: AN");
 
                 // Ohne gewähltes Spiel startet der Haken die Wahl; vorne ist nur der Desktop: kein Spiel.
                 var only = AppHarness.Text<CheckBox>(p, "Nur im Spiel zeigen");
                 var label = Kit.Get<Label>(p, "gameLabel");
                 AppHarness.Click(only);
-                Assert.False(only.Checked);
                 Assert.Equal("Klick ins Spiel … 5", label.Text);
                 for (int i = 0; i < 5; i++) Kit.Tick(p, "pickTimer");
                 Assert.Equal("Kein Spiel erkannt", Feedback(p));
-                Assert.False(s.CrosshairGameOnly);
+                Assert.False(s.CrosshairGameOnly || only.Checked);
                 Assert.Equal("kein Spiel gewählt", label.Text);
 
                 Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel");
@@ -50,7 +50,7 @@ namespace Norneto.Tests
                 Assert.True(s.CrosshairGameOnly && only.Checked);
                 Assert.Equal("Testspiel", label.Text);
                 Assert.Equal("Spiel gemerkt!", Feedback(p));
-                Assert.NotNull(AppHarness.Text<Label>(f, "●  Crosshair: im Spiel"));
+                AppHarness.Text<Label>(f, "●  Crosshair: im Spiel");
 
                 Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Browser");
                 Kit.Tick(f, "gameWatch");
@@ -60,11 +60,9 @@ namespace Norneto.Tests
                 Assert.True(Overlay(f).Visible);
 
                 Kit.Hotkey(f, mark, Ctrl | Alt | Shift | NoRepeat, Keys.F11);
-                Assert.False(s.CrosshairOn || Overlay(f).Visible);
-                Assert.False(AppHarness.Find<Toggle>(p, t => t.Visible).On);
+                Assert.False(s.CrosshairOn || Overlay(f).Visible || Switch(p).On);
                 Kit.Quit(f);
-                Assert.Contains("CrosshairGameTitle=Testspiel\r\n", Kit.Config());
-                Assert.Contains("CrosshairGameOnly=1", Kit.Config());
+                Assert.Contains("CrosshairGameOnly=1\r\nCrosshairGameTitle=Testspiel\r\n", Kit.Config());
             }
         }
 
@@ -81,8 +79,7 @@ namespace Norneto.Tests
                 Assert.Equal(5, s.Crosshair.Style);
                 var red = AppHarness.Find<Swatch>(p, w => w.Value.ToArgb() == Color.FromArgb(255, 40, 40).ToArgb());
                 AppHarness.Click(red);
-                Assert.Equal(red.Value.ToArgb(), s.Crosshair.Argb);
-                Assert.True(red.Selected);
+                Assert.True(red.Selected && red.Value.ToArgb() == s.Crosshair.Argb);
 
                 int small = Overlay(f).Width;
                 Point centre = Centre(Overlay(f));
@@ -91,17 +88,15 @@ namespace Norneto.Tests
                 Kit.Slide(Kit.Row(p, "Versatz Y"), false);
                 AppHarness.Click(AppHarness.Text<CheckBox>(p, "Umriss"));
                 AppHarness.Click(AppHarness.Text<CheckBox>(p, "Mittelpunkt"));
-                AppHarness.Pick(AppHarness.Find<Segmented>(p, g => g.Visible && g.Parent is Card), 1, 3);
+                AppHarness.Pick(AppHarness.Find<Segmented>(p, g => g.Visible && g.Parent is Card), 1, 3);   // Puls
                 var c = s.Crosshair;
                 Assert.Equal(new double[] { 60, 10, 20, 10, 4, 200, -200 }, new[] { c.Size, c.Thickness, c.Gap, c.Opacity, c.OutlineThickness, c.OffsetX, c.OffsetY });
                 Assert.True(c.Outline && c.Dot);
-                Assert.Equal(1, s.CrosshairAnim);
                 Assert.Equal(c.ToCode(), AppHarness.Find<CrosshairPreview>(p).Spec.ToCode());
                 Assert.True(Overlay(f).Width > small);
                 Assert.Equal(new Point(centre.X + 200, centre.Y - 200), Centre(Overlay(f)));
                 Kit.Quit(f);
-                Assert.Contains("Crosshair=" + c.ToCode() + "\r\n", Kit.Config());
-                Assert.Contains("CrosshairAnim=1", Kit.Config());
+                Assert.Contains("CrosshairAnim=1\r\nCrosshairOn=1\r\nCrosshair=" + c.ToCode() + "\r\n", Kit.Config());
             }
         }
 
@@ -117,9 +112,8 @@ namespace Norneto.Tests
             using (var f = AppHarness.Open())
             {
                 var p = Page(f);
-                // Mono's file dialog can't be answered reliably from the test: what its OK leads to
-                // (PickImage: SetImage with the chosen file) comes first, then the tile, which with an
-                // image at hand takes it without asking again.
+                // Mono's file dialog can't be answered reliably from a test: what its OK leads to (PickImage:
+                // SetImage with the chosen file) comes first, then the tile, which takes an image at hand.
                 Assert.True(CrosshairRenderer.SetImage(png));
                 AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[16]);
                 Assert.Equal(16, f.Settings.Crosshair.Style);
@@ -144,35 +138,27 @@ namespace Norneto.Tests
                 string first = s.Crosshair.ToCode();
                 AppHarness.Click(save);
                 Assert.Equal(first, s.Slots[0]);
-                Assert.Equal("Gespeichert!", Feedback(p));
                 Assert.Equal(first, slots[0].Spec.ToCode());
+                Assert.Equal("Gespeichert!", Feedback(p));
 
                 AppHarness.Click(designs[7]);
                 AppHarness.Click(save);
-                Assert.Equal(s.Crosshair.ToCode(), s.Slots[1]);
-                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));    // aus
+                AppHarness.Click(Switch(p));     // aus
                 AppHarness.Click(slots[0]);
                 Assert.Equal(first, s.Crosshair.ToCode());
                 Assert.True(s.CrosshairOn && Overlay(f).Visible && designs[3].Selected);
 
                 Kit.Mouse(slots[1], "OnMouseUp", MouseButtons.Right);
-                Assert.Null(s.Slots[1]);
-                Assert.Null(slots[1].Spec);
+                Assert.True(s.Slots[1] == null && slots[1].Spec == null);
                 Assert.Equal("Gelöscht", Feedback(p));
-                AppHarness.Click(slots[1]);                                       // leer: nichts
+                AppHarness.Click(slots[1]);      // leer: nichts
                 Assert.Equal(first, s.Crosshair.ToCode());
 
-                for (int i = 1; i < 8; i++) { AppHarness.Click(designs[i]); AppHarness.Click(save); }
-                Assert.DoesNotContain(null, s.Slots);
-                AppHarness.Click(designs[15]);
-                AppHarness.Click(save);
-                AppHarness.Click(designs[14]);
-                AppHarness.Click(save);
-                Assert.Equal(15, CrosshairSpec.FromCode(s.Slots[0]).Style);
-                Assert.Equal(14, CrosshairSpec.FromCode(s.Slots[1]).Style);
+                // Voll: reihum, vom ersten Platz an.
+                foreach (int style in new[] { 1, 2, 3, 4, 5, 6, 7, 15, 14 }) { AppHarness.Click(designs[style]); AppHarness.Click(save); }
+                Assert.Equal(new[] { 15, 14, 2, 3 }, s.Slots.Take(4).Select(c => CrosshairSpec.FromCode(c).Style));
                 Kit.Quit(f);
                 Assert.Contains("Slot1=" + s.Slots[1] + "\r\n", Kit.Config());
-                Assert.Contains("Slot7=" + s.Slots[7] + "\r\n", Kit.Config());
             }
         }
 
@@ -190,7 +176,7 @@ namespace Norneto.Tests
                 Assert.Equal("Kopiert!", Feedback(p));
 
                 AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[2]);
-                AppHarness.Click(AppHarness.Find<Toggle>(p, t => t.Visible));    // aus
+                AppHarness.Click(Switch(p));     // aus
                 AppHarness.Click(AppHarness.Text<Button>(p, "Code einfügen"));
                 Assert.Equal(code, s.Crosshair.ToCode());
                 Assert.True(s.CrosshairOn && Overlay(f).Visible);

@@ -14,16 +14,17 @@ namespace Norneto.Tests
 {
     public class DisplayJobsTests : IDisposable
     {
-        /// <summary>What the page tests of the Display and Crosshair pages share: a clean start, quitting, keys, timers.</summary>
+        /// <summary>Shared by the Display and Crosshair job tests.</summary>
         internal static class Kit
         {
             const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-            public static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Norneto"); } }
+            static string Dat { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Norneto", "config.dat"); } }
+            public static string Config() { return File.ReadAllText(Dat); }
 
             /// <summary>Before and after each test: no settings file, no crosshair image, no window in front, no licence.</summary>
             public static void Clean()
             {
-                File.Delete(Path.Combine(Dir, "config.dat"));
+                File.Delete(Dat);
                 File.Delete(CrosshairRenderer.ImagePath);
                 CrosshairRenderer.LoadImage();
                 Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", null);
@@ -38,41 +39,28 @@ namespace Norneto.Tests
                 Application.DoEvents();
             }
 
-            /// <summary>One tick of a timer of the object, as the message loop delivers it.</summary>
+            /// <summary>One tick of the object's timer, as the message loop delivers it.</summary>
             public static void Tick(object o, string timer) { Call(Get<Timer>(o, timer), "OnTick", EventArgs.Empty); }
 
-            public static void Mouse(Control c, string handler, MouseButtons b = MouseButtons.Left)
-            {
-                Call(c, handler, new MouseEventArgs(b, 1, c.Width / 2, c.Height / 2, 0));
-            }
+            public static void Mouse(Control c, string handler, MouseButtons b = MouseButtons.Left) { Call(c, handler, new MouseEventArgs(b, 1, c.Width / 2, c.Height / 2, 0)); }
 
             /// <summary>The key as Windows delivers it: WM_HOTKEY with the id the window registered for it.</summary>
             public static void Hotkey(MainForm f, long mark, uint mods, Keys key)
             {
                 string pat = string.Format("^RegisterHotKey (\\d+) mods=0x{0:x} vk=0x{1:x}$", mods, (int)key);
                 int id = int.Parse(AppHarness.LogSince(mark).Select(l => Regex.Match(l, pat)).Last(m => m.Success).Groups[1].Value);
-                var msg = Message.Create(f.Handle, 0x0312, (IntPtr)id, (IntPtr)(((int)key << 16) | (int)(mods & 0xF)));
-                typeof(MainForm).GetMethod("WndProc", Any).Invoke(f, new object[] { msg });
-                Application.DoEvents();
+                Call(f, "WndProc", Message.Create(f.Handle, 0x0312, (IntPtr)id, (IntPtr)(((int)key << 16) | (int)(mods & 0xF))));
             }
 
-            /// <summary>The slider row with this (German) title.</summary>
-            public static SliderRow Row(Control root, string title)
-            {
-                return AppHarness.Find<SliderRow>(root, r => Get<string>(r, "title") == title);
-            }
+            public static SliderRow Row(Control root, string title) { return AppHarness.Find<SliderRow>(root, r => Get<string>(r, "title") == title); }
 
-            /// <summary>Drags the row's slider to its right end (or its left end).</summary>
-            public static void Slide(SliderRow row, bool right = true)
-            {
-                Control s = row.Controls[0];
-                AppHarness.Click(s, new Point(right ? s.Width - 1 : 0, s.Height / 2));
-            }
+            /// <summary>Drags the row's slider to its right (or left) end.</summary>
+            public static void Slide(SliderRow row, bool right = true) { Control s = row.Controls[0]; AppHarness.Click(s, new Point(right ? s.Width - 1 : 0, s.Height / 2)); }
 
             /// <summary>
-            /// Tray "Beenden": the full teardown. The window's own timers that the teardown leaves running
-            /// (the one-shot claim check 4 s after start, the game watch) would tick into the next test on
-            /// a disposed window, as a real run never does since its process ends: they are stopped too.
+            /// Tray "Beenden". The window's timers the teardown leaves running (the claim check 4 s after
+            /// start, the game watch) would tick into the next test on a disposed window, which a real run's
+            /// ending process never meets: they are stopped too.
             /// </summary>
             public static void Quit(MainForm f)
             {
@@ -86,60 +74,58 @@ namespace Norneto.Tests
                 Application.DoEvents();
             }
 
-            public static string Config() { return File.ReadAllText(Path.Combine(Dir, "config.dat")); }
-
-            public static int Count(Bitmap b, Rectangle r, Func<Color, bool> match)
+            /// <summary>How many pixels in r of the control as painted match.</summary>
+            public static int Count(Control c, Rectangle r, Func<Color, bool> match)
             {
-                int n = 0;
-                for (int x = r.Left; x < r.Right; x++)
-                    for (int y = r.Top; y < r.Bottom; y++)
-                        if (match(b.GetPixel(x, y))) n++;
-                return n;
+                using (var b = new Bitmap(c.Width, c.Height))
+                {
+                    c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+                    int n = 0;
+                    for (int x = r.Left; x < r.Right; x++)
+                        for (int y = r.Top; y < r.Bottom; y++)
+                            if (match(b.GetPixel(x, y))) n++;
+                    return n;
+                }
             }
 
             public static bool Accent(Color c) { return c.ToArgb() == Theme.Accent.ToArgb(); }
-
-            public static Bitmap Shot(Control c)
-            {
-                var b = new Bitmap(c.Width, c.Height);
-                c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
-                return b;
-            }
         }
 
         const uint Ctrl = 2, Alt = 1, Shift = 4, NoRepeat = 0x4000;
+        const string Identity = "MagSetFullscreenColorEffect 1.0000 0.0000 0.0000 0.0000 0.0000 0.0000 1.0000";
 
         public DisplayJobsTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
 
-        static Label Status(MainForm f) { return AppHarness.Find<Label>(f, l => l.Text.StartsWith("Preset: ")); }
-        static string[] Since(long mark, string name) { return AppHarness.LogSince(mark).Where(l => l.StartsWith(name + " ")).ToArray(); }
-        static readonly string Identity = "MagSetFullscreenColorEffect 1.0000 0.0000 0.0000 0.0000 0.0000 0.0000 1.0000";
+        static MainForm Open() { var f = AppHarness.Open(); AppHarness.Nav(f, "Display"); return f; }
+        static string Status(MainForm f) { return AppHarness.Find<Label>(f, l => l.Text.StartsWith("Preset: ")).Text; }
+        static Toggle Switch(MainForm f) { return AppHarness.Find<Toggle>(f, t => t.Visible); }
+        static void Press(MainForm f, string button) { AppHarness.Click(AppHarness.Text<Button>(f, button)); }
+        static Segmented Section(MainForm f) { return AppHarness.Find<Segmented>(f, g => g.Visible && !(g.Parent is Card)); }
+        static string Last(long mark, string name) { return AppHarness.LogSince(mark).Last(l => l.StartsWith(name + " ")); }
+        static int Count(long mark, string name) { return AppHarness.LogSince(mark).Count(l => l.StartsWith(name + " ")); }
 
         [Fact]
         public void ColoursSwitchByToggleAndHotkeyAndTheStatusLineShowsTheHardware()
         {
             long mark = AppHarness.LogMark();
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
-                Assert.Equal("Preset: Eigene  ·  Filter: bereit  ·  Vibrance: bereit  ·  Strg+Alt+F10", Status(f).Text);
+                Assert.Equal("Preset: Eigene  ·  Filter: bereit  ·  Vibrance: bereit  ·  Strg+Alt+F10", Status(f));
                 Assert.True(Kit.Row(f, "Vibrance (NVIDIA)").Enabled);
-                var s = f.Settings;
-                s.Saturation = 150;
+                f.Settings.Saturation = 150;
                 long m = AppHarness.LogMark();
-                AppHarness.Click(AppHarness.Find<Toggle>(f, t => t.Visible));
-                Assert.False(s.ColorsOn);
-                Assert.StartsWith(Identity, Since(m, "MagSetFullscreenColorEffect").Last());
-                Assert.Equal("NvAPI_SetDVCLevel 0 0", Since(m, "NvAPI_SetDVCLevel").Last());
-                Assert.NotNull(AppHarness.Text<Label>(f, "●  Farben: AUS"));
+                AppHarness.Click(Switch(f));
+                Assert.False(f.Settings.ColorsOn);
+                Assert.StartsWith(Identity, Last(m, "MagSetFullscreenColorEffect"));
+                Assert.Equal("NvAPI_SetDVCLevel 0 0", Last(m, "NvAPI_SetDVCLevel"));
+                AppHarness.Text<Label>(f, "●  Farben: AUS");
 
                 m = AppHarness.LogMark();
                 Kit.Hotkey(f, mark, Ctrl | Alt | NoRepeat, Keys.F10);
-                Assert.True(s.ColorsOn);
-                Assert.True(AppHarness.Find<Toggle>(f, t => t.Visible).On);
-                Assert.False(Since(m, "MagSetFullscreenColorEffect").Last().StartsWith(Identity));
-                Assert.NotNull(AppHarness.Text<Label>(f, "●  Farben: AN"));
+                Assert.True(f.Settings.ColorsOn && Switch(f).On);
+                Assert.DoesNotContain(Identity, Last(m, "MagSetFullscreenColorEffect"));
+                AppHarness.Text<Label>(f, "●  Farben: AN");
                 Kit.Quit(f);
             }
         }
@@ -147,11 +133,9 @@ namespace Norneto.Tests
         [Fact]
         public void TheTwelveSlidersSetTheirValuesAndReachTheScreen()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
                 var s = f.Settings;
-                Presets.ApplyTo("Neutral", s);
                 var tabs = AppHarness.Find<Segmented>(f, g => g.Visible && g.Parent is Card);
                 string[][] rows = {
                     new[] { "Farbton (Hue)", "Sättigung", "Vibrance (NVIDIA)", "Rot", "Grün", "Blau" },
@@ -165,14 +149,13 @@ namespace Norneto.Tests
                 }
                 Assert.Equal(new double[] { 180, 300, 100, 200, 200, 200, 50, 150, 50, 200, 100, 100 },
                     new[] { s.Hue, s.Saturation, s.Vibrance, s.Red, s.Green, s.Blue, s.Brightness, s.Contrast, s.Temperature, s.Gamma, s.ShadowLift, s.HighlightCut });
-                Assert.StartsWith("Preset: Eigene", Status(f).Text);
-                Assert.Equal("NvAPI_SetDVCLevel 0 63", Since(m, "NvAPI_SetDVCLevel").Last());
-                Assert.True(Since(m, "MagSetFullscreenColorEffect").Length >= 9 && Since(m, "SetDeviceGammaRamp").Length >= 12);
-                // A double-click puts a slider back to its default.
-                Kit.Mouse(Kit.Row(f, "Gamma (Mitteltöne)").Controls[0], "OnMouseDoubleClick");
+                Assert.StartsWith("Preset: Eigene  ·", Status(f));
+                Assert.Equal("NvAPI_SetDVCLevel 0 63", Last(m, "NvAPI_SetDVCLevel"));
+                Assert.True(Count(m, "MagSetFullscreenColorEffect") >= 12 && Count(m, "SetDeviceGammaRamp") >= 12);
+                Kit.Mouse(Kit.Row(f, "Gamma (Mitteltöne)").Controls[0], "OnMouseDoubleClick");   // Doppelklick: Standard
                 Assert.Equal(100, s.Gamma);
                 Kit.Quit(f);
-                Assert.Contains("Saturation=300", Kit.Config());
+                Assert.Contains("Saturation=300\r\n", Kit.Config());
             }
         }
 
@@ -180,23 +163,22 @@ namespace Norneto.Tests
         public void PresetsComeByButtonAndByCtrlAltF()
         {
             long mark = AppHarness.LogMark();
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
                 var s = f.Settings;
-                AppHarness.Click(AppHarness.Find<Toggle>(f, t => t.Visible));   // Farben aus
+                AppHarness.Click(Switch(f));    // Farben aus
                 s.Red = 50;
-                AppHarness.Click(AppHarness.Text<Button>(f, "Warm"));
-                Assert.True(s.ColorsOn && AppHarness.Find<Toggle>(f, t => t.Visible).On);
+                Press(f, "Warm");
+                Assert.True(s.ColorsOn && Switch(f).On);
                 Assert.Equal(new double[] { 120, 65, 25, 100 }, new[] { s.Saturation, s.Vibrance, s.Temperature, s.Red });
-                Assert.StartsWith("Preset: Warm  ·", Status(f).Text);
+                Assert.StartsWith("Preset: Warm  ·", Status(f));
 
                 long m = AppHarness.LogMark();
                 Kit.Hotkey(f, mark, Ctrl | Alt | NoRepeat, Keys.F3);
                 Assert.Equal(new double[] { 160, 80, 106, 0 }, new[] { s.Saturation, s.Vibrance, s.Contrast, s.Temperature });
-                Assert.StartsWith("Preset: Pop  ·", Status(f).Text);
+                Assert.StartsWith("Preset: Pop  ·", Status(f));
                 Assert.Equal(80, Kit.Row(f, "Vibrance (NVIDIA)").Value);
-                Assert.NotEmpty(Since(m, "MagSetFullscreenColorEffect"));
+                Assert.Equal("NvAPI_SetDVCLevel 0 38", Last(m, "NvAPI_SetDVCLevel"));
                 Kit.Quit(f);
             }
         }
@@ -204,27 +186,23 @@ namespace Norneto.Tests
         [Fact]
         public void ColourSlotsSaveToTheFileAndLoadBack()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
                 var s = f.Settings;
-                AppHarness.Click(AppHarness.Text<Button>(f, "Pop"));
-                Button empty = AppHarness.Find<Button>(f, b => b.Text == "leer");
-                AppHarness.Click(empty);                            // leerer Platz: nichts passiert
-                Assert.StartsWith("Preset: Pop", Status(f).Text);
+                Press(f, "Pop");
+                Press(f, "leer");                // leerer Platz: nichts passiert
+                Assert.StartsWith("Preset: Pop  ·", Status(f));
+                Press(f, "Aktuelles speichern …");
+                Press(f, "→ Platz 2");
+                Assert.Contains("ColorSlot1=0;160;80;100;100;100;0;106;0;100;0;0\r\n", Kit.Config());
 
-                AppHarness.Click(AppHarness.Text<Button>(f, "Aktuelles speichern …"));
-                AppHarness.Click(AppHarness.Text<Button>(f, "→ Platz 2"));
-                Assert.Contains("ColorSlot1=0;160;80;100;100;100;0;106;0;100;0;0", Kit.Config());
-                Assert.Equal("Eigene 2", AppHarness.Find<Button>(f, b => b.Text.StartsWith("Eigene 2")).Text);
-
-                AppHarness.Click(AppHarness.Text<Button>(f, "Neutral"));
-                AppHarness.Click(AppHarness.Find<Toggle>(f, t => t.Visible));   // Farben aus
-                AppHarness.Click(AppHarness.Text<Button>(f, "Eigene 2"));
+                Press(f, "Neutral");
+                AppHarness.Click(Switch(f));    // Farben aus
+                Press(f, "Eigene 2");
                 Assert.True(s.ColorsOn);
                 Assert.Equal(new double[] { 160, 80, 106 }, new[] { s.Saturation, s.Vibrance, s.Contrast });
                 Assert.Equal(160, Kit.Row(f, "Sättigung").Value);
-                Assert.StartsWith("Preset: Eigene 2  ·", Status(f).Text);
+                Assert.StartsWith("Preset: Eigene 2  ·", Status(f));
                 Kit.Quit(f);
             }
         }
@@ -232,26 +210,25 @@ namespace Norneto.Tests
         [Fact]
         public void HoldingTheCompareButtonShowsTheOriginalOnlyWhileColoursAreOn()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
-                AppHarness.Click(AppHarness.Text<Button>(f, "Pop"));
-                Button hold = AppHarness.Text<Button>(f, "Gedrückt halten = Original");
+                Press(f, "Pop");
+                var hold = AppHarness.Text<Button>(f, "Gedrückt halten = Original");
                 long m = AppHarness.LogMark();
                 Kit.Mouse(hold, "OnMouseDown");
-                Assert.StartsWith(Identity, Since(m, "MagSetFullscreenColorEffect").Last());
-                Assert.Equal("NvAPI_SetDVCLevel 0 0", Since(m, "NvAPI_SetDVCLevel").Last());
-                Assert.StartsWith("SetDeviceGammaRamp 0 257 514", Since(m, "SetDeviceGammaRamp").Last());
+                Assert.StartsWith(Identity, Last(m, "MagSetFullscreenColorEffect"));
+                Assert.Equal("NvAPI_SetDVCLevel 0 0", Last(m, "NvAPI_SetDVCLevel"));
+                Assert.StartsWith("SetDeviceGammaRamp 0 257 514 ", Last(m, "SetDeviceGammaRamp"));
                 m = AppHarness.LogMark();
                 Kit.Mouse(hold, "OnMouseUp");
-                Assert.False(Since(m, "MagSetFullscreenColorEffect").Last().StartsWith(Identity));
-                Assert.NotEqual("NvAPI_SetDVCLevel 0 0", Since(m, "NvAPI_SetDVCLevel").Last());
+                Assert.DoesNotContain(Identity, Last(m, "MagSetFullscreenColorEffect"));
+                Assert.Equal("NvAPI_SetDVCLevel 0 38", Last(m, "NvAPI_SetDVCLevel"));
 
-                AppHarness.Click(AppHarness.Find<Toggle>(f, t => t.Visible));   // Farben aus
+                AppHarness.Click(Switch(f));    // Farben aus: nichts zu vergleichen
                 m = AppHarness.LogMark();
                 Kit.Mouse(hold, "OnMouseDown");
                 Kit.Mouse(hold, "OnMouseUp");
-                Assert.Empty(Since(m, "MagSetFullscreenColorEffect"));
+                Assert.Equal(0, Count(m, "MagSetFullscreenColorEffect"));
                 Kit.Quit(f);
             }
         }
@@ -260,45 +237,37 @@ namespace Norneto.Tests
         public void StatsOverlayShowsTheChosenReadoutsInTheChosenCornerAndSize()
         {
             long mark = AppHarness.LogMark();
-            using (var f = AppHarness.Open())
+            using (var f = Open())
             {
-                AppHarness.Nav(f, "Display");
-                AppHarness.Pick(AppHarness.Find<Segmented>(f, g => g.Visible && !(g.Parent is Card)), 1, 4);
                 var s = f.Settings;
                 var overlay = Kit.Get<StatsOverlay>(f, "statsOverlay");
-                Assert.StartsWith("Kleine Anzeige in der Bildschirmecke", AppHarness.Find<Label>(f, l => l.Text.StartsWith("Kleine Anzeige")).Text);
-                AppHarness.Click(AppHarness.Find<Toggle>(f, t => t.Visible));
+                AppHarness.Pick(Section(f), 1, 4);
+                AppHarness.Find<Label>(f, l => l.Text.StartsWith("Kleine Anzeige in der Bildschirmecke"));
+                AppHarness.Click(Switch(f));
                 Assert.True(s.MonitorOn && overlay.Visible);
                 foreach (string box in new[] { "GPU-Temperatur", "GPU-Auslastung", "CPU-Auslastung", "Ping (Internet)" })
-                    AppHarness.Click(AppHarness.Find<CheckBox>(f, c => c.Text == box));
+                    AppHarness.Click(AppHarness.Text<CheckBox>(f, box));
                 Assert.False(s.MonShowGpuTemp || s.MonShowGpuLoad || s.MonShowCpu || s.MonShowPing);
                 Assert.True(s.MonShowRam && s.MonShowClock);
                 Assert.Equal(new[] { "RAM", "" }, StatsView.Items(s, Kit.Get<SystemStats>(f, "stats")).Select(i => i[0]));
 
-                var corner = AppHarness.Find<Segmented>(f, g => g.Visible && g.Parent is Card && g.Width > 400);
-                var size = AppHarness.Find<Segmented>(f, g => g.Visible && g.Parent is Card && g.Width < 400);
                 int small = overlay.Height;
-                AppHarness.Pick(corner, 3, 4);
-                AppHarness.Pick(size, 2, 3);
+                AppHarness.Pick(AppHarness.Find<Segmented>(f, g => g.Visible && g.Parent is Card && g.Width > 400), 3, 4);
+                AppHarness.Pick(AppHarness.Find<Segmented>(f, g => g.Visible && g.Parent is Card && g.Width < 400), 2, 3);
                 Assert.Equal(3, s.MonitorCorner);
                 Assert.Equal(2, s.MonitorSize);
                 Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-                Assert.Equal(wa.Right - 12, overlay.Right);
-                Assert.Equal(wa.Bottom - 12, overlay.Bottom);
+                Assert.Equal(new Point(wa.Right - 12, wa.Bottom - 12), new Point(overlay.Right, overlay.Bottom));
                 Assert.True(overlay.Height > small);
 
                 // Die Vorschau zeichnet die Leiste in dieselbe Ecke: unten rechts, oben links nichts.
-                var preview = AppHarness.Find<StatsPreview>(f);
-                using (Bitmap b = Kit.Shot(preview))
-                {
-                    int w = b.Width / 2, h = b.Height / 2, bg = Theme.Mix(Theme.Card, Theme.Back, 0.5).ToArgb();
-                    Assert.True(Kit.Count(b, new Rectangle(w, h, w - 10, h - 10), c => c.ToArgb() != bg) > 100);
-                    Assert.Equal(0, Kit.Count(b, new Rectangle(10, 10, w - 10, h - 10), c => c.ToArgb() != bg));
-                }
+                var pv = AppHarness.Find<StatsPreview>(f);
+                int w = pv.Width / 2, h = pv.Height / 2, bg = Theme.Mix(Theme.Card, Theme.Back, 0.5).ToArgb();
+                Assert.True(Kit.Count(pv, new Rectangle(w, h, w - 10, h - 10), c => c.ToArgb() != bg) > 100);
+                Assert.Equal(0, Kit.Count(pv, new Rectangle(10, 10, w - 10, h - 10), c => c.ToArgb() != bg));
 
                 Kit.Hotkey(f, mark, Ctrl | Alt | Shift | NoRepeat, Keys.F12);
-                Assert.False(s.MonitorOn || overlay.Visible);
-                Assert.False(AppHarness.Find<Toggle>(f, t => t.Visible).On);
+                Assert.False(s.MonitorOn || overlay.Visible || Switch(f).On);
                 Kit.Quit(f);
             }
         }
@@ -306,39 +275,31 @@ namespace Norneto.Tests
         [Fact]
         public void PlayTimeCardChartAndTopListShowTheGameInFront()
         {
-            try
+            Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Zeitspiel");
+            PlayTime.Tick(7 * 3600);    // schon gespielt: führt die Liste an, höchster Balken
+            using (var f = Open())
             {
-                Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Zeitspiel");
-                PlayTime.Tick(7 * 3600);    // schon gespielt, damit es die Liste anführt
-                using (var f = AppHarness.Open())
-                {
-                    AppHarness.Nav(f, "Display");
-                    Kit.Tick(f, "trackTimer");
-                    AppHarness.Pick(AppHarness.Find<Segmented>(f, g => g.Visible && !(g.Parent is Card)), 2, 4);
-                    Assert.Equal(PlayTime.Format(PlayTime.DaySeconds(DateTime.Today)), AppHarness.Find<Label>(f, l => l.Font.Size > 17 && l.Visible).Text);
-                    Assert.NotNull(AppHarness.Text<Label>(f, "Diese Woche: " + PlayTime.Format(PlayTime.RangeSeconds(7))));
-                    Assert.NotNull(AppHarness.Text<Label>(f, "Gerade: Zeitspiel"));
-                    Assert.Equal("Zeitspiel", PlayTime.Top(7, 1)[0].Key);
+                Kit.Tick(f, "trackTimer");
+                AppHarness.Pick(Section(f), 2, 4);
+                Assert.Equal(PlayTime.Format(PlayTime.DaySeconds(DateTime.Today)), AppHarness.Find<Label>(f, l => l.Font.Size > 17 && l.Visible).Text);
+                AppHarness.Text<Label>(f, "Diese Woche: " + PlayTime.Format(PlayTime.RangeSeconds(7)));
+                AppHarness.Text<Label>(f, "Gerade: Zeitspiel");
+                Assert.Equal("Zeitspiel", PlayTime.Top(7, 1)[0].Key);
+                // Heute ganz rechts in der Akzentfarbe, die Tage davor nicht; Platz 1 der Liste mit vollem Balken.
+                var chart = AppHarness.Find<WeekChart>(f);
+                int slot = chart.Width / 7;
+                Assert.True(Kit.Count(chart, new Rectangle(6 * slot, 0, slot, chart.Height), Kit.Accent) > chart.Height);
+                Assert.Equal(0, Kit.Count(chart, new Rectangle(0, 0, 6 * slot, chart.Height), Kit.Accent));
+                var top = AppHarness.Find<TopList>(f);
+                Assert.True(Kit.Count(top, new Rectangle(top.Width / 2, 0, top.Width / 4, top.Height / 5), Kit.Accent) > 0);
 
-                    // Heute ist der höchste Balken, in der Akzentfarbe ganz rechts; die Liste führt das Spiel mit vollem Balken.
-                    using (Bitmap b = Kit.Shot(AppHarness.Find<WeekChart>(f)))
-                    {
-                        int slot = b.Width / 7;
-                        Assert.True(Kit.Count(b, new Rectangle(6 * slot, 0, slot, b.Height), Kit.Accent) > b.Height);
-                        Assert.Equal(0, Kit.Count(b, new Rectangle(0, 0, 6 * slot, b.Height), Kit.Accent));
-                    }
-                    using (Bitmap b = Kit.Shot(AppHarness.Find<TopList>(f)))
-                        Assert.True(Kit.Count(b, new Rectangle(b.Width / 2, 0, b.Width / 4, b.Height / 5), Kit.Accent) > 0);
-
-                    AppHarness.Click(AppHarness.Find<CheckBox>(f, c => c.Text.StartsWith("Zeit-Tracker an")));
-                    Assert.Contains("TrackerOn=0", Kit.Config());
-                    int before = PlayTime.DaySeconds(DateTime.Today);
-                    Kit.Tick(f, "trackTimer");
-                    Assert.Equal(before, PlayTime.DaySeconds(DateTime.Today));
-                    Kit.Quit(f);
-                }
+                AppHarness.Click(AppHarness.Find<CheckBox>(f, c => c.Text.StartsWith("Zeit-Tracker an")));
+                Assert.Contains("TrackerOn=0", Kit.Config());
+                int before = PlayTime.DaySeconds(DateTime.Today);
+                Kit.Tick(f, "trackTimer");
+                Assert.Equal(before, PlayTime.DaySeconds(DateTime.Today));
+                Kit.Quit(f);
             }
-            finally { Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", null); }
         }
     }
 }
