@@ -15,9 +15,19 @@ namespace Norneto.Tests
         public CrosshairJobsTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
 
-        static CrosshairPage Page(MainForm f) { AppHarness.Nav(f, "Crosshair"); return Kit.Get<CrosshairPage>(f, "crosshairPage"); }
+        readonly System.Collections.Generic.List<string> said = new System.Collections.Generic.List<string>();
+
+        /// <summary>The Crosshair page; what its feedback label says is kept (it clears itself after 2 s).</summary>
+        CrosshairPage Page(MainForm f)
+        {
+            var p = Kit.Get<CrosshairPage>(f, "crosshairPage");
+            Label l = Kit.Get<Label>(p, "feedback");
+            l.TextChanged += delegate { if (l.Text != "") said.Add(l.Text); };
+            return p;
+        }
+
+        string Feedback(CrosshairPage p) { string s = said.LastOrDefault(); said.Clear(); return s; }
         static CrosshairOverlay Overlay(MainForm f) { return Kit.Get<CrosshairOverlay>(f, "overlay"); }
-        static string Feedback(CrosshairPage p) { return Kit.Get<Label>(p, "feedback").Text; }
         static Point Centre(Form o) { return new Point(o.Left + o.Width / 2, o.Top + o.Height / 2); }
         static Toggle Switch(CrosshairPage p) { return AppHarness.Find<Toggle>(p, t => t.Visible); }
 
@@ -25,7 +35,7 @@ namespace Norneto.Tests
         public void CrosshairSwitchesAndShowsOnlyInTheGamePickedFromTheWindowInFront()
         {
             long mark = AppHarness.LogMark();
-            using (var f = AppHarness.Open())
+            using (var f = Kit.Open("Crosshair"))
             {
                 var p = Page(f);
                 var s = f.Settings;
@@ -69,7 +79,7 @@ namespace Norneto.Tests
         [Fact]
         public void StyleColourAndShapeChangeTheCrosshairOnScreen()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Kit.Open("Crosshair"))
             {
                 var p = Page(f);
                 var s = f.Settings;
@@ -109,7 +119,7 @@ namespace Norneto.Tests
                 bmp.SetPixel(7, 7, Color.Red);
                 bmp.Save(png);
             }
-            using (var f = AppHarness.Open())
+            using (var f = Kit.Open("Crosshair"))
             {
                 var p = Page(f);
                 // Mono's file dialog can't be answered reliably from a test: what its OK leads to (PickImage:
@@ -128,7 +138,7 @@ namespace Norneto.Tests
         [Fact]
         public void EightSlotsSaveLoadDeleteAndFillRoundRobin()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Kit.Open("Crosshair"))
             {
                 var p = Page(f);
                 var s = f.Settings;
@@ -165,7 +175,7 @@ namespace Norneto.Tests
         [Fact]
         public void ShareCodeCopiesAndPastesAndRefusesABadCode()
         {
-            using (var f = AppHarness.Open())
+            using (var f = Kit.Open("Crosshair"))
             {
                 var p = Page(f);
                 var s = f.Settings;

@@ -21,13 +21,25 @@ namespace Norneto.Tests
             static string Dat { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Norneto", "config.dat"); } }
             public static string Config() { return File.ReadAllText(Dat); }
 
-            /// <summary>Before and after each test: no settings file, no crosshair image, no window in front, no licence.</summary>
+            static MainForm last;
+
+            /// <summary>The window, behind the Light preview, on the page of this nav button.</summary>
+            public static MainForm Open(string nav) { last = AppHarness.Open(); AppHarness.Nav(last, nav); return last; }
+
+            /// <summary>
+            /// Before and after each test: a window a failed test left is quit; no settings file, play time,
+            /// crosshair image, window in front or licence.
+            /// </summary>
             public static void Clean()
             {
+                if (last != null) Quit(last);
                 File.Delete(Dat);
+                File.Delete(Path.Combine(Path.GetDirectoryName(Dat), "playtime.dat"));
+                PlayTime.Load();
                 File.Delete(CrosshairRenderer.ImagePath);
                 CrosshairRenderer.LoadImage();
                 Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", null);
+                PlayTime.Tick(0);
                 LicenseStore.Current = null;
             }
 
@@ -64,12 +76,13 @@ namespace Norneto.Tests
             /// </summary>
             public static void Quit(MainForm f)
             {
+                last = null;
                 var queues = (Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
                     .GetField("MessageQueues", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
                 var own = Get<ArrayList>(queues[Thread.CurrentThread], "timer_list").Cast<Timer>().Where(t =>
                     Get<EventHandler>(t, "Tick").GetInvocationList().Any(d => d.Target == f || d.Target != null
                         && d.Target.GetType().GetFields(Any).Any(x => x.GetValue(d.Target) == f))).ToList();
-                Get<NotifyIcon>(f, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick();
+                if (!f.IsDisposed) Get<NotifyIcon>(f, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick();
                 foreach (Timer t in own) t.Stop();
                 Application.DoEvents();
             }
@@ -97,7 +110,7 @@ namespace Norneto.Tests
         public DisplayJobsTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
 
-        static MainForm Open() { var f = AppHarness.Open(); AppHarness.Nav(f, "Display"); return f; }
+        static MainForm Open() { return Kit.Open("Display"); }
         static string Status(MainForm f) { return AppHarness.Find<Label>(f, l => l.Text.StartsWith("Preset: ")).Text; }
         static Toggle Switch(MainForm f) { return AppHarness.Find<Toggle>(f, t => t.Visible); }
         static void Press(MainForm f, string button) { AppHarness.Click(AppHarness.Text<Button>(f, button)); }
@@ -276,7 +289,7 @@ namespace Norneto.Tests
         public void PlayTimeCardChartAndTopListShowTheGameInFront()
         {
             Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Zeitspiel");
-            PlayTime.Tick(7 * 3600);    // schon gespielt: führt die Liste an, höchster Balken
+            PlayTime.Tick(2 * 3600);    // schon gespielt: höchster Balken
             using (var f = Open())
             {
                 Kit.Tick(f, "trackTimer");
