@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -15,9 +16,9 @@ namespace Norneto.Tests
         public CrosshairJobsTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
 
-        readonly System.Collections.Generic.List<string> said = new System.Collections.Generic.List<string>();
+        readonly List<string> said = new List<string>();
 
-        /// <summary>The Crosshair page; what its feedback label says is kept (it clears itself after 2 s).</summary>
+        /// <summary>The page; what its feedback says is kept (it clears itself after 2 s).</summary>
         CrosshairPage Page(MainForm f)
         {
             var p = Kit.Get<CrosshairPage>(f, "crosshairPage");
@@ -26,10 +27,9 @@ namespace Norneto.Tests
             return p;
         }
 
-        string Feedback(CrosshairPage p) { string s = said.LastOrDefault(); said.Clear(); return s; }
+        string Feedback() { string s = said.LastOrDefault(); said.Clear(); return s; }
         static CrosshairOverlay Overlay(MainForm f) { return Kit.Get<CrosshairOverlay>(f, "overlay"); }
         static Point Centre(Form o) { return new Point(o.Left + o.Width / 2, o.Top + o.Height / 2); }
-        static Toggle Switch(CrosshairPage p) { return AppHarness.Find<Toggle>(p, t => t.Visible); }
 
         [Fact]
         public void CrosshairSwitchesAndShowsOnlyInTheGamePickedFromTheWindowInFront()
@@ -39,7 +39,7 @@ namespace Norneto.Tests
             {
                 var p = Page(f);
                 var s = f.Settings;
-                AppHarness.Click(Switch(p));
+                AppHarness.Click(Kit.Switch(p));
                 Assert.True(s.CrosshairOn && Overlay(f).Visible);
                 AppHarness.Text<Label>(f, "●  Crosshair: AN");
 
@@ -49,7 +49,7 @@ namespace Norneto.Tests
                 AppHarness.Click(only);
                 Assert.Equal("Klick ins Spiel … 5", label.Text);
                 for (int i = 0; i < 5; i++) Kit.Tick(p, "pickTimer");
-                Assert.Equal("Kein Spiel erkannt", Feedback(p));
+                Assert.Equal("Kein Spiel erkannt", Feedback());
                 Assert.False(s.CrosshairGameOnly || only.Checked);
                 Assert.Equal("kein Spiel gewählt", label.Text);
 
@@ -59,7 +59,7 @@ namespace Norneto.Tests
                 Assert.Equal("Testspiel", s.CrosshairGameTitle);
                 Assert.True(s.CrosshairGameOnly && only.Checked);
                 Assert.Equal("Testspiel", label.Text);
-                Assert.Equal("Spiel gemerkt!", Feedback(p));
+                Assert.Equal("Spiel gemerkt!", Feedback());
                 AppHarness.Text<Label>(f, "●  Crosshair: im Spiel");
 
                 Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Browser");
@@ -70,7 +70,7 @@ namespace Norneto.Tests
                 Assert.True(Overlay(f).Visible);
 
                 Kit.Hotkey(f, mark, Ctrl | Alt | Shift | NoRepeat, Keys.F11);
-                Assert.False(s.CrosshairOn || Overlay(f).Visible || Switch(p).On);
+                Assert.False(s.CrosshairOn || Overlay(f).Visible || Kit.Switch(p).On);
                 Kit.Quit(f);
                 Assert.Contains("CrosshairGameOnly=1\r\nCrosshairGameTitle=Testspiel\r\n", Kit.Config());
             }
@@ -149,18 +149,18 @@ namespace Norneto.Tests
                 AppHarness.Click(save);
                 Assert.Equal(first, s.Slots[0]);
                 Assert.Equal(first, slots[0].Spec.ToCode());
-                Assert.Equal("Gespeichert!", Feedback(p));
+                Assert.Equal("Gespeichert!", Feedback());
 
                 AppHarness.Click(designs[7]);
                 AppHarness.Click(save);
-                AppHarness.Click(Switch(p));     // aus
+                AppHarness.Click(Kit.Switch(p));     // aus
                 AppHarness.Click(slots[0]);
                 Assert.Equal(first, s.Crosshair.ToCode());
                 Assert.True(s.CrosshairOn && Overlay(f).Visible && designs[3].Selected);
 
                 Kit.Mouse(slots[1], "OnMouseUp", MouseButtons.Right);
                 Assert.True(s.Slots[1] == null && slots[1].Spec == null);
-                Assert.Equal("Gelöscht", Feedback(p));
+                Assert.Equal("Gelöscht", Feedback());
                 AppHarness.Click(slots[1]);      // leer: nichts
                 Assert.Equal(first, s.Crosshair.ToCode());
 
@@ -183,18 +183,18 @@ namespace Norneto.Tests
                 AppHarness.Click(AppHarness.Text<Button>(p, "Code kopieren"));
                 string code = s.Crosshair.ToCode();
                 Assert.Equal(code, Clipboard.GetText());
-                Assert.Equal("Kopiert!", Feedback(p));
+                Assert.Equal("Kopiert!", Feedback());
 
                 AppHarness.Click(Kit.Get<Tile[]>(p, "designs")[2]);
-                AppHarness.Click(Switch(p));     // aus
+                AppHarness.Click(Kit.Switch(p));     // aus
                 AppHarness.Click(AppHarness.Text<Button>(p, "Code einfügen"));
                 Assert.Equal(code, s.Crosshair.ToCode());
                 Assert.True(s.CrosshairOn && Overlay(f).Visible);
-                Assert.Equal("Geladen!", Feedback(p));
+                Assert.Equal("Geladen!", Feedback());
 
                 Clipboard.SetText("N1;9;kaputt");
                 AppHarness.Click(AppHarness.Text<Button>(p, "Code einfügen"));
-                Assert.Equal("Kein Code", Feedback(p));
+                Assert.Equal("Kein Code", Feedback());
                 Assert.Equal(code, s.Crosshair.ToCode());
                 Kit.Quit(f);
             }

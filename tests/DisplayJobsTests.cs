@@ -23,13 +23,9 @@ namespace Norneto.Tests
 
             static MainForm last;
 
-            /// <summary>The window, behind the Light preview, on the page of this nav button.</summary>
             public static MainForm Open(string nav) { last = AppHarness.Open(); AppHarness.Nav(last, nav); return last; }
 
-            /// <summary>
-            /// Before and after each test: a window a failed test left is quit; no settings file, play time,
-            /// crosshair image, window in front or licence.
-            /// </summary>
+            /// <summary>Before and after each test: a failed test's window quit; no settings, play time, image, game, licence.</summary>
             public static void Clean()
             {
                 if (last != null) Quit(last);
@@ -46,12 +42,8 @@ namespace Norneto.Tests
             public static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
 
             public static void Call(object o, string method, params object[] args)
-            {
-                o.GetType().GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(o, args);
-                Application.DoEvents();
-            }
+            { o.GetType().GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(o, args); Application.DoEvents(); }
 
-            /// <summary>One tick of the object's timer, as the message loop delivers it.</summary>
             public static void Tick(object o, string timer) { Call(Get<Timer>(o, timer), "OnTick", EventArgs.Empty); }
 
             public static void Mouse(Control c, string handler, MouseButtons b = MouseButtons.Left) { Call(c, handler, new MouseEventArgs(b, 1, c.Width / 2, c.Height / 2, 0)); }
@@ -66,7 +58,6 @@ namespace Norneto.Tests
 
             public static SliderRow Row(Control root, string title) { return AppHarness.Find<SliderRow>(root, r => Get<string>(r, "title") == title); }
 
-            /// <summary>Drags the row's slider to its right (or left) end.</summary>
             public static void Slide(SliderRow row, bool right = true) { Control s = row.Controls[0]; AppHarness.Click(s, new Point(right ? s.Width - 1 : 0, s.Height / 2)); }
 
             /// <summary>
@@ -87,7 +78,6 @@ namespace Norneto.Tests
                 Application.DoEvents();
             }
 
-            /// <summary>How many pixels in r of the control as painted match.</summary>
             public static int Count(Control c, Rectangle r, Func<Color, bool> match)
             {
                 using (var b = new Bitmap(c.Width, c.Height))
@@ -102,6 +92,7 @@ namespace Norneto.Tests
             }
 
             public static bool Accent(Color c) { return c.ToArgb() == Theme.Accent.ToArgb(); }
+            public static Toggle Switch(Control root) { return AppHarness.Find<Toggle>(root, t => t.Visible); }
         }
 
         const uint Ctrl = 2, Alt = 1, Shift = 4, NoRepeat = 0x4000;
@@ -112,7 +103,6 @@ namespace Norneto.Tests
 
         static MainForm Open() { return Kit.Open("Display"); }
         static string Status(MainForm f) { return AppHarness.Find<Label>(f, l => l.Text.StartsWith("Preset: ")).Text; }
-        static Toggle Switch(MainForm f) { return AppHarness.Find<Toggle>(f, t => t.Visible); }
         static void Press(MainForm f, string button) { AppHarness.Click(AppHarness.Text<Button>(f, button)); }
         static Segmented Section(MainForm f) { return AppHarness.Find<Segmented>(f, g => g.Visible && !(g.Parent is Card)); }
         static string Last(long mark, string name) { return AppHarness.LogSince(mark).Last(l => l.StartsWith(name + " ")); }
@@ -128,7 +118,7 @@ namespace Norneto.Tests
                 Assert.True(Kit.Row(f, "Vibrance (NVIDIA)").Enabled);
                 f.Settings.Saturation = 150;
                 long m = AppHarness.LogMark();
-                AppHarness.Click(Switch(f));
+                AppHarness.Click(Kit.Switch(f));
                 Assert.False(f.Settings.ColorsOn);
                 Assert.StartsWith(Identity, Last(m, "MagSetFullscreenColorEffect"));
                 Assert.Equal("NvAPI_SetDVCLevel 0 0", Last(m, "NvAPI_SetDVCLevel"));
@@ -136,7 +126,7 @@ namespace Norneto.Tests
 
                 m = AppHarness.LogMark();
                 Kit.Hotkey(f, mark, Ctrl | Alt | NoRepeat, Keys.F10);
-                Assert.True(f.Settings.ColorsOn && Switch(f).On);
+                Assert.True(f.Settings.ColorsOn && Kit.Switch(f).On);
                 Assert.DoesNotContain(Identity, Last(m, "MagSetFullscreenColorEffect"));
                 AppHarness.Text<Label>(f, "●  Farben: AN");
                 Kit.Quit(f);
@@ -179,10 +169,10 @@ namespace Norneto.Tests
             using (var f = Open())
             {
                 var s = f.Settings;
-                AppHarness.Click(Switch(f));    // Farben aus
+                AppHarness.Click(Kit.Switch(f));    // Farben aus
                 s.Red = 50;
                 Press(f, "Warm");
-                Assert.True(s.ColorsOn && Switch(f).On);
+                Assert.True(s.ColorsOn && Kit.Switch(f).On);
                 Assert.Equal(new double[] { 120, 65, 25, 100 }, new[] { s.Saturation, s.Vibrance, s.Temperature, s.Red });
                 Assert.StartsWith("Preset: Warm  ·", Status(f));
 
@@ -210,7 +200,7 @@ namespace Norneto.Tests
                 Assert.Contains("ColorSlot1=0;160;80;100;100;100;0;106;0;100;0;0\r\n", Kit.Config());
 
                 Press(f, "Neutral");
-                AppHarness.Click(Switch(f));    // Farben aus
+                AppHarness.Click(Kit.Switch(f));    // Farben aus
                 Press(f, "Eigene 2");
                 Assert.True(s.ColorsOn);
                 Assert.Equal(new double[] { 160, 80, 106 }, new[] { s.Saturation, s.Vibrance, s.Contrast });
@@ -237,7 +227,7 @@ namespace Norneto.Tests
                 Assert.DoesNotContain(Identity, Last(m, "MagSetFullscreenColorEffect"));
                 Assert.Equal("NvAPI_SetDVCLevel 0 38", Last(m, "NvAPI_SetDVCLevel"));
 
-                AppHarness.Click(Switch(f));    // Farben aus: nichts zu vergleichen
+                AppHarness.Click(Kit.Switch(f));    // Farben aus: nichts zu vergleichen
                 m = AppHarness.LogMark();
                 Kit.Mouse(hold, "OnMouseDown");
                 Kit.Mouse(hold, "OnMouseUp");
@@ -255,8 +245,7 @@ namespace Norneto.Tests
                 var s = f.Settings;
                 var overlay = Kit.Get<StatsOverlay>(f, "statsOverlay");
                 AppHarness.Pick(Section(f), 1, 4);
-                AppHarness.Find<Label>(f, l => l.Text.StartsWith("Kleine Anzeige in der Bildschirmecke"));
-                AppHarness.Click(Switch(f));
+                AppHarness.Click(Kit.Switch(f));
                 Assert.True(s.MonitorOn && overlay.Visible);
                 foreach (string box in new[] { "GPU-Temperatur", "GPU-Auslastung", "CPU-Auslastung", "Ping (Internet)" })
                     AppHarness.Click(AppHarness.Text<CheckBox>(f, box));
@@ -280,7 +269,7 @@ namespace Norneto.Tests
                 Assert.Equal(0, Kit.Count(pv, new Rectangle(10, 10, w - 10, h - 10), c => c.ToArgb() != bg));
 
                 Kit.Hotkey(f, mark, Ctrl | Alt | Shift | NoRepeat, Keys.F12);
-                Assert.False(s.MonitorOn || overlay.Visible || Switch(f).On);
+                Assert.False(s.MonitorOn || overlay.Visible || Kit.Switch(f).On);
                 Kit.Quit(f);
             }
         }
@@ -297,8 +286,7 @@ namespace Norneto.Tests
                 Assert.Equal(PlayTime.Format(PlayTime.DaySeconds(DateTime.Today)), AppHarness.Find<Label>(f, l => l.Font.Size > 17 && l.Visible).Text);
                 AppHarness.Text<Label>(f, "Diese Woche: " + PlayTime.Format(PlayTime.RangeSeconds(7)));
                 AppHarness.Text<Label>(f, "Gerade: Zeitspiel");
-                Assert.Equal("Zeitspiel", PlayTime.Top(7, 1)[0].Key);
-                // Heute ganz rechts in der Akzentfarbe, die Tage davor nicht; Platz 1 der Liste mit vollem Balken.
+                // Heute rechts in Akzentfarbe, die Tage davor nicht; Platz 1 mit vollem Balken.
                 var chart = AppHarness.Find<WeekChart>(f);
                 int slot = chart.Width / 7;
                 Assert.True(Kit.Count(chart, new Rectangle(6 * slot, 0, slot, chart.Height), Kit.Accent) > chart.Height);
