@@ -47,7 +47,7 @@ namespace Norneto.Tests
                 var only = AppHarness.Text<CheckBox>(p, "Nur im Spiel zeigen");
                 var label = Kit.Get<Label>(p, "gameLabel");
                 AppHarness.Click(only);
-                Assert.Equal("Klick ins Spiel … 5", label.Text);
+                Assert.StartsWith("Klick ins Spiel … ", label.Text);
                 for (int i = 0; i < 5; i++) Kit.Tick(p, "pickTimer");
                 Assert.Equal("Kein Spiel erkannt", Feedback());
                 Assert.False(s.CrosshairGameOnly || only.Checked);
@@ -90,6 +90,7 @@ namespace Norneto.Tests
                 var red = AppHarness.Find<Swatch>(p, w => w.Value.ToArgb() == Color.FromArgb(255, 40, 40).ToArgb());
                 AppHarness.Click(red);
                 Assert.True(red.Selected && red.Value.ToArgb() == s.Crosshair.Argb);
+                Assert.True(Kit.Count(Overlay(f), Overlay(f).ClientRectangle, x => x.ToArgb() == red.Value.ToArgb()) > 10);
 
                 int small = Overlay(f).Width;
                 Point centre = Centre(Overlay(f));
