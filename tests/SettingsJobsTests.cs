@@ -152,7 +152,7 @@ namespace Norneto.Tests
                     var row = Text<Label>(f, "J3Tool").Parent;
                     var sw = Find<Toggle>(row);
                     Assert.True(sw.On && sw.Enabled);
-                    Assert.NotNull(Find<Label>(f, l => l.Text == "1 von 1 starten mit Windows" || l.Text.EndsWith(" starten mit Windows") && l.Text.Contains(" von ")));
+                    Assert.NotNull(Text<Label>(f, "1 von 1 starten mit Windows"));
                     Click(sw);
                     Assert.Equal(3, ((byte[])Registry.GetValue(approved, "J3Tool", null))[0]);
                     Assert.NotNull(Text<Label>(f, "J3Tool startet nicht mehr mit Windows"));
@@ -275,7 +275,7 @@ namespace Norneto.Tests
     /// <summary>Shared by the job tests: a fresh main window per job, its hotkeys, dialogs answered on a timer.</summary>
     internal static class JobKit
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        public const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         public static string Config { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Norneto", "config.dat"); } }
 
         public static string Saved() { return File.Exists(Config) ? File.ReadAllText(Config) : ""; }
@@ -307,6 +307,25 @@ namespace Norneto.Tests
             var queues = x == null ? null : (System.Collections.Hashtable)x.GetField("MessageQueues", Any).GetValue(null);
             if (queues == null) return new Timer[0];
             return queues.Values.Cast<object>().SelectMany(q => Get<System.Collections.ArrayList>(q, "timer_list").Cast<Timer>()).ToArray();
+        }
+
+        /// <summary>A stand-in of stubs/server, started with python3 and ready when <paramref name="up"/> says so.</summary>
+        public static System.Diagnostics.Process Python(string script, string args, Func<System.Diagnostics.Process, bool> up)
+        {
+            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(d.FullName, "stubs", "server", script))) d = d.Parent;
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + Path.Combine(d.FullName, "stubs", "server", script) + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.True(up(p));
+            return p;
+        }
+
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public static T Get<T>(object o, string field)
