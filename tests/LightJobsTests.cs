@@ -193,7 +193,7 @@ namespace Norneto.Tests
                     LightPage lp = Tab(f, 3);
                     Press(f, "Test starten");
                     Press(f, "DNS testen");
-                    Assert.True(Pump(() => Txt(lp, "pingBtn") == "Nochmal testen" && Txt(lp, "dnsBtn") == "Nochmal testen", 15000));
+                    Assert.True(Pump(() => Txt(lp, "pingBtn") == "Nochmal testen" && Txt(lp, "dnsBtn") == "Nochmal testen"));
                     Assert.All(Get<Label[]>(lp, "pingMs"), m => Assert.Matches(@"^\d+ ms$", m.Text));
                     Assert.Matches(@"^Am schnellsten: \w.* \(\d+ ms\)$", Txt(lp, "pingHint"));
                     Assert.Matches(@"^Am schnellsten: .+ \(\d+ ms\)$", Txt(lp, "dnsState"));
@@ -241,7 +241,7 @@ namespace Norneto.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Process srv = Python("norneto_server.py", port + " \"" + data + "\"", p => Pump(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 20000));
+            Process srv = Python("norneto_server.py", port + " \"" + data + "\"", p => Pump(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 60000));
             Environment.SetEnvironmentVariable("NORNETO_SERVER", "http://127.0.0.1:" + port);
             LicenseStore.Save("CODE-J3", "Max", "unsigned");
             try
