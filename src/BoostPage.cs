@@ -202,6 +202,7 @@ namespace Norneto
                         {
                             ramButton.Enabled = true;
                             Done("RAM freigegeben (" + n + " Prozesse)");
+                            MeasureTemp();
                         }));
                 });
             };

@@ -82,7 +82,9 @@ namespace Norneto
                 catch { }
             }
             // The backup is written only after all entries are set. If this write fails, revert
-            // falls back to the defaults in column 3.
+            // falls back to the defaults in column 3. A backup from an earlier apply is kept: it
+            // holds the values from before Pro-Boost.
+            if (File.Exists(BackupPath)) return;
             try { Directory.CreateDirectory(Path.GetDirectoryName(BackupPath)); File.WriteAllLines(BackupPath, backup.ToArray()); } catch { }
         }
 
