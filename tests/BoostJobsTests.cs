@@ -45,8 +45,8 @@ namespace Norneto.Tests
             return done();
         }
 
-        /// <summary>Answers the next message box (or other modal window) with the button of this text.</summary>
-        public static void Answer(string button)
+        /// <summary>Answers the next message box (or other modal window) with the button of this text, after fill (if given) has made its choice in it.</summary>
+        public static void Answer(string button, Action<Form> fill = null)
         {
             var t = new Timer { Interval = 50 };
             t.Tick += delegate
@@ -55,7 +55,9 @@ namespace Norneto.Tests
                 {
                     var b = AppHarness.All(d).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
                     if (b == null) continue;
-                    t.Stop(); t.Dispose(); b.PerformClick(); return;
+                    t.Stop(); t.Dispose();
+                    if (fill != null) fill(d);
+                    b.PerformClick(); return;
                 }
             };
             t.Start();
