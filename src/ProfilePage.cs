@@ -44,6 +44,19 @@ namespace Norneto
             };
             Controls.AddRange(new Control[] { edit, copyUser });
 
+            FancyButton export = new FancyButton("Profilkarte als Bild speichern …", false);
+            export.Bounds = new Rectangle(12, 428, 290, 46);
+            export.Click += delegate
+            {
+                using (SaveFileDialog dialog = new SaveFileDialog { Filter = "PNG-Bild (*.png)|*.png", FileName = "Profilkarte.png" })
+                {
+                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                    using (Bitmap card = ProfileHero.Export(ProfileStore.Current, ProfileStore.Avatar))
+                        card.Save(dialog.FileName, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            };
+            Controls.Add(export);
+
             Card c = UiKit.AddCard(this, "Statistiken", new Rectangle(16, 304, 572, 112), "aus dem Zeit-Tracker");
             for (int i = 0; i < stats.Length; i++)
             {

@@ -45,22 +45,39 @@ namespace Norneto.Tests
             return done();
         }
 
-        /// <summary>Answers the next message box (or other modal window) with the button of this text, after fill (if given) has made its choice in it.</summary>
-        public static void Answer(string button, Action<Form> fill = null)
+        /// <summary>
+        /// Works a modal window on a timer: each step runs once per tick until it returns true, then
+        /// the next. A modal window still open after 20 s is closed, so a test fails instead of hanging.
+        /// </summary>
+        public static void Steps(params Func<bool>[] steps)
         {
+            int i = 0;
+            var w = Stopwatch.StartNew();
             var t = new Timer { Interval = 50 };
             t.Tick += delegate
             {
-                foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => d.Modal).ToList())
-                {
-                    var b = AppHarness.All(d).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
-                    if (b == null) continue;
-                    t.Stop(); t.Dispose();
-                    if (fill != null) fill(d);
-                    b.PerformClick(); return;
-                }
+                if (i < steps.Length && steps[i]()) i++;
+                var open = Application.OpenForms.Cast<Form>().Where(d => d.Modal).ToList();
+                if (w.ElapsedMilliseconds >= 20000) foreach (Form d in open) d.Close();
+                else if (i < steps.Length || open.Count > 0) return;
+                t.Stop(); t.Dispose();
             };
             t.Start();
+        }
+
+        /// <summary>Answers the next message box (or other modal window) with the button of this text, after fill (if given) has made its choice in it.</summary>
+        public static void Answer(string button, Action<Form> fill = null)
+        {
+            Steps(() =>
+            {
+                Form d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+                Button b = d == null ? null : AppHarness.All(d).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
+                if (b == null) return false;
+                if (fill != null) fill(d);
+                // Posted, so the click's own work runs after this tick.
+                d.BeginInvoke((Action)b.PerformClick);
+                return true;
+            });
         }
 
         public void Dispose()
