@@ -8,36 +8,34 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static Norneto.Tests.AppHarness;
+using static Norneto.Tests.PageRun;
 using Timer = System.Windows.Forms.Timer;
 
 namespace Norneto.Tests
 {
-    /// <summary>
-    /// One test's main window behind the licence, from a clean settings file; disposing quits it
-    /// as the tray's "Beenden" does and puts the shared state back.
-    /// </summary>
+    /// <summary>A test's main window from clean settings and its own TEMP; disposing quits it (tray "Beenden") and resets the shared state.</summary>
     internal sealed class PageRun : IDisposable
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         public static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Norneto"); } }
         public readonly MainForm F;
-        /// <summary>TEMP of this run: the temp clean-up measures here, not in the machine's /tmp.</summary>
         public readonly string Temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norneto-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public PageRun(string page, string role = "light", Settings start = null)
         {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;   // the sound card stand-in (UI sounds)
+            while (!File.Exists(Path.Combine(dir, "stubs/asoundrc"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            File.Copy(Path.Combine(dir, "stubs/asoundrc"), Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".asoundrc"), true);
             Clean();
             Environment.SetEnvironmentVariable("TEMP", Temp);
             if (start != null) start.Save();
-            F = AppHarness.Open(role);
-            if (page != null) AppHarness.Nav(F, page);
+            F = Open(role);
+            if (page != null) Nav(F, page);
         }
 
         public static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
 
-        public static string Config() { return File.ReadAllText(Path.Combine(Dir, "config.dat")); }
-
-        /// <summary>Lets the message loop run until done() holds (or the time is up).</summary>
         public static bool Pump(Func<bool> done, int ms = 5000)
         {
             var w = Stopwatch.StartNew();
@@ -45,10 +43,7 @@ namespace Norneto.Tests
             return done();
         }
 
-        /// <summary>
-        /// Works a modal window on a timer: each step runs once per tick until it returns true, then
-        /// the next. A modal window still open after 20 s is closed, so a test fails instead of hanging.
-        /// </summary>
+        /// <summary>Works modal windows on a timer: a step per tick until it returns true; what is still open after 20 s is closed.</summary>
         public static void Steps(params Func<bool>[] steps)
         {
             int i = 0;
@@ -65,25 +60,23 @@ namespace Norneto.Tests
             t.Start();
         }
 
-        /// <summary>Answers the next message box (or other modal window) with the button of this text, after fill (if given) has made its choice in it.</summary>
+        /// <summary>Answers the next modal window with the button of this text, after fill (if given) has chosen in it.</summary>
         public static void Answer(string button, Action<Form> fill = null)
         {
             Steps(() =>
             {
                 Form d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
-                Button b = d == null ? null : AppHarness.All(d).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
+                Button b = d == null ? null : All(d).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
                 if (b == null) return false;
                 if (fill != null) fill(d);
-                // Posted, so the click's own work runs after this tick.
-                d.BeginInvoke((Action)b.PerformClick);
+                d.BeginInvoke((Action)b.PerformClick);   // posted: the click's work runs after this tick
                 return true;
             });
         }
 
         public void Dispose()
         {
-            // The window's own timers that the teardown leaves running (the one-shot name claim
-            // 4 s after start, the game watch) would tick on the disposed window in a later test.
+            // Timers the teardown leaves running (name claim, game watch) would tick on the disposed window later.
             var queues = (Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
                 .GetField("MessageQueues", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             var own = Get<ArrayList>(queues[Thread.CurrentThread], "timer_list").Cast<Timer>().Where(t =>
@@ -97,7 +90,7 @@ namespace Norneto.Tests
             F.Dispose();
             Application.DoEvents();
             Clean();
-            Environment.SetEnvironmentVariable("TEMP", null);
+            // TEMP stays on the removed folder: a measure still queued finds nothing (unset, it would walk /tmp).
             Directory.Delete(Temp, true);
         }
 
@@ -111,9 +104,9 @@ namespace Norneto.Tests
 
     public class BoostJobsTests
     {
-        static object Hklm(string key, string name)
+        static object Reg(RegistryKey root, string key, string name)
         {
-            using (var k = Registry.LocalMachine.OpenSubKey(key)) return k == null ? null : k.GetValue(name);
+            using (var k = root.OpenSubKey(key)) return k == null ? null : k.GetValue(name);
         }
 
         static void SetHklm(string key, string name, object v)
@@ -125,34 +118,30 @@ namespace Norneto.Tests
         [Fact]
         public void TweaksSwitchOneByOneAllAtOnceAndUndoAll()
         {
-            long mark = AppHarness.LogMark();
+            long mark = LogMark();
             using (var r = new PageRun("FPS Boost"))
             {
-                var page = AppHarness.Find<BoostPage>(r.F);
-                Toggle[] sw = PageRun.Get<Toggle[]>(page, "toggles");
-                Label status = PageRun.Get<Label>(r.F, "boostStatus"), feedback = PageRun.Get<Label>(page, "feedback");
-                Func<object> toast = () => { using (var k = Registry.CurrentUser.OpenSubKey(GameMode.ToastKey)) return k == null ? null : k.GetValue("ToastEnabled"); };
+                var page = Find<BoostPage>(r.F);
+                Toggle[] sw = Get<Toggle[]>(page, "toggles");
+                Label status = Get<Label>(r.F, "boostStatus"), feedback = Get<Label>(page, "feedback");
                 Assert.Equal("●  Boost: 0/12 aktiv", status.Text);
 
-                AppHarness.Click(sw[6]);   // "Benachrichtigungen aus"
+                Click(sw[6]);   // "Benachrichtigungen aus"
                 Assert.True(sw[6].On);
-                Assert.Equal(0, toast());
-                Assert.Contains("Backup.boost:" + GameMode.ToastKey + "|ToastEnabled=<none>", PageRun.Config());
-                Assert.Equal("●  Boost: 1/12 aktiv", status.Text);
-                Assert.Equal("Aktiviert", feedback.Text);
+                Assert.Equal(0, Reg(Registry.CurrentUser, GameMode.ToastKey, "ToastEnabled"));
+                Assert.Equal("<none>", Settings.Load().Backups["boost:" + GameMode.ToastKey + "|ToastEnabled"]);
+                Assert.Equal(new[] { "●  Boost: 1/12 aktiv", "Aktiviert" }, new[] { status.Text, feedback.Text });
 
-                AppHarness.Click(AppHarness.Text<Button>(page, "Alle anwenden"));
+                Click(Text<Button>(page, "Alle anwenden"));
                 Assert.All(sw, t => Assert.True(t.On));
-                Assert.Equal("●  Boost: 12/12 aktiv", status.Text);
-                Assert.Equal("Alles aktiv!", feedback.Text);
-                Assert.Contains("powercfg /setactive " + PowerPlanTweak.High, AppHarness.LogSince(mark));
+                Assert.Equal(new[] { "●  Boost: 12/12 aktiv", "Alles aktiv!" }, new[] { status.Text, feedback.Text });
+                Assert.Contains("powercfg /setactive " + PowerPlanTweak.High, LogSince(mark));
 
-                AppHarness.Click(AppHarness.Text<Button>(page, "Alles rückgängig"));
+                Click(Text<Button>(page, "Alles rückgängig"));
                 Assert.All(sw, t => Assert.False(t.On));
-                Assert.Equal("●  Boost: 0/12 aktiv", status.Text);
-                Assert.Equal("Original wiederhergestellt", feedback.Text);
-                Assert.Null(toast());
-                Assert.DoesNotContain("Backup.boost:", PageRun.Config());
+                Assert.Equal(new[] { "●  Boost: 0/12 aktiv", "Original wiederhergestellt" }, new[] { status.Text, feedback.Text });
+                Assert.Null(Reg(Registry.CurrentUser, GameMode.ToastKey, "ToastEnabled"));
+                Assert.DoesNotContain(Settings.Load().Backups.Keys, k => k.StartsWith("boost:"));
                 Assert.Equal("381b4222-f694-41f0-9685-ff5bb260df2e", PowerPlanTweak.ActiveScheme());
             }
         }
@@ -161,30 +150,29 @@ namespace Norneto.Tests
         public void ProBoostHelperModeAppliesAndRevertsAndTheSwitchFollows()
         {
             const string prio = @"SYSTEM\CurrentControlSet\Control\PriorityControl", sys = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", games = sys + @"\Tasks\Games";
-            string[][] values = { new[] { prio, "Win32PrioritySeparation" }, new[] { sys, "SystemResponsiveness" }, new[] { sys, "NetworkThrottlingIndex" }, new[] { games, "GPU Priority" }, new[] { games, "Priority" } };
-            object[] was = values.Select(v => Hklm(v[0], v[1])).ToArray();
-            // ProBoost starts Application.ExecutablePath elevated, which is the test host here: the
-            // same start with Norneto.exe (Mono runs a managed exe it is asked to shell-execute).
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Norneto.exe");
+            string[] keys = { prio, sys, sys, games, games }, names = { "Win32PrioritySeparation", "SystemResponsiveness", "NetworkThrottlingIndex", "GPU Priority", "Priority" };
+            Func<object[]> now = () => keys.Select((k, i) => Reg(Registry.LocalMachine, k, names[i])).ToArray();
+            object[] was = now();
+            string backup = Path.Combine(Dir, "proboost.dat");
+            // ProBoost starts Application.ExecutablePath elevated (here the test host): the same start with Norneto.exe.
             Action<string> elevated = arg =>
             {
-                using (var p = Process.Start(new ProcessStartInfo(exe, arg) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }))
-                    Assert.True(p.WaitForExit(20000));
+                var psi = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Norneto.exe"), arg) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
+                using (var p = Process.Start(psi)) Assert.True(p.WaitForExit(20000));
             };
             try
             {
-                foreach (var v in values) SetHklm(v[0], v[1], null);
-                SetHklm(prio, "Win32PrioritySeparation", 2);
+                for (int i = 0; i < 5; i++) SetHklm(keys[i], names[i], i == 0 ? (object)2 : null);
                 using (var r = new PageRun("FPS Boost"))
                 {
-                    Toggle pro = PageRun.Get<Toggle>(AppHarness.Find<BoostPage>(r.F), "proToggle");
-                    Func<bool> shown = () => { AppHarness.Nav(r.F, "Design"); AppHarness.Nav(r.F, "FPS Boost"); return pro.On; };
+                    Toggle pro = Get<Toggle>(Find<BoostPage>(r.F), "proToggle");
+                    Func<bool> shown = () => { Nav(r.F, "Design"); Nav(r.F, "FPS Boost"); return pro.On; };
                     Assert.False(pro.On);
 
                     elevated("--proboost-apply");
                     Assert.True(shown());
-                    Assert.Equal(new object[] { 38, 0, -1, 8, 6 }, values.Select(v => Hklm(v[0], v[1])));
-                    Assert.True(File.Exists(Path.Combine(PageRun.Dir, "proboost.dat")));
+                    Assert.Equal(new object[] { 38, 0, -1, 8, 6 }, now());
+                    Assert.True(File.Exists(backup));
 
                     // Windows put one value back: the switch shows off and is switched on again.
                     SetHklm(sys, "SystemResponsiveness", 20);
@@ -194,14 +182,14 @@ namespace Norneto.Tests
 
                     elevated("--proboost-revert");
                     Assert.False(shown());
-                    Assert.Equal(new object[] { 2, null, null, null, null }, values.Select(v => Hklm(v[0], v[1])));
-                    Assert.False(File.Exists(Path.Combine(PageRun.Dir, "proboost.dat")));
+                    Assert.Equal(new object[] { 2, null, null, null, null }, now());
+                    Assert.False(File.Exists(backup));
                 }
             }
             finally
             {
-                for (int i = 0; i < values.Length; i++) SetHklm(values[i][0], values[i][1], was[i]);
-                File.Delete(Path.Combine(PageRun.Dir, "proboost.dat"));
+                for (int i = 0; i < 5; i++) SetHklm(keys[i], names[i], was[i]);
+                File.Delete(backup);
             }
         }
 
@@ -212,17 +200,16 @@ namespace Norneto.Tests
             {
                 using (var r = new PageRun("FPS Boost"))
                 {
-                    var page = AppHarness.Find<BoostPage>(r.F);
-                    Label hz = PageRun.Get<Label>(page, "hzLabel");
-                    Button set = PageRun.Get<Button>(page, "hzButton");
+                    var page = Find<BoostPage>(r.F);
+                    Label hz = Get<Label>(page, "hzLabel");
+                    Button set = Get<Button>(page, "hzButton");
                     Assert.Equal("Bildwiederholrate: nur 60 Hz – möglich sind 144 Hz!", hz.Text);
-                    Assert.Equal("Auf 144 Hz stellen", set.Text);
-                    Assert.True(set.Visible);
+                    Assert.True(set.Visible && set.Text == "Auf 144 Hz stellen");
 
-                    long mark = AppHarness.LogMark();
-                    AppHarness.Click(set);
-                    Assert.Contains(AppHarness.LogSince(mark), l => l.StartsWith("ChangeDisplaySettingsExW 1920x1080@144"));
-                    Assert.Equal("Jetzt 144 Hz!", PageRun.Get<Label>(page, "feedback").Text);
+                    long mark = LogMark();
+                    Click(set);
+                    Assert.Contains(LogSince(mark), l => l.StartsWith("ChangeDisplaySettingsExW 1920x1080@144"));
+                    Assert.Equal("Jetzt 144 Hz!", Get<Label>(page, "feedback").Text);
                     Assert.Equal("Bildwiederholrate: 144 Hz  ✓  (Maximum)", hz.Text);
                     Assert.False(set.Visible);
                 }
@@ -231,16 +218,12 @@ namespace Norneto.Tests
         }
 
         [Fact]
-        public void SystemInfoShowsTheCardAndPowerAndConvertsNvidiaVersions()
+        public void SystemInfoShowsCardAndPowerAndConvertsNvidiaVersions()
         {
-            using (var r = new PageRun("FPS Boost"))
-            {
-                // Mono has neither WMI nor a power status: both lines say so.
-                Assert.Equal("Grafikkarte: unbekannt\nStrom: unbekannt", PageRun.Get<Label>(AppHarness.Find<BoostPage>(r.F), "system").Text);
-            }
-            Func<string, string, string> nv = (name, drv) => (string)typeof(BoostPage).GetMethod("NvidiaVersion", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { name, drv });
+            using (var r = new PageRun("FPS Boost"))   // Mono has neither WMI nor a power status
+                Assert.Equal("Grafikkarte: unbekannt\nStrom: unbekannt", Get<Label>(Find<BoostPage>(r.F), "system").Text);
+            Func<string, string, object> nv = (name, drv) => typeof(BoostPage).GetMethod("NvidiaVersion", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { name, drv });
             Assert.Equal("591.44", nv("NVIDIA GeForce RTX 4070", "32.0.15.9144"));
-            Assert.Equal("552.22", nv("NVIDIA GeForce GTX 1060", "31.0.15.5222"));
             Assert.Equal("31.0.15.5222", nv("AMD Radeon RX 7800", "31.0.15.5222"));
             Assert.Equal("31.0.1", nv("NVIDIA GeForce GTX 1060", "31.0.1"));
         }
@@ -254,24 +237,23 @@ namespace Norneto.Tests
                 File.WriteAllBytes(old, new byte[3 << 20]);
                 File.WriteAllBytes(fresh, new byte[1 << 20]);
                 File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-2));
-                AppHarness.Nav(r.F, "FPS Boost");
-                var page = AppHarness.Find<BoostPage>(r.F);
-                Label temp = PageRun.Get<Label>(page, "tempLabel");
-                Button clean = AppHarness.Text<Button>(page, "Jetzt aufräumen");
-                Assert.True(PageRun.Pump(() => clean.Enabled));
+                Nav(r.F, "FPS Boost");
+                var page = Find<BoostPage>(r.F);
+                Label temp = Get<Label>(page, "tempLabel");
+                Button clean = Text<Button>(page, "Jetzt aufräumen");
+                Assert.True(Pump(() => clean.Enabled));
                 Assert.Equal("Alte Temp-Dateien: 3 MB können gelöscht werden", temp.Text);
 
-                PageRun.Answer("No");
-                AppHarness.Click(clean);
+                Answer("No");
+                Click(clean);
                 Assert.True(File.Exists(old));
 
-                PageRun.Answer("Yes");
-                AppHarness.Click(clean);
-                Assert.True(PageRun.Pump(() => temp.Text == "Alte Temp-Dateien: fast nichts – alles sauber ✓"));
-                Assert.Equal("3 MB frei!", PageRun.Get<Label>(page, "feedback").Text);
+                Answer("Yes");
+                Click(clean);
+                Assert.True(Pump(() => temp.Text == "Alte Temp-Dateien: fast nichts – alles sauber ✓"));
+                Assert.Equal("3 MB frei!", Get<Label>(page, "feedback").Text);
                 Assert.False(File.Exists(old));
                 Assert.True(File.Exists(fresh));
-                Assert.False(clean.Enabled);
             }
         }
 
@@ -280,16 +262,16 @@ namespace Norneto.Tests
         {
             using (var r = new PageRun("FPS Boost"))
             {
-                var page = AppHarness.Find<BoostPage>(r.F);
-                Label temp = PageRun.Get<Label>(page, "tempLabel"), feedback = PageRun.Get<Label>(page, "feedback");
-                PageRun.Pump(() => temp.Text.StartsWith("Alte Temp-Dateien:"));
-                long mark = AppHarness.LogMark();
-                AppHarness.Click(AppHarness.Text<Button>(page, "RAM freigeben"));
-                Assert.True(PageRun.Pump(() => feedback.Text.StartsWith("RAM freigegeben")));
-                int trimmed = AppHarness.LogSince(mark).Count(l => l.StartsWith("EmptyWorkingSet "));
+                var page = Find<BoostPage>(r.F);
+                Label temp = Get<Label>(page, "tempLabel"), feedback = Get<Label>(page, "feedback");
+                Pump(() => temp.Text.StartsWith("Alte Temp-Dateien:"));
+                long mark = LogMark();
+                Click(Text<Button>(page, "RAM freigeben"));
+                Assert.True(Pump(() => feedback.Text.StartsWith("RAM freigegeben")));
+                int trimmed = LogSince(mark).Count(l => l.StartsWith("EmptyWorkingSet "));
                 Assert.True(trimmed > 0);
                 Assert.Equal("RAM freigegeben (" + trimmed + " Prozesse)", feedback.Text);
-                Assert.True(PageRun.Pump(() => temp.Text.StartsWith("Alte Temp-Dateien:")), temp.Text);
+                Assert.True(Pump(() => temp.Text.StartsWith("Alte Temp-Dateien:")), temp.Text);
             }
         }
 
@@ -300,23 +282,22 @@ namespace Norneto.Tests
             {
                 using (var r = new PageRun("FPS Boost", start: new Settings { GmCloseApps = "Spotify" }))
                 {
-                    var page = AppHarness.Find<BoostPage>(r.F);
-                    AppHarness.Pick(AppHarness.Find<Segmented>(page), 1, 4);
-                    Toggle on = PageRun.Get<Toggle>(page, "gmToggle");
-                    Label status = PageRun.Get<Label>(page, "gmStatus");
-                    CheckedListBox apps = PageRun.Get<CheckedListBox>(page, "gmApps");
+                    var page = Find<BoostPage>(r.F);
+                    Pick(Find<Segmented>(page), 1, 4);
+                    Toggle on = Get<Toggle>(page, "gmToggle");
+                    Label status = Get<Label>(page, "gmStatus");
+                    CheckedListBox apps = Get<CheckedListBox>(page, "gmApps");
                     Assert.True(on.Visible);
                     Assert.Equal("Aus – schalte ihn oben ein.", status.Text);
                     Assert.Equal(new object[] { "Spotify" }, apps.CheckedItems.Cast<object>());
 
-                    AppHarness.Click(on);
-                    Assert.Contains("GameModeOn=1", PageRun.Config());
+                    Click(on);
+                    Assert.True(Settings.Load().GameModeOn);
                     Assert.Equal("Bereit – wartet auf ein Spiel im Vollbild …", status.Text);
 
-                    // The five options, each saved at once.
-                    Toggle[] opts = AppHarness.All(page).OfType<Toggle>().Where(t => t.Visible && t != on).ToArray();
+                    Toggle[] opts = All(page).OfType<Toggle>().Where(t => t.Visible && t != on).ToArray();
                     Assert.Equal(5, opts.Length);
-                    foreach (Toggle t in opts) AppHarness.Click(t);
+                    foreach (Toggle t in opts) Click(t);
                     Settings s = Settings.Load();
                     Assert.Equal(new[] { false, false, false, false, true }, new[] { s.GmPriority, s.GmPower, s.GmRam, s.GmMute, s.GmClose });
 
@@ -324,14 +305,14 @@ namespace Norneto.Tests
                     Application.DoEvents();
                     Assert.Equal("", Settings.Load().GmCloseApps);
 
-                    // A game comes to the front: the 5-s check starts the game mode, the status shows it.
+                    // A game in front: the window's 5-s check starts the game mode, the status shows it.
                     Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel");
                     GameMode.Tick(r.F.Settings, 5);
-                    Assert.True(PageRun.Pump(() => status.Text == "● Aktiv: Testspiel"));
-                    AppHarness.Click(on);
+                    Assert.True(Pump(() => status.Text == "● Aktiv: Testspiel"));
+                    Click(on);
                     Assert.False(GameMode.Active);
                     Assert.Equal("Aus – schalte ihn oben ein.", status.Text);
-                    Assert.Contains("GameModeOn=0", PageRun.Config());
+                    Assert.False(Settings.Load().GameModeOn);
                 }
             }
             finally

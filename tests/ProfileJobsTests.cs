@@ -3,10 +3,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Norneto.Tests.AppHarness;
+using static Norneto.Tests.PageRun;
 
 namespace Norneto.Tests
 {
@@ -18,19 +20,18 @@ namespace Norneto.Tests
 
         public void Dispose()
         {
-            File.Delete(Path.Combine(PageRun.Dir, "profile.dat"));
+            File.Delete(Path.Combine(Dir, "profile.dat"));
             LicenseStore.Remove();
             ProfileStore.Current = was;
         }
 
         /// <summary>The profile page, opened by a click on the profile header in the sidebar.</summary>
-        static ProfilePage Open(PageRun r)
+        static ProfilePage Show(PageRun r)
         {
-            ProfileHeader header = AppHarness.Find<ProfileHeader>(r.F);
-            AppHarness.Click(header);
-            var page = AppHarness.Find<ProfilePage>(r.F);
-            Assert.True(page.Visible);
-            Assert.True(header.Selected);
+            ProfileHeader header = Find<ProfileHeader>(r.F);
+            Click(header);
+            var page = Find<ProfilePage>(r.F);
+            Assert.True(page.Visible && header.Selected);
             return page;
         }
 
@@ -45,18 +46,18 @@ namespace Norneto.Tests
             {
                 using (var r = new PageRun(null))
                 {
-                    var page = Open(r);
-                    Assert.Same(ProfileStore.Current, PageRun.Get<ProfileHero>(page, "hero").Profile);
+                    var page = Show(r);
+                    Assert.Same(ProfileStore.Current, Get<ProfileHero>(page, "hero").Profile);
                     Assert.Equal("LIGHT", ProfileHero.BadgeText());
-                    var tiles = PageRun.Get<StatTile[]>(page, "stats");
-                    Assert.Equal(new[] { "1 h 30 min", "1 h 30 min", "1 h 30 min", "Testspiel" }, tiles.Select(t => PageRun.Get<string>(t, "value")));
-                    Assert.Equal(new[] { "Heute", "Letzte 7 Tage", "Letzte 30 Tage", "Top-Spiel (30 T.)" }, tiles.Select(t => PageRun.Get<string>(t, "label")));
+                    var tiles = Get<StatTile[]>(page, "stats");
+                    Assert.Equal(new[] { "1 h 30 min", "1 h 30 min", "1 h 30 min", "Testspiel" }, tiles.Select(t => Get<string>(t, "value")));
+                    Assert.Equal(new[] { "Heute", "Letzte 7 Tage", "Letzte 30 Tage", "Top-Spiel (30 T.)" }, tiles.Select(t => Get<string>(t, "label")));
                 }
             }
             finally
             {
                 PlayTime.Tick(5);
-                File.Delete(Path.Combine(PageRun.Dir, "playtime.dat"));
+                File.Delete(Path.Combine(Dir, "playtime.dat"));
                 PlayTime.Load();
             }
         }
@@ -66,12 +67,12 @@ namespace Norneto.Tests
         {
             using (var r = new PageRun(null))
             {
-                FancyButton copy = AppHarness.Find<FancyButton>(Open(r), b => b.Text == "Namen kopieren");
-                AppHarness.Click(copy);
+                FancyButton copy = Find<FancyButton>(Show(r), b => b.Text == "Namen kopieren");
+                Click(copy);
                 Assert.Equal("tester", Clipboard.GetText());
                 Assert.Equal("Kopiert ✓", copy.Text);
-                AppHarness.Nav(r.F, "Design");
-                Open(r);
+                Nav(r.F, "Design");
+                Show(r);
                 Assert.Equal("Namen kopieren", copy.Text);
             }
         }
@@ -79,11 +80,12 @@ namespace Norneto.Tests
         [Fact]
         public void UsernameIsChangedInTheEditorAndATakenNameIsRefused()
         {
-            string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norneto-srv-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllText(Path.Combine(data, "names.json"), "{\"vergeben\": \"CODE-X\"}");
-            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            // The stand-in name server on a free port, as in LicenceTests.
+            string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norneto-srv-" + Guid.NewGuid().ToString("N"))).FullName, names = Path.Combine(data, "names.json");
+            File.WriteAllText(names, "{\"vergeben\": \"CODE-X\"}");
+            var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs/server/norneto_server.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -92,37 +94,34 @@ namespace Norneto.Tests
             LicenseStore.Save("CODE-J2", "tester", "unsigned");
             try
             {
-                Assert.True(PageRun.Pump(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 15000));
-                string names = Path.Combine(data, "names.json");
+                Assert.True(Pump(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 15000));
                 using (var r = new PageRun(null))
                 {
                     // The window confirms the stored name with the server 4 s after its start.
-                    Assert.True(PageRun.Pump(() => File.ReadAllText(names).Contains("\"tester\": \"CODE-J2\""), 10000));
-                    var page = Open(r);
+                    Assert.True(Pump(() => File.ReadAllText(names).Contains("\"tester\": \"CODE-J2\""), 10000));
+                    var page = Show(r);
                     ProfileEditForm edit = null;
-                    Func<UsernameChecker> checker = () => PageRun.Get<UsernameChecker>(edit, "checker");
-                    Func<string, bool> type = name => { PageRun.Get<InputBox>(edit, "userBox").Box.Text = name; return true; };
+                    Func<string, bool> type = name => { Get<InputBox>(edit, "userBox").Box.Text = name; return true; };
                     Func<NameServer.Result, bool> save = res =>
                     {
-                        if (checker().Pending || checker().Last != res) return false;
-                        AppHarness.Click(PageRun.Get<FancyButton>(edit, "save"));
+                        var checker = Get<UsernameChecker>(edit, "checker");
+                        if (checker.Pending || checker.Last != res) return false;
+                        Click(Get<FancyButton>(edit, "save"));
                         return true;
                     };
-                    PageRun.Steps(
-                        () => (edit = Application.OpenForms.OfType<ProfileEditForm>().FirstOrDefault()) != null && type("Vergeben"),
+                    Steps(() => (edit = Application.OpenForms.OfType<ProfileEditForm>().FirstOrDefault()) != null && type("Vergeben"),
                         () => save(NameServer.Result.Taken),
-                        () => PageRun.Get<Label>(edit, "error").Text == "Dieser Benutzername ist schon vergeben." && type("Neu.Name"),
+                        () => Get<Label>(edit, "error").Text == "Dieser Benutzername ist schon vergeben." && type("Neu.Name"),
                         () => save(NameServer.Result.Available));
-                    AppHarness.Click(AppHarness.Find<FancyButton>(page, b => b.Text == "Benutzernamen ändern"));
+                    Click(Find<FancyButton>(page, b => b.Text == "Benutzernamen ändern"));
 
                     Assert.Equal(DialogResult.OK, edit.DialogResult);
-                    Assert.Equal("neu.name", ProfileStore.Current.Username);
-                    Assert.Equal("neu.name", ProfileStore.Current.DisplayName);
-                    Assert.Contains("Username=neu.name", File.ReadAllLines(Path.Combine(PageRun.Dir, "profile.dat")));
+                    Assert.Equal(new[] { "neu.name", "neu.name" }, new[] { ProfileStore.Current.Username, ProfileStore.Current.DisplayName });
+                    Assert.Contains("Username=neu.name", File.ReadAllLines(Path.Combine(Dir, "profile.dat")));
                     Assert.Equal("neu.name", LicenseStore.StoredName());
                     Assert.Contains("\"neu.name\": \"CODE-J2\"", File.ReadAllText(names));
                     Assert.DoesNotContain("tester", File.ReadAllText(names));
-                    Assert.Same(ProfileStore.Current, PageRun.Get<ProfileHero>(page, "hero").Profile);
+                    Assert.Same(ProfileStore.Current, Get<ProfileHero>(page, "hero").Profile);
                 }
             }
             finally
@@ -137,19 +136,19 @@ namespace Norneto.Tests
         public void ProfileCardIsExportedAsAnImage()
         {
             // The save dialog starts in the working folder; the name is typed there.
-            string file = Path.Combine(Environment.CurrentDirectory, "norneto-karte-" + Guid.NewGuid().ToString("N") + ".png");
+            string file = "norneto-karte-" + Guid.NewGuid().ToString("N") + ".png";
             try
             {
                 using (var r = new PageRun(null))
                 {
-                    var page = Open(r);
-                    PageRun.Answer("Save", d => AppHarness.All(d).OfType<ComboBox>().First(c => c.Text == "Profilkarte.png").Text = Path.GetFileName(file));
-                    AppHarness.Click(AppHarness.Find<FancyButton>(page, b => b.Text == "Profilkarte als Bild speichern …"));
-                    Assert.True(PageRun.Pump(() => File.Exists(file)));
+                    var page = Show(r);
+                    Answer("Save", d => All(d).OfType<ComboBox>().First(c => c.Text == "Profilkarte.png").Text = file);
+                    Click(Find<FancyButton>(page, b => b.Text == "Profilkarte als Bild speichern …"));
+                    Assert.True(Pump(() => File.Exists(file)));
                     using (var png = new Bitmap(file))
                     {
                         Assert.Equal(new Size(1240, 380), png.Size);
-                        Assert.Equal(0, png.GetPixel(0, 0).A);        // rounded corners stay see-through
+                        Assert.Equal(0, png.GetPixel(0, 0).A);   // rounded corners stay see-through
                         Assert.Equal(255, png.GetPixel(620, 190).A);
                     }
                 }
