@@ -24,9 +24,6 @@ namespace Norneto.Tests
 
         public PageRun(string page, string role = "light", Settings start = null)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;   // the sound card stand-in (UI sounds)
-            while (!File.Exists(Path.Combine(dir, "stubs/asoundrc"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            File.Copy(Path.Combine(dir, "stubs/asoundrc"), Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".asoundrc"), true);
             Clean();
             Environment.SetEnvironmentVariable("TEMP", Temp);
             if (start != null) start.Save();
