@@ -14,31 +14,12 @@ namespace Norneto.Tests
         /// <summary>Behind the licence: the test sets the licence (a role preview) and a profile itself.</summary>
         public static MainForm Open(string role = "light")
         {
-            StopLeftoverTimers();
             LicenseStore.Current = role == null ? null : License.MakePreview(role);
             if (ProfileStore.Current == null) ProfileStore.Current = new Profile { Username = "tester" };
             var f = new MainForm(false);
             f.Show();
             Application.DoEvents();
             return f;
-        }
-
-        /// <summary>
-        /// A real run ends its process with its window; here the timers of earlier tests' windows
-        /// (backdrop, stats, watches) would keep ticking into later tests. All but the shared
-        /// animation timer are stopped before a new window opens (Mono's timer list of this thread).
-        /// </summary>
-        static void StopLeftoverTimers()
-        {
-            const BindingFlags any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            var queues = (System.Collections.Hashtable)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
-                .GetField("MessageQueues", any).GetValue(null);
-            object queue = queues == null ? null : queues[System.Threading.Thread.CurrentThread];
-            if (queue == null) return;
-            object anim = typeof(Anim).GetField("timer", any).GetValue(null);
-            var list = (System.Collections.ArrayList)queue.GetType().GetField("timer_list", any).GetValue(queue);
-            foreach (Timer t in list.Cast<Timer>().ToList())
-                if (t != anim) t.Stop();
         }
 
         public static IEnumerable<Control> All(Control root)
