@@ -15,17 +15,9 @@ namespace Norneto.Tests
     {
         const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
 
-        static long LogLength()
-        {
-            string path = Environment.GetEnvironmentVariable("WIN32_STUB_LOG");
-            return File.Exists(path) ? new FileInfo(path).Length : 0;
-        }
+        static long LogLength() { return AppHarness.LogMark(); }
 
-        static string LogSince(long start)
-        {
-            string all = File.ReadAllText(Environment.GetEnvironmentVariable("WIN32_STUB_LOG"));
-            return start < all.Length ? all.Substring((int)start) : "";
-        }
+        static string LogSince(long start) { return string.Join("\n", AppHarness.LogSince(start)); }
 
         static object Reg(string path, string name)
         {

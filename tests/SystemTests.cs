@@ -9,13 +9,7 @@ namespace Norneto.Tests
     [Collection("System state")]
     public class SystemTests
     {
-        static string LogSince(long start)
-        {
-            string path = Environment.GetEnvironmentVariable("WIN32_STUB_LOG");
-            if (!File.Exists(path)) return "";
-            string all = File.ReadAllText(path);
-            return start < all.Length ? all.Substring((int)start) : "";
-        }
+        static string LogSince(long start) { return string.Join("\n", AppHarness.LogSince(start)); }
 
         static long LogLength()
         {
