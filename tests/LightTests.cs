@@ -128,6 +128,7 @@ namespace Norneto.Tests
             Assert.Equal(3, Taskbar());
             Assert.Equal(0, Registry.GetValue(ToastKey, "ToastEnabled", null));
             Taskbar(2);
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\PushNotifications")) k.DeleteValue("ToastEnabled", false);
         }
 
         static void RunAll(Action<Action, Action> run, int count)
@@ -190,7 +191,13 @@ namespace Norneto.Tests
             string exe = Path.Combine(Path.GetTempPath(), name);
             File.Copy("/bin/sleep", exe);
             Process game = null;
-            Func<Process> start = () => Process.Start(new ProcessStartInfo(exe, "30") { UseShellExecute = false });
+            // Started once the game runs under its own name (right after the fork it still has the test's).
+            Func<Process> start = () =>
+            {
+                Process p = Process.Start(new ProcessStartInfo(exe, "30") { UseShellExecute = false });
+                SpinWait.SpinUntil(() => Process.GetProcessesByName(name).Length > 0, 5000);
+                return p;
+            };
             var s = new Settings { Hue = 40, CrosshairOn = true };
             s.Crosshair.Size = 9;
             try

@@ -20,17 +20,11 @@ namespace Norneto.Tests
             return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
         }
 
-        /// <summary>
-        /// Quits through the tray's "Beenden", with the full restore. The window itself is kept
-        /// (closing is cancelled after the teardown), because its one-shot start-up timer would
-        /// otherwise reach a disposed window while a later test pumps messages.
-        /// </summary>
+        /// <summary>Quits through the tray's "Beenden", with the full restore, and disposes the window.</summary>
         static void Quit(MainForm f)
         {
-            f.FormClosing += delegate (object s, FormClosingEventArgs e) { e.Cancel = true; };
-            var tray = Field<NotifyIcon>(f, "tray");
-            tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Beenden").PerformClick();
-            f.Hide();
+            DisplayJobsTests.Kit.Quit(f);
+            f.Dispose();
             LicenseStore.Current = null;
             ProfileStore.Current = null;
         }

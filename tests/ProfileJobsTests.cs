@@ -38,7 +38,9 @@ namespace Norneto.Tests
         [Fact]
         public void ProfilePageShowsTheCardAndThePlayTimeStatistics()
         {
-            // 90 minutes in a full-screen game today, as the window's play-time tick counts them.
+            // 90 minutes in a full-screen game today, as the window's play-time tick counts them, on no earlier record.
+            File.Delete(Path.Combine(Dir, "playtime.dat"));
+            PlayTime.Load();
             Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel");
             PlayTime.Tick(5400);
             Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", null);
