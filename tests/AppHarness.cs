@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace Norneto.Tests
@@ -17,24 +16,10 @@ namespace Norneto.Tests
         {
             LicenseStore.Current = role == null ? null : License.MakePreview(role);
             if (ProfileStore.Current == null) ProfileStore.Current = new Profile { Username = "tester" };
-            PostsToThisThread();
             var f = new MainForm(false);
             f.Show();
             Application.DoEvents();
             return f;
-        }
-
-        /// <summary>
-        /// Mono's WindowsFormsSynchronizationContext posts through one control, made on the thread that
-        /// first used it. xunit may run a later test on another thread, whose message pump would never
-        /// see those posts; the program has one UI thread, so the control is made anew on this one.
-        /// </summary>
-        public static void PostsToThisThread()
-        {
-            RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
-            var c = new Control();
-            c.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, c);
         }
 
         public static IEnumerable<Control> All(Control root)

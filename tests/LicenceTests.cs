@@ -180,7 +180,6 @@ namespace Norneto.Tests
         public void HeartbeatLogoutAndBanReachTheirCallbacks()
         {
             SynchronizationContext prev = SynchronizationContext.Current;
-            AppHarness.PostsToThisThread();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (StandIn srv = new StandIn())
             {
