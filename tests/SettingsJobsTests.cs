@@ -66,6 +66,18 @@ namespace Norneto.Tests
         });
 
         [Fact]
+        public void OwnersRolePreviewChangesTheAccountCardAndTheLightGate() => With("owner", f =>
+        {
+            Nav(f, "Einstellungen");
+            Assert.NotNull(Text<Label>(f, "Lizenz: Owner · Lifetime  ✓"));
+            Segmented roles = Get<Segmented>(Find<SettingsPage>(f), "testRoles");
+            Pick(roles, 2, 5);
+            Assert.True(Text<Label>(f, "Lizenz: Lifetime  ✓") != null && !LightPage.Unlocked && Get<Label>(f, "badge").Text == "LIFETIME");
+            Pick(roles, 1, 5);
+            Assert.True(Text<Label>(f, "Lizenz: Norneto Light · Lifetime  ✓") != null && LightPage.Unlocked && Get<Label>(f, "badge").Text == "LIGHT");
+        });
+
+        [Fact]
         public void ExportAndImport()
         {
             string file = Path.Combine(Path.GetTempPath(), "j3-" + Guid.NewGuid().ToString("N") + ".norneto");
