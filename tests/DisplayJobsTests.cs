@@ -96,7 +96,7 @@ namespace Norneto.Tests
         }
 
         const uint Ctrl = 2, Alt = 1, Shift = 4, NoRepeat = 0x4000;
-        const string Identity = "MagSetFullscreenColorEffect 1.0000 0.0000 0.0000 0.0000 0.0000 0.0000 1.0000";
+        internal const string Identity = "MagSetFullscreenColorEffect 1.0000 0.0000 0.0000 0.0000 0.0000 0.0000 1.0000";
 
         public DisplayJobsTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
@@ -105,7 +105,7 @@ namespace Norneto.Tests
         static string Status(MainForm f) { return AppHarness.Find<Label>(f, l => l.Text.StartsWith("Preset: ")).Text; }
         static void Press(MainForm f, string button) { AppHarness.Click(AppHarness.Text<Button>(f, button)); }
         static Segmented Section(MainForm f) { return AppHarness.Find<Segmented>(f, g => g.Visible && !(g.Parent is Card)); }
-        static string Last(long mark, string name) { return AppHarness.LogSince(mark).Last(l => l.StartsWith(name + " ")); }
+        internal static string Last(long mark, string name) { return AppHarness.LogSince(mark).Last(l => l.StartsWith(name + " ")); }
         static int Count(long mark, string name) { return AppHarness.LogSince(mark).Count(l => l.StartsWith(name + " ")); }
 
         [Fact]

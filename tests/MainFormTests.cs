@@ -2,19 +2,15 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
-using Kit = Norneto.Tests.DisplayJobsTests.Kit;
+using static Norneto.Tests.DisplayJobsTests;
 
 namespace Norneto.Tests
 {
     /// <summary>What the main window does beside its pages: the tray menu, quitting, its timers and the licence watch.</summary>
     public class MainFormTests : IDisposable
     {
-        const string Identity = "MagSetFullscreenColorEffect 1.0000 0.0000 0.0000 0.0000 0.0000 0.0000 1.0000";
-
         public MainFormTests() { Kit.Clean(); }
         public void Dispose() { Kit.Clean(); }
-
-        static string Last(long mark, string name) { return AppHarness.LogSince(mark).Last(l => l.StartsWith(name + " ")); }
 
         [Fact]
         public void TrayMenuSwitchesColoursAndCrosshairAndQuitPutsTheScreenBack()
