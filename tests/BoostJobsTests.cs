@@ -217,8 +217,8 @@ namespace Norneto.Tests
         [Fact]
         public void SystemInfoShowsCardAndPowerAndConvertsNvidiaVersions()
         {
-            using (var r = new PageRun("FPS Boost"))   // Mono has neither WMI nor a power status
-                Assert.Equal("Grafikkarte: unbekannt\nStrom: unbekannt", Get<Label>(Find<BoostPage>(r.F), "system").Text);
+            using (var r = new PageRun("FPS Boost"))   // the WMI stand-in's card; Mono has no power status
+                Assert.Equal("Grafikkarte: NVIDIA GeForce RTX 4070   ·   Treiber: 591.44\nStrom: unbekannt", Get<Label>(Find<BoostPage>(r.F), "system").Text);
             Func<string, string, object> nv = (name, drv) => typeof(BoostPage).GetMethod("NvidiaVersion", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { name, drv });
             Assert.Equal("591.44", nv("NVIDIA GeForce RTX 4070", "32.0.15.9144"));
             Assert.Equal("31.0.15.5222", nv("AMD Radeon RX 7800", "31.0.15.5222"));

@@ -148,8 +148,14 @@ namespace Norneto.Tests
                 Assert.Matches(@"^Frei: \d+[.,]\d GB$", Txt(lp, "ramState"));
                 Press(f, "Standby-Speicher leeren");
                 Assert.Matches(@"^Fertig: \+\d+ MB frei$", Txt(lp, "ramState"));
-                // WMI has no stand-in under Mono: the check finds no graphics card.
-                Assert.True(Pump(() => Txt(lp, "drvText") == "Keine Grafikkarte gefunden."));
+                // The WMI stand-in's card, its driver (dated 2025-12-04) and the NVIDIA driver page.
+                int days = (int)(DateTime.Now - new DateTime(2025, 12, 4, 0, 0, 0, DateTimeKind.Utc).ToLocalTime()).TotalDays;
+                Assert.True(Pump(() => Txt(lp, "drvText") == "NVIDIA GeForce RTX 4070\nTreiber 591.44  ·  " + days + " Tage alt  ·  Update empfohlen"), Txt(lp, "drvText"));
+                Assert.Equal("https://www.nvidia.com/de-de/drivers/", DriverCheck.Url(Get<string>(lp, "drvVendor")));
+                // With the heat warning on, the thermal zone's CPU reaches the temperature history.
+                CpuTemp.Wanted = true; CpuTemp.Start();
+                Assert.True(Pump(() => Txt(lp, "tempText").Contains("CPU: 62 °C")), Txt(lp, "tempText"));
+                CpuTemp.Wanted = false;
 
                 Toggle ads = Get<Toggle[]>(lp, "tweakToggles")[0];
                 Assert.False(ads.On);

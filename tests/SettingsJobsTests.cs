@@ -183,11 +183,15 @@ namespace Norneto.Tests
                 Slider gpu = Find<Slider>(Sec<SliderRow>(f, "Gaming", "gpuLimit"));
                 Click(gpu, new Point(0, 9));
                 Assert.True(f.Settings.HeatWarnOn && CpuTemp.Wanted && Saved().Contains("GpuLimit=60"));
-                Assert.Equal("GPU 55 °C  ·  CPU kein Sensor", Sec<Label>(f, "Gaming", "heatState").Text);
+                Assert.True(Pump(() => Sec<Label>(f, "Gaming", "heatState").Text == "GPU 55 °C  ·  CPU 62 °C"));
                 Press(f, "Test-Hinweis");
                 Assert.Equal("So sieht eine Warnung aus", Osd());
+                Alerts.LastHeat = DateTime.MinValue;
+                Slider cpu = Find<Slider>(Sec<SliderRow>(f, "Gaming", "cpuLimit"));
+                Click(cpu, new Point(0, 9));
+                Assert.True(Pump(() => Osd() == "Prozessor heiß: 62 °C"), Osd());
             }
-            finally { CpuTemp.Wanted = false; }
+            finally { CpuTemp.Wanted = false; Alerts.LastHeat = DateTime.MinValue; }
         });
 
         [Fact]
