@@ -699,6 +699,9 @@ namespace Norneto {
             // while the window has never been shown.
             if (startHidden && !IsHandleCreated) {
                 CreateHandle();
+                // Mono's message loop runs no timer before the main form's first show, so there it
+                // is shown and hidden again within this call, before anything is painted.
+                if (Type.GetType("Mono.Runtime") != null) base.SetVisibleCore(true);
                 value = false;
             }
             base.SetVisibleCore(value);

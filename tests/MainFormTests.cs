@@ -76,6 +76,56 @@ namespace Norneto.Tests
         }
 
         [Fact]
+        public void TrayStartRunsTimersAndHotkeysHiddenUntilOpened()
+        {
+            // As Program runs it with --tray, behind the licence.
+            LicenseStore.Current = License.MakePreview("light");
+            if (ProfileStore.Current == null) ProfileStore.Current = new Profile { Username = "tester" };
+            MainForm f = new MainForm(true);
+            f.Settings.PingWarnOn = true;
+            Kit.Get<Timer>(f, "licenseWatch").Interval = 300;   // 30 s in the program
+            bool hidden = false, statsRan = false, opened = false, timedOut = false;
+            string[] hotkey = null;
+            Form wizard = null;
+            long mark = AppHarness.LogMark();
+            var steps = new Timer { Interval = 100 };
+            steps.Tick += delegate
+            {
+                if (hotkey == null)
+                {
+                    hidden = f.IsHandleCreated && !f.Visible;
+                    long before = AppHarness.LogMark();
+                    Kit.Hotkey(f, mark, 0x4003, Keys.F10);   // Ctrl+Alt+F10: colours
+                    hotkey = AppHarness.LogSince(before);
+                }
+                else if (!statsRan && Kit.Get<SystemStats>(f, "stats").PingEnabled)
+                {
+                    statsRan = true;
+                    Kit.Get<NotifyIcon>(f, "tray").ContextMenuStrip.Items[0].PerformClick();   // "Öffnen"
+                    opened = f.Visible;
+                    LicenseStore.Current = License.MakePreview("days:0");   // the role runs out
+                    steps.Stop();
+                }
+            };
+            JobKit.Answer(d =>
+            {
+                if (d is OnboardingForm) { wizard = d; AppHarness.Click(AppHarness.Find<ChromeButton>(d)); return true; }
+                if (d.GetType().Name == "MessageBoxForm") JobKit.Press(d, "OK");
+                return false;
+            });
+            steps.Start();
+            var watchdog = new System.Threading.Timer(_ => f.BeginInvoke((Action)delegate { timedOut = true; Application.ExitThread(); }), null, 20000, -1);
+            Application.Run(f);
+            watchdog.Dispose();
+            steps.Stop();
+            Kit.Quit(f);
+            Assert.False(timedOut);
+            Assert.True(hidden);
+            Assert.Contains(hotkey, l => l.StartsWith("MagSetFullscreenColorEffect"));
+            Assert.True(statsRan && opened && wizard != null);
+        }
+
+        [Fact]
         public void LicenceWatchSendsARevokedLicenceBackToTheWizard()
         {
             MainForm f = Kit.Open("Display");
