@@ -85,7 +85,7 @@ namespace Norneto
             {
                 Text = "GPU-, Netzwerk- & Prioritäts-Tweaks. Fragt einmal nach.",
                 Font = new Font("Segoe UI", 8.5f), ForeColor = Theme.Muted,
-                AutoEllipsis = true, Bounds = new Rectangle(2, 24, 420, 22)
+                AutoEllipsis = true, Bounds = new Rectangle(2, 24, 420, 22), UseMnemonic = false
             });
             proToggle = new Toggle { Bounds = new Rectangle(452, 13, 62, 26) };
             proToggle.Toggled += delegate
@@ -329,7 +329,7 @@ namespace Norneto
             {
                 Text = "Zeigt nur offene Programme. Anti-Cheat & Windows sind gesperrt.",
                 ForeColor = Theme.Muted, BackColor = Theme.Card, Font = new Font("Segoe UI", 8.5f),
-                Bounds = new Rectangle(194, 218, 364, 34), TextAlign = ContentAlignment.MiddleLeft
+                Bounds = new Rectangle(194, 218, 364, 34), TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false
             });
 
             for (int i = first; i < this.Controls.Count; i++) gameGroup.Add(this.Controls[i]);

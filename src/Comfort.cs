@@ -138,13 +138,12 @@ namespace Norneto {
         }
     }
 
-    // Zwischenablage-Verlauf: die letzten 30 Texte, nur im Speicher. Ein eigener STA-Thread sieht
-    // alle halbe Sekunde nach, ob ein neuer Text in der Zwischenablage liegt.
+    // Zwischenablage-Verlauf: die letzten 30 Texte, nur im Speicher. Ein Timer auf dem UI-Thread
+    // sieht alle halbe Sekunde nach, ob ein neuer Text in der Zwischenablage liegt.
     internal static class ClipHistory {
         const int Max = 30;
         static readonly List<string> items = new List<string>();
-        static Thread thread;
-        static volatile bool running;
+        static System.Windows.Forms.Timer timer;
         static string last;
 
         /// <summary>Einmalig: der nächste neue Text wird nicht gemerkt (eigenes Kopieren).</summary>
@@ -155,25 +154,20 @@ namespace Norneto {
         public static IList<string> Items { get { lock (items) return items.ToArray(); } }
 
         public static void Set(bool on) {
-            if (on == running) return;
-            running = on;
-            if (!on) { thread = null; lock (items) items.Clear(); return; }
+            if (on == (timer != null)) return;
+            if (!on) { timer.Dispose(); timer = null; lock (items) items.Clear(); return; }
             last = Read();
-            thread = new Thread(Watch) { IsBackground = true, Name = "ClipHistory" };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            timer = new System.Windows.Forms.Timer { Interval = 500 };
+            timer.Tick += delegate { Watch(); };
+            timer.Start();
         }
 
         static void Watch() {
-            Thread self = Thread.CurrentThread;
-            while (running && thread == self) {
-                Thread.Sleep(500);
-                string t = Read();
-                if (t == null || t == last) continue;
-                last = t;
-                if (Ignore) { Ignore = false; continue; }
-                Add(t);
-            }
+            string t = Read();
+            if (t == null || t == last) return;
+            last = t;
+            if (Ignore) { Ignore = false; return; }
+            Add(t);
         }
 
         /// <summary>Null, wenn kein Text da ist oder ein anderes Programm die Zwischenablage hält.</summary>

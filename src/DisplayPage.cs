@@ -213,8 +213,8 @@ namespace Norneto
             S.ColorsOn = true;
             LoadFromSettings();
             presetName = name;
-            UpdateStatus();
             app.ApplyColors();
+            UpdateStatus();
         }
 
         /// <summary>
@@ -253,8 +253,8 @@ namespace Norneto
                 S.ColorsOn = true;
                 LoadFromSettings();
                 presetName = "Eigene " + (slot + 1);
-                UpdateStatus();
                 app.ApplyColors();
+                UpdateStatus();
             }
         }
 

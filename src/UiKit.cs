@@ -31,7 +31,7 @@ namespace Norneto
             card.Controls.Add(new Label {
                 Text = title, Font = new Font("Segoe UI Semibold", 11F),
                 ForeColor = Theme.Text, BackColor = Theme.Card,
-                AutoSize = true, Location = new Point(14, 10)
+                AutoSize = true, Location = new Point(14, 10), UseMnemonic = false
             });
             // A null hint adds no label; otherwise the hint sits right-aligned in a 286 px box
             // ending 14 px from the card's right edge.

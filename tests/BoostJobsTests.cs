@@ -218,7 +218,12 @@ namespace Norneto.Tests
         public void SystemInfoShowsCardAndPowerAndConvertsNvidiaVersions()
         {
             using (var r = new PageRun("FPS Boost"))   // the WMI stand-in's card; Mono has no power status
+            {
                 Assert.Equal("Grafikkarte: NVIDIA GeForce RTX 4070   ·   Treiber: 591.44\nStrom: unbekannt", Get<Label>(Find<BoostPage>(r.F), "system").Text);
+                // Labels with "&" show it as written instead of taking it as a mnemonic.
+                foreach (string t in new[] { "GPU-, Netzwerk- & Prioritäts-Tweaks. Fragt einmal nach.", "Zeigt nur offene Programme. Anti-Cheat & Windows sind gesperrt." })
+                    Assert.False(Text<Label>(r.F, t).UseMnemonic);
+            }
             Func<string, string, object> nv = (name, drv) => typeof(BoostPage).GetMethod("NvidiaVersion", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { name, drv });
             Assert.Equal("591.44", nv("NVIDIA GeForce RTX 4070", "32.0.15.9144"));
             Assert.Equal("31.0.15.5222", nv("AMD Radeon RX 7800", "31.0.15.5222"));

@@ -171,10 +171,11 @@ namespace Norneto.Tests
                 var s = f.Settings;
                 AppHarness.Click(Kit.Switch(f));    // Farben aus
                 s.Red = 50;
+                GammaRamp.LastOk = false;           // the last ramp was refused; the preset's is taken
                 Press(f, "Warm");
                 Assert.True(s.ColorsOn && Kit.Switch(f).On);
                 Assert.Equal(new double[] { 120, 65, 25, 100 }, new[] { s.Saturation, s.Vibrance, s.Temperature, s.Red });
-                Assert.StartsWith("Preset: Warm  ·", Status(f));
+                Assert.Equal("Preset: Warm  ·  Filter: bereit  ·  Vibrance: bereit  ·  Strg+Alt+F10", Status(f));
 
                 long m = AppHarness.LogMark();
                 Kit.Hotkey(f, mark, Ctrl | Alt | NoRepeat, Keys.F3);
@@ -201,11 +202,12 @@ namespace Norneto.Tests
 
                 Press(f, "Neutral");
                 AppHarness.Click(Kit.Switch(f));    // Farben aus
+                GammaRamp.LastOk = false;
                 Press(f, "Eigene 2");
                 Assert.True(s.ColorsOn);
                 Assert.Equal(new double[] { 160, 80, 106 }, new[] { s.Saturation, s.Vibrance, s.Contrast });
                 Assert.Equal(160, Kit.Row(f, "Sättigung").Value);
-                Assert.StartsWith("Preset: Eigene 2  ·", Status(f));
+                Assert.Equal("Preset: Eigene 2  ·  Filter: bereit  ·  Vibrance: bereit  ·  Strg+Alt+F10", Status(f));
                 Kit.Quit(f);
             }
         }

@@ -152,6 +152,7 @@ namespace Norneto.Tests
                 int days = (int)(DateTime.Now - new DateTime(2025, 12, 4, 0, 0, 0, DateTimeKind.Utc).ToLocalTime()).TotalDays;
                 Assert.True(Pump(() => Txt(lp, "drvText") == "NVIDIA GeForce RTX 4070\nTreiber 591.44  ·  " + days + " Tage alt  ·  Update empfohlen"), Txt(lp, "drvText"));
                 Assert.Equal("https://www.nvidia.com/de-de/drivers/", DriverCheck.Url(Get<string>(lp, "drvVendor")));
+                Assert.False(Text<Label>(f, "Treiber & Temperaturen").UseMnemonic);
                 // With the heat warning on, the thermal zone's CPU reaches the temperature history.
                 CpuTemp.Wanted = true; CpuTemp.Start();
                 Assert.True(Pump(() => Txt(lp, "tempText").Contains("CPU: 62 °C")), Txt(lp, "tempText"));

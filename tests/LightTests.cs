@@ -320,30 +320,30 @@ namespace Norneto.Tests
         [Fact]
         public void ClipHistoryKeepsNewTextsSkipsTheIgnoredOneAndCopiesBack()
         {
-            int changed = 0;
-            Action count = () => Interlocked.Increment(ref changed);
+            // Read on the UI thread, as LightPage switches it on there (Mono's X11 clipboard serves no other).
+            int changed = 0, elsewhere = 0;
+            Thread ui = Thread.CurrentThread;
+            Action count = () => { changed++; if (Thread.CurrentThread != ui) elsewhere++; };
             ClipHistory.Changed += count;
             try
             {
-                Sta(() => Clipboard.SetText("vorher"));
-                Sta(() => ClipHistory.Set(true));
-                Sta(() => Clipboard.SetText("eins"));
-                Assert.True(Until(() => ClipHistory.Items.Count == 1));
+                Clipboard.SetText("vorher");
+                ClipHistory.Set(true);
+                Clipboard.SetText("eins");
+                Assert.True(JobKit.Pump(() => ClipHistory.Items.Count == 1, 5000));
                 ClipHistory.Ignore = true;
-                Sta(() => Clipboard.SetText("geheim"));
-                Assert.True(Until(() => !ClipHistory.Ignore));
-                Sta(() => Clipboard.SetText("zwei"));
-                Assert.True(Until(() => ClipHistory.Items.Count == 2));
-                Assert.Equal(new[] { "zwei", "eins" }, ClipHistory.Items);
+                Clipboard.SetText("geheim");
+                Assert.True(JobKit.Pump(() => !ClipHistory.Ignore, 5000));
+                Clipboard.SetText("zwei – Grüße");
+                Assert.True(JobKit.Pump(() => ClipHistory.Items.Count == 2, 5000));
+                Assert.Equal(new[] { "zwei – Grüße", "eins" }, ClipHistory.Items);
 
-                Sta(() => ClipHistory.CopyBack("eins"));
-                Assert.Equal(new[] { "eins", "zwei" }, ClipHistory.Items);
-                string now = null;
-                Sta(() => now = Clipboard.GetText());
-                Assert.Equal("eins", now);
-                Thread.Sleep(700);
+                ClipHistory.CopyBack("eins");
+                Assert.Equal(new[] { "eins", "zwei – Grüße" }, ClipHistory.Items);
+                Assert.Equal("eins", Clipboard.GetText());
+                JobKit.Pump(() => false, 700);
                 Assert.Equal(2, ClipHistory.Items.Count);
-                Assert.True(changed >= 3);
+                Assert.True(changed >= 3 && elsewhere == 0);
             }
             finally
             {
