@@ -38,6 +38,9 @@ namespace Norneto.Tests
                 {
                     var loop = new Loop();
                     SynchronizationContext.SetSynchronizationContext(loop);
+                    // Mono's WinForms context posts through one control, made on the thread that first
+                    // uses the context: here, not on a helper thread that a test starts and ends.
+                    new WindowsFormsSynchronizationContext();
                     using (var runner = new XunitTestAssemblyRunner(TestAssembly, testCases, DiagnosticMessageSink, sink, options))
                         loop.RunUntil(runner.RunAsync());
                 }) { Name = "UI" }.Start();
