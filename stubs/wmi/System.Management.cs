@@ -22,13 +22,12 @@ namespace System.Management {
 
     public class ManagementObject : ManagementBaseObject { }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable {
+    public class ManagementObjectCollection : IEnumerable {
         readonly List<ManagementObject> rows;
         internal ManagementObjectCollection(List<ManagementObject> rows) { this.rows = rows; }
 
         public ManagementObjectEnumerator GetEnumerator() { return new ManagementObjectEnumerator(rows); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-        public void Dispose() { }
 
         public class ManagementObjectEnumerator : IEnumerator, IDisposable {
             readonly List<ManagementObject> rows;
@@ -63,22 +62,18 @@ namespace System.Management {
             foreach (string line in File.ReadAllLines(path)) {
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
                 string[] f = line.Split('|');
-                if (f.Length < 2 || !Same(f[0], scope) || !string.Equals(f[1].Trim(), q.Groups[2].Value, StringComparison.OrdinalIgnoreCase)) continue;
+                if (f.Length < 2 || !string.Equals(f[0].Trim(), scope, StringComparison.OrdinalIgnoreCase) || !string.Equals(f[1].Trim(), q.Groups[2].Value, StringComparison.OrdinalIgnoreCase)) continue;
                 var row = new ManagementObject();
                 for (int i = 2; i < f.Length; i++) {
                     int eq = f[i].IndexOf('=');
                     if (eq < 0) continue;
                     string name = f[i].Substring(0, eq).Trim();
-                    if (wanted.Contains("*") || wanted.Exists(w => string.Equals(w, name, StringComparison.OrdinalIgnoreCase)))
+                    if (wanted.Exists(w => string.Equals(w, name, StringComparison.OrdinalIgnoreCase)))
                         row.Properties[name] = f[i].Substring(eq + 1).Trim();
                 }
                 rows.Add(row);
             }
             return new ManagementObjectCollection(rows);
-        }
-
-        static bool Same(string a, string b) {
-            return string.Equals(a.Trim().Replace(@"\\.\", ""), b.Trim().Replace(@"\\.\", ""), StringComparison.OrdinalIgnoreCase);
         }
 
         public void Dispose() { }
