@@ -155,8 +155,8 @@ namespace Norneto.Tests
                 Assert.False(Text<Label>(f, "Treiber & Temperaturen").UseMnemonic);
                 // With the heat warning on, the thermal zone's CPU reaches the temperature history.
                 CpuTemp.Wanted = true; CpuTemp.Start();
-                Assert.True(Pump(() => Txt(lp, "tempText").Contains("CPU: 62 °C")), Txt(lp, "tempText"));
-                CpuTemp.Wanted = false;
+                try { Assert.True(Pump(() => Txt(lp, "tempText").Contains("CPU: 62 °C")), Txt(lp, "tempText")); }
+                finally { CpuTemp.Wanted = false; }
 
                 Toggle ads = Get<Toggle[]>(lp, "tweakToggles")[0];
                 Assert.False(ads.On);
