@@ -174,7 +174,7 @@ namespace Norneto {
             return new Label {
                 Text = text, ForeColor = c, BackColor = Theme.Card,
                 Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size),
-                Bounds = r, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true
+                Bounds = r, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, UseMnemonic = false
             };
         }
 

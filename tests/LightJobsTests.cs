@@ -153,6 +153,7 @@ namespace Norneto.Tests
                 Assert.True(Pump(() => Txt(lp, "drvText") == "NVIDIA GeForce RTX 4070\nTreiber 591.44  ·  " + days + " Tage alt  ·  Update empfohlen"), Txt(lp, "drvText"));
                 Assert.Equal("https://www.nvidia.com/de-de/drivers/", DriverCheck.Url(Get<string>(lp, "drvVendor")));
                 Assert.False(Text<Label>(f, "Treiber & Temperaturen").UseMnemonic);
+                Assert.False(Text<Label>(f, "Keine Vorschläge & Tipps").UseMnemonic);
                 // With the heat warning on, the thermal zone's CPU reaches the temperature history.
                 CpuTemp.Wanted = true; CpuTemp.Start();
                 try { Assert.True(Pump(() => Txt(lp, "tempText").Contains("CPU: 62 °C")), Txt(lp, "tempText")); }
