@@ -7,6 +7,5 @@ root=$(pwd)
 export HOME=$(mktemp -d) XDG_CONFIG_HOME= MONO_IOMAP=all
 export XDG_CONFIG_HOME="$HOME/.config"
 export PATH="$root/stubs/bin:$PATH" NORNETO_NET_HOST=127.0.0.1
-export WIN32_STUB_LOG="$HOME/win32.log"
-cp stubs/asoundrc "$HOME/.asoundrc"
+export WIN32_STUB_LOG="$HOME/win32.log" ALSA_CONFIG_PATH="$root/stubs/asoundrc"
 exec xvfb-run -a dotnet test "$root/tests/Norneto.Tests.csproj" "$@"
