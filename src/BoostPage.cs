@@ -141,10 +141,10 @@ namespace Norneto
             // Sammel-Buttons sitzen unter dem scrollbaren Bereich der Optimierungs-Kachel
             var all = UiKit.AccentButton("Alle anwenden", new Rectangle(14, 398, 170, 34));
             // notify is false so that each tweak does not overwrite the feedback. One summary
-            // message is shown at the end.
-            all.Click += delegate { foreach (Tweak t in Boost.All) SetTweak(t, true, false); Done("Alles aktiv!"); };
+            // message is shown at the end, unless a tweak failed and left its error there.
+            all.Click += delegate { feedback.Text = ""; foreach (Tweak t in Boost.All) SetTweak(t, true, false); if (feedback.Text.Length == 0) Done("Alles aktiv!"); };
             var off = Theme.MakeButton("Alles rückgängig", new Rectangle(192, 398, 170, 34));
-            off.Click += delegate { foreach (Tweak t in Boost.All) SetTweak(t, false, false); Done("Original wiederhergestellt"); };
+            off.Click += delegate { feedback.Text = ""; foreach (Tweak t in Boost.All) SetTweak(t, false, false); if (feedback.Text.Length == 0) Done("Original wiederhergestellt"); };
             feedback = new Label
             {
                 ForeColor = Theme.Accent, BackColor = Theme.Card,

@@ -403,9 +403,9 @@ namespace Norneto {
                 // Double quotes are escaped so the script stays one -Command argument.
                 var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"" + script.Replace("\"","\\\"") + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 var p = Process.Start(psi);
-                // Output is read to the end before waiting, so a full pipe cannot block the child.
-                // Returns null if the process cannot be started.
-                try { var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(timeout); return o; }
+                // Both pipes are read while waiting, so a full pipe cannot block the child. Returns
+                // null if the process cannot be started or does not end within the timeout.
+                try { p.StandardError.ReadToEndAsync(); var o = p.StandardOutput.ReadToEndAsync(); return p.WaitForExit(timeout) ? o.Result : null; }
                 finally { if (p != null) p.Dispose(); }
             } catch { return null; }
         }

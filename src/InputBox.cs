@@ -476,7 +476,7 @@ namespace Norneto
 
         /// <summary>
         /// Step is write-only and animates over 260. Bar i fills while the position moves from i -
-        /// 1 to i, so Step 0 leaves every bar empty and Step = steps fills them all.
+        /// 1 to i, so Step 0 fills the first bar and Step = steps - 1 fills them all.
         /// </summary>
         public int Step { set { pos.To(value, 260); } }
 

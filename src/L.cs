@@ -54,8 +54,12 @@ namespace Norneto {
             foreach (Control c in root.Controls) Apply(c);
             // The handler is attached after the existing children have been walked. A control
             // added later, together with its own children, is hooked through its own Apply call.
-            root.ControlAdded += delegate (object s, ControlEventArgs e) { Apply(e.Control); };
+            // It is taken off first, so a control walked again still has it only once.
+            root.ControlAdded -= Added;
+            root.ControlAdded += Added;
         }
+
+        private static void Added(object s, ControlEventArgs e) { Apply(e.Control); }
 
         /// <summary>
         /// Each hooked control is mapped to its latest German text, not to the text it shows.

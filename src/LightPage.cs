@@ -1061,7 +1061,7 @@ namespace Norneto {
                 if (e.Button != MouseButtons.Left && e.Button != MouseButtons.Right) return;
                 // Pixel coordinates are converted to cell indices. Positions outside the 15x15
                 // grid are ignored.
-                int x = (int)(e.X / Cell), y = (int)(e.Y / Cell);
+                int x = (int)Math.Floor(e.X / Cell), y = (int)Math.Floor(e.Y / Cell);
                 if (x < 0 || y < 0 || x >= 15 || y >= 15) return;
                 // The left button sets a pixel and the right button clears it.
                 bool on = e.Button == MouseButtons.Left;

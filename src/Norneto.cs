@@ -226,7 +226,7 @@ internal static class BackgroundFX {
             float ly = cy + r * (0.15f + i * 0.15f), lh = 2f + i * 1.6f;
             g.FillRectangle(slat, sunRect.X, ly, sunRect.Width, lh);
           }
-        g.Clip = oldClip;
+        g.Clip = oldClip; oldClip.Dispose();
       }
       var gridCol = Theme.Mix(System.Drawing.Color.FromArgb(255, 60, 200), Theme.Accent, 0.35);
       using (var gridPen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(150, gridCol), 1.2f)) {
@@ -498,7 +498,7 @@ internal static class BackgroundFX {
           // The ellipse reaches far beyond the rectangle, so the fill is clipped to it.
           var oldClip = g.Clip; g.SetClip(b);
           g.FillPath(br, path);
-          g.Clip = oldClip;
+          g.Clip = oldClip; oldClip.Dispose();
         }
       }
     }

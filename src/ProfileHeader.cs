@@ -27,9 +27,11 @@ namespace Norneto {
             BackColor = Color.Transparent;
             Cursor = Cursors.Hand;
             hov = new Tween(this, 0f); sel = new Tween(this, 0f);
-            // The handler stays attached after the control is disposed, so the check keeps it from
-            // invalidating a disposed control.
-            ProfileStore.Changed += delegate { if (!IsDisposed) Invalidate(); };
+            // The handler is taken off the static event when the control is disposed, so the event
+            // keeps no disposed header alive.
+            EventHandler changed = delegate { if (!IsDisposed) Invalidate(); };
+            ProfileStore.Changed += changed;
+            Disposed += delegate { ProfileStore.Changed -= changed; };
         }
 
         protected override void OnPaint(PaintEventArgs e) {

@@ -57,7 +57,7 @@ namespace Norneto {
                     using (var accent = Looks.Brush(
                             new RectangleF(0, 0, w, 3), p.Look, 0f))
                         g.FillRectangle(accent, 0, 0, w, 3);
-                    g.Clip = oldClip;
+                    g.Clip = oldClip; oldClip.Dispose();
                 }
                 using (var border = new Pen(Color.FromArgb(110, stops[1])))
                     g.DrawPath(border, path);
@@ -74,13 +74,13 @@ namespace Norneto {
             float tw = w - tx - 18;
             string name = p.Username.Length > 0 ? p.Username : L.T("benutzername");
             using (var nameFont = new Font("Segoe UI Semibold", compact ? 16 : 20))
-            using (var nameBrush = new SolidBrush(Theme.Text)) {
+            using (var nameBrush = new SolidBrush(Theme.Text))
+            using (var nameFormat = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter }) {
                 // The name sits just above the vertical centre, so the badge row under it balances
                 // the text block around the middle.
                 float ny = h / 2f - nameFont.Height + 2;
                 g.DrawString(name, nameFont, nameBrush,
-                    new RectangleF(tx - 2, ny, tw, nameFont.Height + 4),
-                    new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter });
+                    new RectangleF(tx - 2, ny, tw, nameFont.Height + 4), nameFormat);
 
                 float by = ny + nameFont.Height + 6;
                 float bx = tx;

@@ -39,7 +39,8 @@ namespace Norneto
 
         public void Start()
         {
-            debounce.Stop();
+            // A new text outdates any answer still on its way.
+            debounce.Stop(); seq++;
             string name = box.Box.Text;
             // Names under 3 characters, the user's own current name, and an unconfigured server
             // are decided locally without a request.
@@ -109,11 +110,14 @@ namespace Norneto
             if (p.DisplayName.Length < 2) { done(L.T("Anzeigename: mindestens 2 Zeichen.")); return; }
             if (p.Username.Length < 3) { done(L.T("Benutzername: mindestens 3 Zeichen (a-z, 0-9, _ und .).")); return; }
             string code = LicenseStore.RawCode();
+            string oldUser = ProfileStore.Current != null ? ProfileStore.Current.Username : null;
             ThreadPool.QueueUserWorkItem(delegate(object _)
             {
-                // The old name is released before the new one is claimed.
+                // The old name is released before the new one is claimed. When the claim fails, the
+                // old name is claimed back, so the user keeps it.
                 if (releaseFirst != null) NameServer.Release(releaseFirst);
                 NameServer.Result r = NameServer.Claim(code, p.Username);
+                if (r != NameServer.Result.Ok && releaseFirst != null && oldUser != null) NameServer.Claim(releaseFirst, oldUser);
                 try
                 {
                     ui.BeginInvoke((Action)delegate

@@ -67,9 +67,11 @@ namespace Norneto
                 c.Controls.Add(stats[i]);
             }
 
-            // Static event, so it keeps a reference to the page. The IsDisposed check stops a
-            // disposed page from being refreshed.
-            ProfileStore.Changed += delegate { if (!IsDisposed) RefreshAll(); };
+            // Static event: the handler is taken off when the page is disposed, so the event keeps
+            // no disposed page alive.
+            EventHandler changed = delegate { if (!IsDisposed) RefreshAll(); };
+            ProfileStore.Changed += changed;
+            Disposed += delegate { ProfileStore.Changed -= changed; };
             RefreshAll();
         }
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using static Norneto.Tests.AppHarness;
@@ -21,6 +22,8 @@ namespace Norneto.Tests
         public void Dispose()
         {
             File.Delete(Path.Combine(Dir, "profile.dat"));
+            File.Delete(ProfileStore.AvatarPath);
+            ProfileStore.Avatar = null;
             LicenseStore.Remove();
             ProfileStore.Current = was;
         }
@@ -44,12 +47,16 @@ namespace Norneto.Tests
             Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", "Testspiel");
             PlayTime.Tick(5400);
             Environment.SetEnvironmentVariable("WIN32_STUB_FOREGROUND", null);
+            // A profile saved with a picture, read back as the program's start reads it.
+            using (var pic = new Bitmap(192, 192)) ProfileStore.Save(ProfileStore.Current, pic, false);
+            ProfileStore.Load();
             try
             {
                 using (var r = new PageRun(null))
                 {
                     var page = Show(r);
                     Assert.Same(ProfileStore.Current, Get<ProfileHero>(page, "hero").Profile);
+                    Assert.NotNull(Get<ProfileHero>(page, "hero").Avatar);
                     Assert.Equal("LIGHT", ProfileHero.BadgeText());
                     var tiles = Get<StatTile[]>(page, "stats");
                     Assert.Equal(new[] { "1 h 30 min", "1 h 30 min", "1 h 30 min", "Testspiel" }, tiles.Select(t => Get<string>(t, "value")));
@@ -103,6 +110,8 @@ namespace Norneto.Tests
                     Assert.True(Pump(() => File.ReadAllText(names).Contains("\"tester\": \"CODE-J2\""), 10000));
                     var page = Show(r);
                     ProfileEditForm edit = null;
+                    NameServer.Result shortened = NameServer.Result.Ok;
+                    int wait = 0;
                     Func<string, bool> type = name => { Get<InputBox>(edit, "userBox").Box.Text = name; return true; };
                     Func<NameServer.Result, bool> save = res =>
                     {
@@ -112,11 +121,15 @@ namespace Norneto.Tests
                         return true;
                     };
                     Steps(() => (edit = Application.OpenForms.OfType<ProfileEditForm>().FirstOrDefault()) != null && type("Vergeben"),
+                        // The check of "vergeben" is sent, then the name is shortened before its answer is in.
+                        () => { typeof(UsernameChecker).GetMethod("Run", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Get<UsernameChecker>(edit, "checker"), null); return type("ve"); },
+                        () => { if (++wait < 20) return false; shortened = Get<UsernameChecker>(edit, "checker").Last; return type("Vergeben"); },
                         () => save(NameServer.Result.Taken),
                         () => Get<Label>(edit, "error").Text == "Dieser Benutzername ist schon vergeben." && type("Neu.Name"),
                         () => save(NameServer.Result.Available));
                     Click(Find<FancyButton>(page, b => b.Text == "Benutzernamen ändern"));
 
+                    Assert.Equal(NameServer.Result.Invalid, shortened);
                     Assert.Equal(DialogResult.OK, edit.DialogResult);
                     Assert.Equal(new[] { "neu.name", "neu.name" }, new[] { ProfileStore.Current.Username, ProfileStore.Current.DisplayName });
                     Assert.Contains("Username=neu.name", File.ReadAllLines(Path.Combine(Dir, "profile.dat")));
