@@ -551,7 +551,9 @@ namespace Norneto
                     // Loops over every adapter. The last one wins unless an NVIDIA adapter is
                     // found, which ends the loop. With no adapters or a WMI error, the text stays
                     // "unbekannt".
-                    foreach (ManagementObject mo in s.Get())
+                    using (ManagementObjectCollection all = s.Get())
+                    foreach (ManagementObject mo in all)
+                    using (mo)
                     {
                         // Convert.ToString turns a null property into an empty string, so IndexOf
                         // below cannot fail.

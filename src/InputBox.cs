@@ -490,7 +490,7 @@ namespace Norneto
             for (int i = 0; i < steps; i++)
             {
                 RectangleF bar = new RectangleF(i * (w + gap), 0, w, Height);
-                // For example, a position of 1.5 gives bar 0 a state of 1 (clamped) and bar 1 a
+                // For example, a position of 0.5 gives bar 0 a state of 1 (clamped) and bar 1 a
                 // state of 0.5, so it is half filled.
                 float state = Math.Max(0f, Math.Min(1f, pos.Value - i + 1f));
                 using (GraphicsPath back = Theme.Round(bar, Height / 2f))

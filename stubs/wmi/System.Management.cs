@@ -11,23 +11,26 @@ using System.Text.RegularExpressions;
 [assembly: AssemblyVersion("4.0.0.0")]
 
 namespace System.Management {
-    public class ManagementBaseObject {
+    public class ManagementBaseObject : IDisposable {
         internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Null for a property the row lacks or the query did not select.</summary>
         public object this[string propertyName] {
             get { object v; return Properties.TryGetValue(propertyName, out v) ? v : null; }
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject { }
 
-    public class ManagementObjectCollection : IEnumerable {
+    public class ManagementObjectCollection : IEnumerable, IDisposable {
         readonly List<ManagementObject> rows;
         internal ManagementObjectCollection(List<ManagementObject> rows) { this.rows = rows; }
 
         public ManagementObjectEnumerator GetEnumerator() { return new ManagementObjectEnumerator(rows); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        public void Dispose() { }
 
         public class ManagementObjectEnumerator : IEnumerator, IDisposable {
             readonly List<ManagementObject> rows;
