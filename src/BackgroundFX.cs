@@ -540,15 +540,4 @@ internal static class BackgroundFX {
       g.SmoothingMode = old;
     }
 }
-abstract class Tweak {
-  public string Id;
-  public string Title;
-  public string Description;
-  public abstract bool IsActive();
-  /// <summary>
-  /// Apply and Revert are both handed a string map; each subclass decides what it stores there.
-  /// </summary>
-  public abstract void Apply(System.Collections.Generic.Dictionary<string, string> backups);
-  public abstract void Revert(System.Collections.Generic.Dictionary<string, string> backups);
-}
 }
