@@ -57,10 +57,8 @@ namespace Norneto
             {
                 List<Entry> found = Read();
                 int y = 0, on = 0;
-                foreach (Entry en in found)
+                foreach (Entry e in found)
                 {
-                    // Copied into a local because the toggle handler captures it.
-                    Entry e = en;
                     Panel p = new Panel { BackColor = Theme.Card, Bounds = new Rectangle(0, y, (int)(528 * s), (int)(48 * s)) };
                     p.Controls.Add(new Label { Text = e.Name, Font = new Font("Segoe UI Semibold", 9.5f * s), ForeColor = Theme.Text,
                         BackColor = Theme.Card, AutoEllipsis = true, Bounds = new Rectangle((int)(4 * s), (int)(3 * s), (int)(420 * s), (int)(22 * s)) });

@@ -231,7 +231,7 @@ namespace Norneto
             BuildGameMode();
 
             // Tabs 2 and 3 are only built when a LightPage instance exists.
-            if (LightPage.Instance != null) { LightPage.Instance.Build(2, this); LightPage.Instance.Build(3, this); }
+            if (LightPage.Instance != null) { LightPage.Instance.Build(LightPage.TabSystem, this); LightPage.Instance.Build(LightPage.TabNet, this); }
             // Runs only after every group exists, so that at first only the Tweaks controls are
             // shown.
             ShowTab(0);
@@ -251,7 +251,7 @@ namespace Norneto
             SuspendLayout();
             foreach (Control c in tweakGroup) c.Visible = index == 0;
             foreach (Control c in gameGroup) c.Visible = index == 1;
-            if (LightPage.Instance != null) { LightPage.Instance.Show(2, index == 2); LightPage.Instance.Show(3, index == 3); }
+            if (LightPage.Instance != null) { LightPage.Instance.Show(LightPage.TabSystem, index == 2); LightPage.Instance.Show(LightPage.TabNet, index == 3); }
             ResumeLayout();
             // Game mode status is polled once a second only while its tab is showing.
             if (index == 1) { RefreshGameMode(); gmTimer.Start(); }

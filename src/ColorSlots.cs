@@ -16,24 +16,21 @@ namespace Norneto {
         {
             // Invariant culture keeps '.' as the decimal mark, e.g. "1.5", so the ';' split and
             // the parse in Unpack work under any system locale.
-            CultureInfo c = System.Globalization.CultureInfo.InvariantCulture;
-            string ptr = ";";
-            double[] array = new double[12];
-            array[0] = s.Hue;
-            array[1] = s.Saturation;
-            array[2] = s.Vibrance;
-            array[3] = s.Red;
-            array[4] = s.Green;
-            array[5] = s.Blue;
-            array[6] = s.Brightness;
-            array[7] = s.Contrast;
-            array[8] = s.Temperature;
-            array[9] = s.Gamma;
-            array[10] = s.ShadowLift;
-            array[11] = s.HighlightCut;
-            return string.Join(ptr, Enumerable.ToArray<string>(Enumerable.Select<double, string>(array, (Func<double, string>)delegate (double v)				{
-						return v.ToString((IFormatProvider)c);
-					})));
+            CultureInfo c = CultureInfo.InvariantCulture;
+            double[] values = new double[12];
+            values[0] = s.Hue;
+            values[1] = s.Saturation;
+            values[2] = s.Vibrance;
+            values[3] = s.Red;
+            values[4] = s.Green;
+            values[5] = s.Blue;
+            values[6] = s.Brightness;
+            values[7] = s.Contrast;
+            values[8] = s.Temperature;
+            values[9] = s.Gamma;
+            values[10] = s.ShadowLift;
+            values[11] = s.HighlightCut;
+            return string.Join(";", values.Select(v => v.ToString(c)).ToArray());
 		}
 
         /// <summary>
@@ -46,35 +43,35 @@ namespace Norneto {
             {
                 return false;
             }
-            string[] array = code.Split(';');
+            string[] fields = code.Split(';');
             // Nine fields cover Hue to Temperature. Codes that hold only those still load, with
             // Gamma falling back to 100 and ShadowLift and HighlightCut to 0.
-            if (array.Length < 9)
+            if (fields.Length < 9)
             {
                 return false;
             }
-            double[] array2 = new double[12];
-            array2[9] = 100.0;
-            for (int i = 0; i < array.Length && i < 12; i++)
+            double[] values = new double[12];
+            values[9] = 100.0;
+            for (int i = 0; i < fields.Length && i < 12; i++)
             {
-                if (!double.TryParse(array[i], NumberStyles.Float, CultureInfo.InvariantCulture, out array2[i]))
+                if (!double.TryParse(fields[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]))
                 {
                     return false;
                 }
             }
             // Nothing is assigned until every field has parsed, so a bad code never half-applies.
-            s.Hue = array2[0];
-            s.Saturation = array2[1];
-            s.Vibrance = array2[2];
-            s.Red = array2[3];
-            s.Green = array2[4];
-            s.Blue = array2[5];
-            s.Brightness = array2[6];
-            s.Contrast = array2[7];
-            s.Temperature = array2[8];
-            s.Gamma = ((array.Length <= 9) ? 100.0 : array2[9]);
-            s.ShadowLift = ((array.Length <= 10) ? 0.0 : array2[10]);
-            s.HighlightCut = ((array.Length <= 11) ? 0.0 : array2[11]);
+            s.Hue = values[0];
+            s.Saturation = values[1];
+            s.Vibrance = values[2];
+            s.Red = values[3];
+            s.Green = values[4];
+            s.Blue = values[5];
+            s.Brightness = values[6];
+            s.Contrast = values[7];
+            s.Temperature = values[8];
+            s.Gamma = ((fields.Length <= 9) ? 100.0 : values[9]);
+            s.ShadowLift = ((fields.Length <= 10) ? 0.0 : values[10]);
+            s.HighlightCut = ((fields.Length <= 11) ? 0.0 : values[11]);
             return true;
         }
 	}
@@ -108,18 +105,17 @@ internal static class Presets
         s.Gamma = 100.0;
         s.ShadowLift = 0.0;
         s.HighlightCut = 0.0;
-        string text;
-        if ((text = name) != null)
+        if (name != null)
         {
-            if (!(text == "Lebendig"))
+            if (name != "Lebendig")
             {
-                if (!(text == "Pop"))
+                if (name != "Pop")
                 {
-                    if (!(text == "Video"))
+                    if (name != "Video")
                     {
-                        if (!(text == "Warm"))
+                        if (name != "Warm")
                         {
-                            if (!(text == "Klar"))
+                            if (name != "Klar")
                             {
                                 return;
                             }

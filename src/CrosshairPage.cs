@@ -9,7 +9,7 @@ namespace Norneto
     {
         private readonly Tile[] designs = new Tile[CrosshairRenderer.Names.Length];
         private readonly Swatch[] swatches = new Swatch[Palette.Length];
-        private readonly Tile[] slots = new Tile[8];
+        private readonly Tile[] slots = new Tile[Settings.SlotCount];
         private readonly IApp app;
         private readonly CrosshairPreview preview;
         private readonly Toggle toggle;
@@ -184,13 +184,13 @@ namespace Norneto
             tabs.Bounds = new Rectangle(290, 18, 210, 30);
             tabs.SelectedChanged += delegate
             {
-                bool base1 = tabs.SelectedIndex == 0;
-                foreach (Control c in baseGroup) { c.Visible = base1; }
-                LightPage.Instance.Show(1, tabs.SelectedIndex == 1);
+                bool showBase = tabs.SelectedIndex == 0;
+                foreach (Control c in baseGroup) { c.Visible = showBase; }
+                LightPage.Instance.Show(LightPage.TabCrosshair, tabs.SelectedIndex == 1);
                 Invalidate();
             };
             Controls.Add(tabs);
-            LightPage.Instance.Build(1, this);
+            LightPage.Instance.Build(LightPage.TabCrosshair, this);
         }
 
         private static Rectangle Cell(int column, int row)
@@ -300,8 +300,7 @@ namespace Norneto
             foreach (Swatch sw in swatches) { sw.Selected = sw.Value.ToArgb() == Spec.Argb; }
             for (int i = 0; i < slots.Length; i++)
             {
-                CrosshairSpec slot = CrosshairSpec.FromCode(S.Slots[i]);
-                slots[i].Spec = slot;
+                slots[i].Spec = CrosshairSpec.FromCode(S.Slots[i]);
             }
             bool was = loading;     // von außen gesetzt: den Wähler NICHT als Handklick schreiben
             loading = true;

@@ -371,10 +371,9 @@ namespace Norneto {
         public static void InstalledAsync(Action<List<string[]>> done) {
             ThreadPool.QueueUserWorkItem(_ => {
                 var found = new List<string[]>();
-                string raw = null;
                 // The callback runs on a pool thread. If PowerShell cannot be started, the list is
                 // empty.
-                raw = RunPs("Get-AppxPackage | ForEach-Object { $_.Name }", 20000);
+                string raw = RunPs("Get-AppxPackage | ForEach-Object { $_.Name }", 20000);
                 // Matching ignores case, and lines are trimmed, which also drops the \r of Windows
                 // line ends.
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -101,13 +101,13 @@ namespace Norneto
             tabs.Bounds = new Rectangle(378, 18, 210, 30);
             tabs.SelectedChanged += delegate
             {
-                bool base1 = tabs.SelectedIndex == 0;
-                foreach (Control c in baseGroup) { c.Visible = base1; }
-                LightPage.Instance.Show(5, tabs.SelectedIndex == 1);
+                bool showBase = tabs.SelectedIndex == 0;
+                foreach (Control c in baseGroup) { c.Visible = showBase; }
+                LightPage.Instance.Show(LightPage.TabDesign, tabs.SelectedIndex == 1);
                 Invalidate();
             };
             Controls.Add(tabs);
-            LightPage.Instance.Build(5, this);
+            LightPage.Instance.Build(LightPage.TabDesign, this);
         }
 
         private void SetAccent(Color c)

@@ -95,7 +95,7 @@ namespace Norneto
             Controls.Add(section);
 
             // Abschnitt 2 baut LightPage (Tab 4: Live-Wallpaper, Komfort, Zwischenablage).
-            if (LightPage.Instance != null) LightPage.Instance.Build(4, this);
+            if (LightPage.Instance != null) LightPage.Instance.Build(LightPage.TabComfort, this);
             RefreshState();
             ShowSection(0);
         }
@@ -124,7 +124,7 @@ namespace Norneto
             SuspendLayout();
             for (int g = 0; g < groups.Length; g++)
                 foreach (Control c in groups[g]) c.Visible = g == index;
-            if (LightPage.Instance != null) LightPage.Instance.Show(4, index == 2);
+            if (LightPage.Instance != null) LightPage.Instance.Show(LightPage.TabComfort, index == 2);
             ResumeLayout();
             Invalidate();
         }
@@ -144,7 +144,7 @@ namespace Norneto
             winTransparency.On = ReadTransparency();
             loading = false;
             undoButton.Enabled = DesktopCleaner.UndoCount > 0;
-            if (section != null && section.SelectedIndex == 2 && LightPage.Instance != null) LightPage.Instance.Show(4, true);
+            if (section != null && section.SelectedIndex == 2 && LightPage.Instance != null) LightPage.Instance.Show(LightPage.TabComfort, true);
         }
 
         private void Taskbar()

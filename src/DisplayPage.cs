@@ -167,7 +167,7 @@ namespace Norneto
             Time = new TimeSection(this, app, c => groups[2].Add(c));
             // The fourth segment ("✦ Light") has no entry in groups. Its content is built and
             // shown by LightPage.
-            if (LightPage.Instance != null) LightPage.Instance.Build(0, this);
+            if (LightPage.Instance != null) LightPage.Instance.Build(LightPage.TabDisplay, this);
 
             RefreshSlots();
             // ShowSection reads Monitor and Time, so it must come after both are created.
@@ -200,7 +200,7 @@ namespace Norneto
             Time.Showing = index == 2;
             // The time display is refreshed only when its section opens.
             if (index == 2) Time.Refresh();
-            if (LightPage.Instance != null) LightPage.Instance.Show(0, index == 3);
+            if (LightPage.Instance != null) LightPage.Instance.Show(LightPage.TabDisplay, index == 3);
             UpdateStatus();
             Invalidate();
         }

@@ -46,7 +46,7 @@ namespace Norneto
             // gets pulled to the nearest bound.
             strength = UiKit.Row(night, new Rectangle(6, 92, 560, 46),
                 "Stärke", 10, 100, 50, UiKit.Pct,
-                new Action(delegate { if (loading) return; S.NightStrength = (int)strength.Value; NightChanged(); }));
+                delegate { if (loading) return; S.NightStrength = (int)strength.Value; NightChanged(); });
 
             nightAuto = UiKit.Check("Automatisch nach Uhrzeit", new Point(16, 150), Theme.Card);
             nightAuto.CheckedChanged += delegate { if (!loading) { S.NightAuto = nightAuto.Checked; NightChanged(); } };
@@ -56,10 +56,10 @@ namespace Norneto
             // = 1260 minutes, and "Bis" defaults to 28 × 15 = 420.
             from = UiKit.Row(night, new Rectangle(6, 180, 560, 46), "Ab", 0, 95, 84,
                 delegate(double v) { return NightMode.Hm((int)v * 15); },
-                new Action(delegate { if (loading) return; S.NightFrom = (int)from.Value * 15; NightChanged(); }));
+                delegate { if (loading) return; S.NightFrom = (int)from.Value * 15; NightChanged(); });
             to = UiKit.Row(night, new Rectangle(6, 228, 560, 46), "Bis", 0, 95, 28,
                 delegate(double v) { return NightMode.Hm((int)v * 15); },
-                new Action(delegate { if (loading) return; S.NightTo = (int)to.Value * 15; NightChanged(); }));
+                delegate { if (loading) return; S.NightTo = (int)to.Value * 15; NightChanged(); });
 
             var discord = UiKit.AddCard(page, "Discord-Status", new Rectangle(16, 396, 572, 150), null);
             register(discord);

@@ -36,7 +36,7 @@ namespace Norneto {
                 if (hidTaskbar) SetTaskbarState(TaskbarState() & ~ABS_AUTOHIDE);
                 if (mutedToasts) {
                     if (toastBefore is int) Registry.SetValue(ToastKey, "ToastEnabled", toastBefore, RegistryValueKind.DWord);
-                    else using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\PushNotifications", true)) if (k != null) k.DeleteValue("ToastEnabled", false);
+                    else using (RegistryKey k = Registry.CurrentUser.OpenSubKey(GameMode.ToastKey, true)) if (k != null) k.DeleteValue("ToastEnabled", false);
                     Broadcast();
                 }
                 hidTaskbar = mutedToasts = false;

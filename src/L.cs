@@ -144,7 +144,7 @@ namespace Norneto {
         /// </summary>
         static L() {
             // ── feste Texte (kurz und vollständig) ─────────────────────────────
-            string[] T = {
+            string[] texts = {
                 // Menü/Seiten
                 "MENÜ","MENU","ALLGEMEIN","GENERAL","STATUS","STATUS","GAMING","GAMING","SYSTEM","SYSTEM",
                 "NORNETO","NORNETO",
@@ -322,13 +322,12 @@ namespace Norneto {
                 "Schick deinem Käufer nur den Code – seinen Namen wählt er selbst.","Just send your buyer the code – they choose their own name.",
                 "Code kopiert!","Code copied!","Aus Liste entfernen","Remove from list","Erstellt","Created","Notiz","Note","Dauer","Duration","Lifetime","Lifetime","1 Monat","1 month","1 Tag","1 day",
                 "Farben ausschalten","Turn colors off","Farben einschalten","Turn colors on","Crosshair verstecken","Hide crosshair","Crosshair zeigen","Show crosshair"};
-            // Inside this constructor, T means the local array, not the method. The entries
-            // alternate German and English. The i + 1 bound drops a trailing unpaired entry
-            // instead of reading past the end.
-            for (int i = 0; i + 1 < T.Length; i += 2) Add(T[i], T[i + 1]);
+            // The entries alternate German and English. The i + 1 bound drops a trailing unpaired
+            // entry instead of reading past the end.
+            for (int i = 0; i + 1 < texts.Length; i += 2) Add(texts[i], texts[i + 1]);
 
             // ── hintere Satzbausteine (längste zuerst, damit Strg+Alt+Shift vor Strg+Alt greift)
-            string[] P = {
+            string[] parts = {
                 "Strg + Alt + Shift","Ctrl + Alt + Shift","Strg + Alt","Ctrl + Alt","Strg+Alt+Shift","Ctrl+Alt+Shift","Strg+Alt","Ctrl+Alt",
                 "zeigt/versteckt es.","shows/hides it.","zeigt/versteckt sie.","shows/hides it.","Pixelgenau und symmetrisch.","Pixel-perfect and symmetrical.",
                 "Kleine Anzeige in der Bildschirmecke.","Small overlay in a screen corner.",
@@ -352,8 +351,8 @@ namespace Norneto {
             };
             // Same pairing as above. Leading and trailing spaces in these keys are part of the
             // match, as in " Tage)" and " Hz stellen".
-            for (int i = 0; i + 1 < P.Length; i += 2)
-                phrases.Add(new KeyValuePair<string, string>(P[i], P[i + 1]));
+            for (int i = 0; i + 1 < parts.Length; i += 2)
+                phrases.Add(new KeyValuePair<string, string>(parts[i], parts[i + 1]));
             // The list is sorted by key length, longest first, because T applies fragments in list
             // order to an already partly replaced string. For example, "Bildwiederholrate: nur 60
             // Hz – möglich sind 144" becomes "Refresh rate: only 60 Hz – possible: 144". If the

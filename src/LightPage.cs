@@ -398,7 +398,7 @@ namespace Norneto {
             devB.SelectedIndexChanged += delegate { if (!filling && devB.SelectedItem != null) { S.AudioB = ((AudioSwitch.Device)devB.SelectedItem).Id; S.Save(); } };
             c.Controls.Add(devB);
             Button go = UiKit.AccentButton("Jetzt wechseln", new Rectangle(14, 204, 150, 34));
-            go.Click += delegate { DoToggle(false); };
+            go.Click += delegate { ToggleAudio(false); };
             c.Controls.Add(go);
             Button scan = Theme.MakeButton("Liste aktualisieren", new Rectangle(174, 204, 160, 34));
             scan.Click += delegate { FillDevices(); };
@@ -456,7 +456,7 @@ namespace Norneto {
             else if (b.Items.Count > 0) b.SelectedIndex = 0;
         }
 
-        public void DoToggle(bool fromHotkey) {
+        public void ToggleAudio(bool fromHotkey) {
             // Also called from the global hotkey, so the licence is checked here and not only in
             // the UI.
             if (!Unlocked) return;
@@ -609,9 +609,9 @@ namespace Norneto {
             Card c = LCard("Monitor direkt steuern", new Rectangle(16, 84, 572, 250), "");
             // Slider changes are sent to the monitor only when the user makes them. monLoading
             // blocks the echo while values read from the monitor are being filled in.
-            monB = UiKit.Row(c, new Rectangle(6, 40, 560, 46), "Helligkeit (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(16, (int)monB.Value); });
-            monC = UiKit.Row(c, new Rectangle(6, 88, 560, 46), "Kontrast (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(18, (int)monC.Value); });
-            monS = UiKit.Row(c, new Rectangle(6, 136, 560, 46), "Schärfe (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(135, (int)monS.Value); });
+            monB = UiKit.Row(c, new Rectangle(6, 40, 560, 46), "Helligkeit (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(Ddc.Brightness, (int)monB.Value); });
+            monC = UiKit.Row(c, new Rectangle(6, 88, 560, 46), "Kontrast (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(Ddc.Contrast, (int)monC.Value); });
+            monS = UiKit.Row(c, new Rectangle(6, 136, 560, 46), "Schärfe (im Monitor)", 0, 100, 50, UiKit.Pct, delegate { if (!monLoading) Ddc.Set(Ddc.Sharpness, (int)monS.Value); });
             monState = Lbl("", new Rectangle(14, 190, 544, 56), Theme.Muted, 8.5f, false);
             c.Controls.Add(monState);
 
@@ -675,17 +675,17 @@ namespace Norneto {
             ram.Controls.Add(ramState);
             ram.Controls.Add(Lbl("Gegen Ruckler nach langem Spielen: gibt Speicher frei, den Windows nur „vorsorglich“ belegt.", new Rectangle(14, 78, 544, 22), Theme.Muted, 8.5f, false));
 
-            Card den = LCard("Windows-Debloat", new Rectangle(16, 206, 572, 290), "");
+            Card debloatCard = LCard("Windows-Debloat", new Rectangle(16, 206, 572, 290), "");
             tweakToggles = new Toggle[Debloat.Tweaks.Length];
             for (int i = 0; i < Debloat.Tweaks.Length; i++) {
                 // Declared inside the loop body, so each toggle handler gets its own tweak.
                 Debloat.Tweak t = Debloat.Tweaks[i];
-                tweakToggles[i] = Row(den, 40 + i * 40, t.Title, t.Desc, delegate(bool on) { Debloat.Set(t, on, S); });
+                tweakToggles[i] = Row(debloatCard, 40 + i * 40, t.Title, t.Desc, delegate(bool on) { Debloat.Set(t, on, S); });
             }
             Button rm = Theme.MakeButton("Vorinstallierte Apps entfernen …", new Rectangle(14, 246, 260, 32));
             rm.Click += delegate { AppRemover.Open(hosts[TabSystem].FindForm()); };
-            den.Controls.Add(rm);
-            den.Controls.Add(Lbl("Alles umkehrbar (Schalter aus).", new Rectangle(284, 246, 274, 32), Theme.Muted, 8.5f, false));
+            debloatCard.Controls.Add(rm);
+            debloatCard.Controls.Add(Lbl("Alles umkehrbar (Schalter aus).", new Rectangle(284, 246, 274, 32), Theme.Muted, 8.5f, false));
 
             Card d = LCard("Treiber & Temperaturen", new Rectangle(16, 508, 572, 196), "");
             drvText = Lbl("", new Rectangle(14, 36, 380, 44), Theme.Text, 9f, false);
@@ -793,7 +793,7 @@ namespace Norneto {
             Button clear = Theme.MakeButton("Leeren", new Rectangle(300, 132, 124, 32));
             // Clearing replaces the array with a fresh 15x15 grid. The size must match PixelGrid's
             // fixed 15 cells.
-            clear.Click += delegate { pixels.Px = new bool[15, 15]; pixels.Invalidate(); };
+            clear.Click += delegate { pixels.Px = new bool[CrosshairPixels.Grid, CrosshairPixels.Grid]; pixels.Invalidate(); };
             Button def = Theme.MakeButton("Standard", new Rectangle(434, 132, 124, 32));
             def.Click += delegate { pixels.Px = CrosshairPixels.Default(); pixels.Invalidate(); };
             c.Controls.Add(clear); c.Controls.Add(def);
@@ -1013,7 +1013,7 @@ namespace Norneto {
                     if (data[i] < 0) continue;
                     // The x scale is fixed at 720 samples across the width. Samples beyond index
                     // 719 would be drawn past the right edge.
-                    float x = i * (Width - 1) / 719f;
+                    float x = i * (Width - 1) / (TempLog.Max - 1f);
                     // Values are clamped to 20..100 °C. Negative samples are dropped, so the line
                     // joins the points on either side of a gap.
                     float y = Height - 4 - Math.Max(0, Math.Min(80, data[i] - 20)) / 80f * (Height - 8);
@@ -1038,7 +1038,7 @@ namespace Norneto {
             /// Cells are square and based on the shorter side. For 272 px this gives about 18.1 px
             /// per cell.
             /// </summary>
-            float Cell { get { return Math.Min(Width, Height) / 15f; } }
+            float Cell { get { return Math.Min(Width, Height) / (float)CrosshairPixels.Grid; } }
 
             protected override void OnPaint(PaintEventArgs e) {
                 Graphics g = e.Graphics;
@@ -1046,13 +1046,13 @@ namespace Norneto {
                 using (SolidBrush bg = new SolidBrush(Theme.Mix(Theme.Card, Theme.Back, 0.6))) g.FillRectangle(bg, ClientRectangle);
                 using (SolidBrush b = new SolidBrush(Theme.Accent))
                 using (Pen grid = new Pen(Color.FromArgb(35, Theme.Muted)))
-                    for (int x = 0; x < 15; x++)
-                        for (int y = 0; y < 15; y++) {
+                    for (int x = 0; x < CrosshairPixels.Grid; x++)
+                        for (int y = 0; y < CrosshairPixels.Grid; y++) {
                             if (Px[x, y]) g.FillRectangle(b, x * s + 1, y * s + 1, s - 2, s - 2);
                             g.DrawRectangle(grid, x * s, y * s, s, s);
                         }
                 // Mittelpunkt markieren
-                int mid = 7;
+                int mid = CrosshairPixels.Grid / 2;
                 // Cell (7, 7) is the centre of the 15x15 grid.
                 using (Pen p = new Pen(Color.FromArgb(90, Theme.Muted))) g.DrawRectangle(p, mid * s, mid * s, s, s);
             }
@@ -1062,7 +1062,7 @@ namespace Norneto {
                 // Pixel coordinates are converted to cell indices. Positions outside the 15x15
                 // grid are ignored.
                 int x = (int)Math.Floor(e.X / Cell), y = (int)Math.Floor(e.Y / Cell);
-                if (x < 0 || y < 0 || x >= 15 || y >= 15) return;
+                if (x < 0 || y < 0 || x >= CrosshairPixels.Grid || y >= CrosshairPixels.Grid) return;
                 // The left button sets a pixel and the right button clears it.
                 bool on = e.Button == MouseButtons.Left;
                 // Skips the repaint when the cell already has that state, which happens often

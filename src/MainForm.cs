@@ -249,7 +249,7 @@ namespace Norneto {
             claimTimer.Start();
 
             if (JustUpdated)
-                tray.ShowBalloonTip(4000, "Norneto", L.T("Norneto wurde aktualisiert auf") + " v5.29", ToolTipIcon.Info);
+                tray.ShowBalloonTip(4000, "Norneto", L.T("Norneto wurde aktualisiert auf") + " " + Version, ToolTipIcon.Info);
         }
 
         private void CheckForUpdates(bool manual) {
@@ -306,7 +306,7 @@ namespace Norneto {
             profileHeader = new ProfileHeader { Bounds = new Rectangle(8, 8, 180, 56) };
             profileHeader.Badge = () => badge.Text;
             // IndexOf finds the profile page at index 5, even though its nav button is hidden.
-            profileHeader.OpenProfilePage = delegate { ShowPage(System.Array.IndexOf(pages, (Control)profilePage)); };
+            profileHeader.OpenProfilePage = delegate { ShowPage(Array.IndexOf(pages, profilePage)); };
             badge.TextChanged += delegate { profileHeader.Invalidate(); };
             sidebar.Controls.Add(profileHeader);
             sidebar.Controls.Add(SectionLabel("GAMING", 70));
@@ -362,13 +362,13 @@ namespace Norneto {
                 navs[i].Selected = i == index;
             }
             shownIndex = index;
-            if (pages[index] == (Control)boostPage) boostPage.RefreshState();
-            if (pages[index] == (Control)profilePage) profilePage.RefreshAll();
-            if (profileHeader != null) profileHeader.Selected = (pages[index] == (Control)profilePage);
-            if (pages[index] == (Control)resolutionPage) resolutionPage.RefreshState();
-            if (pages[index] == (Control)desktopPage) desktopPage.RefreshState();
-            if (pages[index] == (Control)displayPage && displayPage.Time.Showing) displayPage.Time.Refresh();
-            if (pages[index] == (Control)settingsPage && settingsPage.Extras.Showing) settingsPage.Extras.RefreshState();
+            if (pages[index] == boostPage) boostPage.RefreshState();
+            if (pages[index] == profilePage) profilePage.RefreshAll();
+            if (profileHeader != null) profileHeader.Selected = (pages[index] == profilePage);
+            if (pages[index] == resolutionPage) resolutionPage.RefreshState();
+            if (pages[index] == desktopPage) desktopPage.RefreshState();
+            if (pages[index] == displayPage && displayPage.Time.Showing) displayPage.Time.Refresh();
+            if (pages[index] == settingsPage && settingsPage.Extras.Showing) settingsPage.Extras.RefreshState();
         }
 
         public void ApplyColors() {
@@ -844,7 +844,7 @@ namespace Norneto {
                     delegate(string name) { displayPage.ApplyPreset(name); });
                 if (id == HotkeyMic && settings.MicHotkeyOn) GamingSection.ToggleMic();
                 // Alle folgenden Tasten gelten nur für freigeschaltetes Norneto.
-                if (id == HotkeyAudio && settings.AudioHotkeyOn && lightPage != null) lightPage.DoToggle(true);
+                if (id == HotkeyAudio && settings.AudioHotkeyOn && lightPage != null) lightPage.ToggleAudio(true);
                 if (id == HotkeyHdr && settings.HdrHotkeyOn && lightPage != null) lightPage.ToggleHdr(true);
                 if (id == HotkeyFocus && settings.FocusHotkeyOn && lightPage != null) lightPage.ToggleFocus();
                 if (id == HotkeyVolUp && settings.VolHotkeyOn && lightPage != null) lightPage.ChangeVolume(+1, true);

@@ -237,7 +237,7 @@ namespace Norneto
 
         // ----------------- Anzeige -----------------
 
-        public static GraphicsPath AvatarPath2(RectangleF r, int shape)
+        public static GraphicsPath ShapePath(RectangleF r, int shape)
         {
             if (shape == 1) { GraphicsPath p = new GraphicsPath(); p.AddEllipse(r); return p; }
             // The corner radius is 28% of the width, for example 28 for a width of 100.
@@ -256,13 +256,13 @@ namespace Norneto
                 // The ring area reaches rw+2 beyond r on each side. Filling r inflated by 2 with
                 // the cutout colour then leaves a 2 px gap and a ring rw wide.
                 RectangleF big = RectangleF.Inflate(r, rw + 2, rw + 2);
-                using (GraphicsPath gp = AvatarPath2(big, shape))
+                using (GraphicsPath gp = ShapePath(big, shape))
                 using (LinearGradientBrush b = Looks.Brush(big, look, 45)) g.FillPath(b, gp);
                 // freigestanzt sieht der Ring "abgesetzt" aus
-                using (GraphicsPath gp2 = AvatarPath2(RectangleF.Inflate(r, 2, 2), shape))
+                using (GraphicsPath gp2 = ShapePath(RectangleF.Inflate(r, 2, 2), shape))
                 using (SolidBrush b = new SolidBrush(cutout)) g.FillPath(b, gp2);
             }
-            using (GraphicsPath gp = AvatarPath2(r, shape))
+            using (GraphicsPath gp = ShapePath(r, shape))
             {
                 if (img != null)
                 {

@@ -30,9 +30,9 @@ namespace Norneto {
             };
             Controls.Add(title);
             MakeDraggable(title); MakeDraggable(this);
-            ChromeButton close2 = new ChromeButton("✕", true) { Location = new Point(378, 12) };
-            close2.Click += delegate { Close(); };
-            Controls.Add(close2);
+            ChromeButton close = new ChromeButton("✕", true) { Location = new Point(378, 12) };
+            close.Click += delegate { Close(); };
+            Controls.Add(close);
             Controls.Add(new Label {
                 Text = "Jeder Name gibt es nur einmal.",
                 ForeColor = Theme.Muted, AutoSize = true, Location = new Point(25, 54)

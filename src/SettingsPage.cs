@@ -172,7 +172,7 @@ namespace Norneto
             Gaming = new GamingSection(this, app, stats, c => groups[2].Add(c));
             Autostart = new AutostartSection(this, c => groups[3].Add(c));
             // Section 4 is built into LightPage slot 6, the same slot ShowSection shows and hides.
-            if (LightPage.Instance != null) LightPage.Instance.Build(6, this);
+            if (LightPage.Instance != null) LightPage.Instance.Build(LightPage.TabAudio, this);
             ShowSection(0);
         }
 
@@ -197,7 +197,7 @@ namespace Norneto
             Autostart.Showing = index == 3;
             if (index == 3) Autostart.Fill();
             if (LightPage.Instance != null)
-                LightPage.Instance.Show(6, index == 4);
+                LightPage.Instance.Show(LightPage.TabAudio, index == 4);
             Invalidate();
         }
 
