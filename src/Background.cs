@@ -75,8 +75,7 @@ namespace Norneto
             {
                 // The backdrop is laid out at the parent's width, but never narrower than the
                 // panel, and the panel shows only its left slice; the bitmap size clips the rest.
-                Size full0 = new Size(Math.Max(full, Width), Height);
-                BackgroundFX.Paint(g, new Rectangle(0, 0, full0.Width, full0.Height));
+                BackgroundFX.Paint(g, new Rectangle(0, 0, Math.Max(full, Width), Height));
                 BackgroundFX.Tint(g, ClientRectangle);
                 using (var tint = new SolidBrush(Color.FromArgb(45, Theme.Side)))
                     g.FillRectangle(tint, ClientRectangle);
@@ -343,10 +342,10 @@ namespace Norneto
             // soft halo + gradient fill + glossy top highlight
             for (int i = 3; i >= 1; i--)
             {
-                RectangleF g2 = RectangleF.Inflate(pill, i * 0.9f, i * 0.9f);
-                using (var gp = Theme.Round(g2, g2.Height / 2f))
-                using (var gp2 = new Pen(Color.FromArgb(14 + (4 - i) * 14, Theme.Accent), 1.3f))
-                    g.DrawPath(gp2, gp);
+                RectangleF halo = RectangleF.Inflate(pill, i * 0.9f, i * 0.9f);
+                using (var haloPath = Theme.Round(halo, halo.Height / 2f))
+                using (var haloPen = new Pen(Color.FromArgb(14 + (4 - i) * 14, Theme.Accent), 1.3f))
+                    g.DrawPath(haloPen, haloPath);
             }
             using (var pp = Theme.Round(pill, pill.Height / 2f))
             {

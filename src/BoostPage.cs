@@ -522,13 +522,13 @@ namespace Norneto
             }
 
             // >= also treats a current rate above the reported maximum as the maximum.
-            bool max = current >= maxHz;
-            hzLabel.Text = max
+            bool atMax = current >= maxHz;
+            hzLabel.Text = atMax
                 ? "Bildwiederholrate: " + current + " Hz  ✓  (Maximum)"
                 : "Bildwiederholrate: nur " + current + " Hz – möglich sind " + maxHz + " Hz!";
-            hzLabel.ForeColor = max ? Theme.Accent : Color.FromArgb(255, 190, 70);
+            hzLabel.ForeColor = atMax ? Theme.Accent : Color.FromArgb(255, 190, 70);
             hzButton.Text = "Auf " + maxHz + " Hz stellen";
-            hzButton.Visible = !max;
+            hzButton.Visible = !atMax;
         }
 
         private void Done(string text)

@@ -190,11 +190,11 @@ namespace Norneto {
             try {
                 bool any = false, on = false;
                 foreach (var t in Targets()) {
-                    int i = Info(t);
+                    int info = Info(t);
                     // -1 and 0 are both skipped; only targets with the supported bit count.
-                    if (i <= 0 || (i & 1) == 0) continue;
+                    if (info <= 0 || (info & 1) == 0) continue;
                     // HDR counts as on when any supported target has it on.
-                    any = true; if ((i & 2) != 0) on = true;
+                    any = true; if ((info & 2) != 0) on = true;
                 }
                 return any ? (bool?)on : null;
             } catch { return null; }
@@ -208,8 +208,8 @@ namespace Norneto {
                 // setup ends fully off.
                 bool next = !cur.Value; bool ok = false;
                 foreach (var t in Targets()) {
-                    int i = Info(t);
-                    if (i <= 0 || (i & 1) == 0) continue;
+                    int info = Info(t);
+                    if (info <= 0 || (info & 1) == 0) continue;
                     ok |= SetState(t, next);
                 }
                 // null when no target accepted the change.

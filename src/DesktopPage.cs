@@ -35,20 +35,20 @@ namespace Norneto
             Card tb = UiKit.AddCard(this, "Durchsichtige Taskleiste", new Rectangle(16, 84, 572, 356), null);
             tb.Controls.Add(Lbl("Einschalten", new Rectangle(14, 40, 400, 26), Theme.Text, true));
             tbToggle = new Toggle { Location = new Point(486, 38) };
-            tbToggle.Toggled += delegate { S.TbOn = tbToggle.On; Taskbar(); };
+            tbToggle.Toggled += delegate { S.TbOn = tbToggle.On; ApplyTaskbar(); };
             tb.Controls.Add(tbToggle);
             tb.Controls.Add(Lbl("Look", new Rectangle(14, 80, 120, 30), Theme.Text, true));
             // Index = TbMode: 0 klar, 1 Blur, 2 Acryl, 3 Farbe.
             tbMode = new Segmented("Transparent", "Blur", "Acryl", "Farbe") { Bounds = new Rectangle(134, 80, 424, 30) };
-            tbMode.SelectedChanged += delegate { S.TbMode = tbMode.SelectedIndex; Taskbar(); };
+            tbMode.SelectedChanged += delegate { S.TbMode = tbMode.SelectedIndex; ApplyTaskbar(); };
             tb.Controls.Add(tbMode);
             tbOpacity = UiKit.Row(tb, new Rectangle(6, 120, 560, 46), "Deckkraft (Acryl / Farbe)", 0, 100, 40, UiKit.Pct,
-                delegate { if (!loading) { S.TbOpacity = (int)Math.Round(tbOpacity.Value); Taskbar(); } });
+                delegate { if (!loading) { S.TbOpacity = (int)Math.Round(tbOpacity.Value); ApplyTaskbar(); } });
             tbAccent = UiKit.Check("Akzentfarbe statt Schwarz", new Point(16, 176), Theme.Card);
-            tbAccent.CheckedChanged += delegate { if (!loading) { S.TbAccent = tbAccent.Checked; Taskbar(); } };
+            tbAccent.CheckedChanged += delegate { if (!loading) { S.TbAccent = tbAccent.Checked; ApplyTaskbar(); } };
             tb.Controls.Add(tbAccent);
             tbMaxNormal = UiKit.Check("Normal, wenn ein Fenster maximiert ist", new Point(16, 206), Theme.Card);
-            tbMaxNormal.CheckedChanged += delegate { if (!loading) { S.TbMaxNormal = tbMaxNormal.Checked; Taskbar(); } };
+            tbMaxNormal.CheckedChanged += delegate { if (!loading) { S.TbMaxNormal = tbMaxNormal.Checked; ApplyTaskbar(); } };
             tb.Controls.Add(tbMaxNormal);
             tb.Controls.Add(Lbl("Wird beim Beenden von Norneto automatisch wieder normal.", new Rectangle(14, 240, 544, 22), Theme.Muted, false));
             if (IsWindows11())
@@ -147,7 +147,7 @@ namespace Norneto
             if (section != null && section.SelectedIndex == 2 && LightPage.Instance != null) LightPage.Instance.Show(LightPage.TabComfort, true);
         }
 
-        private void Taskbar()
+        private void ApplyTaskbar()
         {
             if (loading) return;
             S.Save();

@@ -37,25 +37,25 @@ namespace Norneto
             page.Controls.Add(Toggle);
             register(Toggle);
 
-            Card a = UiKit.AddCard(page, "Vorschau", new Rectangle(16, 84, 572, 130), null);
-            register(a);
+            Card previewCard = UiKit.AddCard(page, "Vorschau", new Rectangle(16, 84, 572, 130), null);
+            register(previewCard);
             preview = new StatsPreview();
             preview.Bounds = new Rectangle(14, 38, 544, 80);
             preview.Settings = app.Settings;
             preview.Stats = stats;
-            a.Controls.Add(preview);
+            previewCard.Controls.Add(preview);
 
-            Card b = UiKit.AddCard(page, "Anzeigen", new Rectangle(16, 226, 572, 110), null);
-            register(b);
-            gpuTemp = Check(b, "GPU-Temperatur", 16, 40);
-            gpuLoad = Check(b, "GPU-Auslastung", 200, 40);
-            cpu = Check(b, "CPU-Auslastung", 384, 40);
-            ram = Check(b, "Arbeitsspeicher (RAM)", 16, 72);
-            clock = Check(b, "Uhrzeit", 200, 72);
-            ping = Check(b, "Ping (Internet)", 384, 72);
+            Card showCard = UiKit.AddCard(page, "Anzeigen", new Rectangle(16, 226, 572, 110), null);
+            register(showCard);
+            gpuTemp = Check(showCard, "GPU-Temperatur", 16, 40);
+            gpuLoad = Check(showCard, "GPU-Auslastung", 200, 40);
+            cpu = Check(showCard, "CPU-Auslastung", 384, 40);
+            ram = Check(showCard, "Arbeitsspeicher (RAM)", 16, 72);
+            clock = Check(showCard, "Uhrzeit", 200, 72);
+            ping = Check(showCard, "Ping (Internet)", 384, 72);
 
-            Card c = UiKit.AddCard(page, "Position und Größe", new Rectangle(16, 348, 572, 182), null);
-            register(c);
+            Card layoutCard = UiKit.AddCard(page, "Position und Größe", new Rectangle(16, 348, 572, 182), null);
+            register(layoutCard);
             corner = new Segmented(new string[] { "Oben links", "Oben rechts", "Unten links", "Unten rechts" });
             corner.Bounds = new Rectangle(14, 40, 544, 32);
             // Not checked against loading. If the event fires during LoadFromSettings, the clamped
@@ -64,19 +64,19 @@ namespace Norneto
             size = new Segmented(new string[] { "Klein", "Mittel", "Groß" });
             size.Bounds = new Rectangle(14, 82, 300, 32);
             size.SelectedChanged += delegate { S.MonitorSize = size.SelectedIndex; Changed(); };
-            c.Controls.Add(corner);
-            c.Controls.Add(size);
-            opacity = UiKit.Row(c, new Rectangle(6, 124, 560, 46), "Deckkraft", 30, 100, 90, UiKit.Pct, delegate
+            layoutCard.Controls.Add(corner);
+            layoutCard.Controls.Add(size);
+            opacity = UiKit.Row(layoutCard, new Rectangle(6, 124, 560, 46), "Deckkraft", 30, 100, 90, UiKit.Pct, delegate
             {
                 if (loading) return;
                 S.MonitorOpacity = (int)opacity.Value;
                 Changed();
             });
 
-            Card d = UiKit.AddCard(page, "Optionen", new Rectangle(16, 542, 572, 104), null);
-            register(d);
-            gameOnly = Check(d, "Nur im Spiel zeigen (Spiel wird auf der Crosshair-Seite gewählt)", 16, 40);
-            d.Controls.Add(new Label { Text = "Werte von Windows und dem NVIDIA-Treiber. Ping = dein Internet (1.1.1.1), nicht der Spielserver.", ForeColor = Theme.Muted, BackColor = Theme.Card, Bounds = new Rectangle(16, 70, 540, 22) });
+            Card optionsCard = UiKit.AddCard(page, "Optionen", new Rectangle(16, 542, 572, 104), null);
+            register(optionsCard);
+            gameOnly = Check(optionsCard, "Nur im Spiel zeigen (Spiel wird auf der Crosshair-Seite gewählt)", 16, 40);
+            optionsCard.Controls.Add(new Label { Text = "Werte von Windows und dem NVIDIA-Treiber. Ping = dein Internet (1.1.1.1), nicht der Spielserver.", ForeColor = Theme.Muted, BackColor = Theme.Card, Bounds = new Rectangle(16, 70, 540, 22) });
 
             LoadFromSettings();
         }

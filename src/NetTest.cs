@@ -61,7 +61,7 @@ namespace Norneto {
             public int Ms = -1;
         }
 
-        static readonly string[][] List = {
+        static readonly string[][] RegionCodes = {
             new[] { "Frankfurt", "eu-central-1" }, new[] { "Paris", "eu-west-3" }, new[] { "London", "eu-west-2" },
             new[] { "Irland", "eu-west-1" }, new[] { "Stockholm", "eu-north-1" }, new[] { "Mailand", "eu-south-1" },
             new[] { "Bahrain", "me-south-1" }, new[] { "USA Ost", "us-east-1" }, new[] { "USA West", "us-west-1" },
@@ -69,7 +69,7 @@ namespace Norneto {
 
         public static List<Region> Regions() {
             List<Region> r = new List<Region>();
-            foreach (string[] e in List) r.Add(new Region { Name = e[0], Host = NetProbe.Host("dynamodb." + e[1] + ".amazonaws.com") });
+            foreach (string[] e in RegionCodes) r.Add(new Region { Name = e[0], Host = NetProbe.Host("dynamodb." + e[1] + ".amazonaws.com") });
             return r;
         }
 

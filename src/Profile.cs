@@ -95,7 +95,7 @@ namespace Norneto
         /// <summary>
         /// The middle stop serves as the scheme's single representative colour.
         /// </summary>
-        public static Color Main(int look) { return Stops(look)[1]; }
+        public static Color MainColor(int look) { return Stops(look)[1]; }
 
         public static LinearGradientBrush Brush(RectangleF r, int look, float angle)
         {

@@ -71,7 +71,7 @@ namespace Norneto {
                     TextFormatFlags.Bottom | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             }
             // The web badge, so the desktop app shows the same rank line.
-            float bdx = tx;
+            float versionX = tx;
             float by = Height / 2f + 3;
             using (var bf = new Font("Segoe UI", 7f, FontStyle.Bold)) {
                 // The badge comes from the owner. With no delegate or an empty result, only the
@@ -79,16 +79,16 @@ namespace Norneto {
                 string badge = Badge != null ? Badge() : "";
                 if (badge.Length > 0) {
                     Size sz = TextRenderer.MeasureText(badge, bf);
-                    RectangleF br = new RectangleF(tx, by, sz.Width + 8, 16);
-                    using (var path = Theme.Round(br, 8))
+                    RectangleF badgeRect = new RectangleF(tx, by, sz.Width + 8, 16);
+                    using (var path = Theme.Round(badgeRect, 8))
                     using (var fill = new SolidBrush(Theme.Accent))
                         g.FillPath(fill, path);
-                    TextRenderer.DrawText(g, badge, bf, Rectangle.Round(br), Theme.OnAccent,
+                    TextRenderer.DrawText(g, badge, bf, Rectangle.Round(badgeRect), Theme.OnAccent,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                    bdx = br.Right + 6;
+                    versionX = badgeRect.Right + 6;
                 }
                 TextRenderer.DrawText(g, "v5.29", bf,
-                    new Rectangle((int)bdx, (int)by, Width - (int)bdx - 4, 16), Theme.Muted,
+                    new Rectangle((int)versionX, (int)by, Width - (int)versionX - 4, 16), Theme.Muted,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }

@@ -45,12 +45,12 @@ namespace Norneto
         private double Clamp(double v) { return Math.Max(min, Math.Min(max, v)); }
 
         private float KnobD { get { return Math.Max(6, Math.Min(Height - 6, 14)); } }
-        private float Left0 { get { return KnobD / 2 + 2; } }
-        private float Right0 { get { return Width - KnobD / 2 - 2; } }
+        private float TrackLeft { get { return KnobD / 2 + 2; } }
+        private float TrackRight { get { return Width - KnobD / 2 - 2; } }
 
         private double ValueAt(int x)
         {
-            double f = Math.Max(0, Math.Min(1, (x - Left0) / Math.Max(1f, Right0 - Left0)));
+            double f = Math.Max(0, Math.Min(1, (x - TrackLeft) / Math.Max(1f, TrackRight - TrackLeft)));
             double v = min + f * (max - min);
             if (step > 0) v = min + Math.Round((v - min) / step) * step;
             return Clamp(v);
@@ -61,7 +61,7 @@ namespace Norneto
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float d = KnobD, cy = Height / 2f, l = Left0, r = Right0;
+            float d = KnobD, cy = Height / 2f, l = TrackLeft, r = TrackRight;
             float f = max > min ? (float)((value - min) / (max - min)) : 0f;
             float x = l + f * (r - l);
             Color fill = Enabled ? Theme.Accent : Theme.Mix(Theme.Track, Theme.Muted, 0.4);

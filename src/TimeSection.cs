@@ -66,14 +66,14 @@ namespace Norneto
             top = new TopList { Bounds = new Rectangle(14, 38, 544, 148) };
             topCard.Controls.Add(top);
 
-            Card option = UiKit.AddCard(page, "Optionen", new Rectangle(16, 596, 572, 148));
-            register(option);
+            Card optionsCard = UiKit.AddCard(page, "Optionen", new Rectangle(16, 596, 572, 148));
+            register(optionsCard);
             on = UiKit.Check("Zeit-Tracker an (zählt nur Vollbild-Fenster, liest kein Spiel)", new Point(16, 40), Theme.Card);
             on.CheckedChanged += (s, e) => { if (!loading) { S.TrackerOn = on.Checked; S.Save(); } };
-            option.Controls.Add(on);
+            optionsCard.Controls.Add(on);
             // The slider runs 0 to 8 in half-hour steps. For example, 3 gives 5400 s for the label
             // and stores 90 minutes; below 0.5 reads "aus".
-            remind = UiKit.Row(option, new Rectangle(6, 74, 560, 46), "Pausen-Erinnerung nach", 0, 8, 4,
+            remind = UiKit.Row(optionsCard, new Rectangle(6, 74, 560, 46), "Pausen-Erinnerung nach", 0, 8, 4,
                 v => v < 0.5 ? "aus" : PlayTime.Format((int)Math.Round(v) * 1800),
                 () =>
                 {
