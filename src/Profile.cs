@@ -168,8 +168,7 @@ namespace Norneto
         static void LoadAvatar()
         {
             if (Avatar != null) { Avatar.Dispose(); Avatar = null; }
-            bool hasAvatar = Current != null && Current.HasAvatar;
-            if (!hasAvatar || !File.Exists(AvatarPath)) return;
+            if (Current == null || !Current.HasAvatar || !File.Exists(AvatarPath)) return;
             try { using (var ms = new MemoryStream(File.ReadAllBytes(AvatarPath))) using (var src = Image.FromStream(ms)) Avatar = new Bitmap(src); }
             catch { Avatar = null; }
         }
